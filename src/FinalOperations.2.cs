@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+
+namespace Brarovo.Front.Api.SyleLor
+{
+    /// <summary>
+    /// Server pre-bill calls; Cancel and Close address a pre-bill by point of sale and server id.
+    /// </summary>
+    internal interface IPrebillApi
+    {
+        string Create(PrebillPart part);
+        void Bind(PrebillGroup group);
+        IReadOnlyList<ServerLoyaltyCalculation> Calculate(PrebillGroup group);
+        void Cancel(string pos, string serverId);
+        void Close(string pos, string serverId, decimal amount);
+    }
+
+    /// <summary>
+    /// Persists pre-bill groups keyed by local order id; All is used for enumerating the whole
+    /// journal.
+    /// </summary>
+    internal interface IPrebillJournal
+    {
+        PrebillGroup Read(Guid orderId);
+        void Save(PrebillGroup group);
+        IEnumerable<PrebillGroup> All();
+    }
+}
