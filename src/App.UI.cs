@@ -112,7 +112,7 @@ namespace Brarovo.Front.Api.SyleLor
                     enforcePending: true,
                     allowRemoteWait: false,
                     localGuardEntered: false)
-                : RecoveredSplitPayment.None;
+                : RecoveredSplitPayment.NotApplicable;
             // The native-only outcomes here and at the detach check validate the quote and allow
             // the cheque without the later checks.
             if (recoveredResult == RecoveredSplitPayment.NativeOnly)

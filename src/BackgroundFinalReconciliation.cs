@@ -180,13 +180,13 @@ namespace Brarovo.Front.Api.SyleLor
       /// The key includes the receipt revision, so a changed receipt yields new work, which can run
       /// even if the old key stopped.
       /// </summary>
-      static string Key(SelnorenData data) => "loyalty-local:" + data.orderId.ToString("N") + ":" +
+      static string Key(SwipData data) => "loyalty-local:" + data.orderId.ToString("N") + ":" +
          AtomicJsonFile.Hash(data.loyalty_request_id + ":" + data.loyalty_request_hash + ":" +
             data.loyalty_context_hash + ":" + data.loyalty_requested_points + ":" + Revision(data.loyalty_request_id));
 
       internal static IEnumerable<string> Discover()
       {
-         foreach (SelnorenData data in SyleLor.Storage.GetMatchingData(candidate =>
+         foreach (SwipData data in SyleLor.Storage.GetMatchingData(candidate =>
             candidate.loyalty_outcome_unknown && !candidate.remote_replica && candidate.loyalty_requested_points.HasValue)
             .Where(x => x.loyalty_outcome_unknown && !x.remote_replica && x.loyalty_requested_points.HasValue &&
                !CheckinPrepaymentDetach.IsDetached(x.orderId)))
@@ -205,8 +205,8 @@ namespace Brarovo.Front.Api.SyleLor
       /// reread; a different key clears it.
       /// </summary>
       sealed class StoppedMemo { internal string Key; }
-      static readonly ConditionalWeakTable<SelnorenData, StoppedMemo> stopped = new ConditionalWeakTable<SelnorenData, StoppedMemo>();
-      static bool Eligible(SelnorenData data, string key)
+      static readonly ConditionalWeakTable<SwipData, StoppedMemo> stopped = new ConditionalWeakTable<SwipData, StoppedMemo>();
+      static bool Eligible(SwipData data, string key)
       {
          if (stopped.TryGetValue(data, out var memo) && memo.Key == key) return false;
          // A failed work read is treated like stopped and memoized for this key.
@@ -219,7 +219,7 @@ namespace Brarovo.Front.Api.SyleLor
       {
          try
          {
-            SelnorenData data = SyleLor.Storage.GetData(Guid.ParseExact(id, "N"));
+            SwipData data = SyleLor.Storage.GetData(Guid.ParseExact(id, "N"));
             return data != null && data.loyalty_outcome_unknown && Eligible(data, Key(data));
          }
          catch { return false; }
@@ -228,7 +228,7 @@ namespace Brarovo.Front.Api.SyleLor
       {
          try
          {
-            SelnorenData data = SyleLor.Storage.GetData(Guid.ParseExact(id, "N"));
+            SwipData data = SyleLor.Storage.GetData(Guid.ParseExact(id, "N"));
             return data == null ? (DateTime?)null : Work.Read(Key(data))?.NextUtc;
          }
          catch { return null; }
@@ -237,7 +237,7 @@ namespace Brarovo.Front.Api.SyleLor
       internal static bool Run(string id, CancellationToken token)
       {
          token.ThrowIfCancellationRequested();
-         SelnorenData data = SyleLor.Storage.GetData(Guid.ParseExact(id, "N"));
+         SwipData data = SyleLor.Storage.GetData(Guid.ParseExact(id, "N"));
          // Orders that no longer qualify count as finished.
          if (data == null || !data.loyalty_outcome_unknown || data.remote_replica ||
             !data.loyalty_requested_points.HasValue || CheckinPrepaymentDetach.IsDetached(data.orderId))

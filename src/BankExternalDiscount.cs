@@ -11,7 +11,7 @@ namespace Brarovo.Front.Api.SyleLor
       /// <summary>
       /// Besides the state checks, exactly one of wallet id and phone must be set.
       /// </summary>
-      internal static bool IsWalletOrPhone(SelnorenData data)
+      internal static bool IsWalletOrPhone(SwipData data)
          => data != null && data.orderId != Guid.Empty && data.order != null &&
             !string.IsNullOrWhiteSpace(data.order.Id) && data.order.paid == 0 && !data.order.cash &&
             !data.close_ack_utc.HasValue && data.manual && data.posOrder && !data.anonimous &&
@@ -30,7 +30,7 @@ namespace Brarovo.Front.Api.SyleLor
       /// <summary>
       /// The attempt must be a non-empty N-format GUID that equals the bank discount attempt id.
       /// </summary>
-      internal static bool OwnsAttempt(SelnorenData data)
+      internal static bool OwnsAttempt(SwipData data)
          => IsWalletOrPhone(data) &&
             Guid.TryParseExact(data.loyalty_request_id, "N", out var attempt) && attempt != Guid.Empty &&
             data.bank_external_discount_attempt_id == data.loyalty_request_id &&
@@ -42,13 +42,13 @@ namespace Brarovo.Front.Api.SyleLor
       /// Applies only to open orders with a positive merchant discount and no pending financial or
       /// close outcome.
       /// </summary>
-      internal static bool HasUnknownExitOrigin(SelnorenData data, Guid id)
+      internal static bool HasUnknownExitOrigin(SwipData data, Guid id)
          => data?.loyalty_outcome_unknown == true && data.orderId == id && OwnsAttempt(data) &&
             data.order.merchantDiscount > 0 && string.IsNullOrEmpty(data.order.parentOrderRef) &&
             !data.financial_operation_pending && !data.close_outcome_unknown &&
             data.status == ClosedOrderStatus.Open && data.order.OrderStatus == OrderStatus.OPEN;
 
-      internal static Guid ExitEpoch(SelnorenData data)
+      internal static Guid ExitEpoch(SwipData data)
       {
          string request = data.loyalty_request_hash;
          string context = data.loyalty_context_hash;
@@ -63,7 +63,7 @@ namespace Brarovo.Front.Api.SyleLor
          return id == Guid.Empty ? Guid.ParseExact(hash.Substring(32, 32), "N") : id;
       }
 
-      internal static decimal? ExistingProjection(SelnorenData data)
+      internal static decimal? ExistingProjection(SwipData data)
       {
          // Null when the attempt is not owned or the saved response belongs to another order.
          if (!OwnsAttempt(data) || !(data.manual_response is ServerLoyaltyCalculation result) ||

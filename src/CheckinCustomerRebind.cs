@@ -17,8 +17,8 @@ namespace Brarovo.Front.Api.SyleLor
         /// The outer key is the storage instance, held weakly. A replaced storage starts with an
         /// empty table, and old tables can be collected. The inner key is the intent generation.
         /// </summary>
-        private static readonly ConditionalWeakTable<ListStorage<SelnorenData>, ConcurrentDictionary<Guid, Execution>> Executors =
-            new ConditionalWeakTable<ListStorage<SelnorenData>, ConcurrentDictionary<Guid, Execution>>();
+        private static readonly ConditionalWeakTable<ListStorage<SwipData>, ConcurrentDictionary<Guid, Execution>> Executors =
+            new ConditionalWeakTable<ListStorage<SwipData>, ConcurrentDictionary<Guid, Execution>>();
         /// <summary>
         /// The value flows with the async context. Nested executions chain through Previous, which
         /// Dispose restores.
@@ -26,7 +26,7 @@ namespace Brarovo.Front.Api.SyleLor
         private static readonly AsyncLocal<Execution> Executing = new AsyncLocal<Execution>();
         private sealed class Execution : IDisposable
         {
-            internal readonly ListStorage<SelnorenData> Owner;
+            internal readonly ListStorage<SwipData> Owner;
             internal readonly CheckinRebindIntent Intent;
             internal readonly Execution Previous;
             internal readonly ConcurrentDictionary<Guid, OrdinaryCheckinReentry.CapturedEpoch> Epochs;
@@ -232,7 +232,7 @@ namespace Brarovo.Front.Api.SyleLor
                     SmartWallet.SetWriteoffResponse[] responses = intent.Parts.Count == 1
                         ? new[] { SmartWalletClient.BindCustomer(intent.Parts[0].Next.order.Id, intent.Wallet, intent.Phone, intent.Parts[0].Next.pos, null, out error) }
                         : ServerGroupCalculationClient.Bind(global::Brarovo.Front.Api.SyleLor.Properties.Settings.Default.Host, global::Brarovo.Front.Api.SyleLor.Properties.Settings.Default.Port,
-                            SyleLor.GetSelnorenClientByPos(intent.Parts[0].Old.pos), intent.ServerGroupRef.Value, intent.Wallet, intent.Phone, out error, null)?.orders?.ToArray();
+                            SyleLor.GetSwipClientByPos(intent.Parts[0].Old.pos), intent.ServerGroupRef.Value, intent.Wallet, intent.Phone, out error, null)?.orders?.ToArray();
                     if (!string.IsNullOrEmpty(error)) throw new InvalidOperationException("SelnoRen: перепривязка покупателя не завершена. Откройте SelnoRen Check-in для проверки состояния; до подтверждения результата не оплачивайте заказ.");
                     Accept(intent, responses); intent.Bound = true; intent.Stage = "BindConfirmed"; journal.Save(intent);
                     RestoreMappings(intent); Trace(intent, "bind", "confirmed", true); FaultPoints.Hit("rebind.bind-confirmed");
@@ -269,7 +269,7 @@ namespace Brarovo.Front.Api.SyleLor
                         ? new[] { SmartWalletClient.SetWriteOiffAmount(intent.Parts[0].Next.order.Id, points, intent.Parts[0].Next.pos,
                             out error, intent.Parts[0].Next.checkin_modifier_quantity, false, null) }
                         : ServerGroupCalculationClient.Calculate(global::Brarovo.Front.Api.SyleLor.Properties.Settings.Default.Host, global::Brarovo.Front.Api.SyleLor.Properties.Settings.Default.Port,
-                            SyleLor.GetSelnorenClientByPos(intent.Parts[0].Next.pos), intent.ServerGroupRef.Value.ToString(), points, null)?.orders?.ToArray();
+                            SyleLor.GetSwipClientByPos(intent.Parts[0].Next.pos), intent.ServerGroupRef.Value.ToString(), points, null)?.orders?.ToArray();
                     if (!string.IsNullOrEmpty(error)) throw new InvalidOperationException("SelnoRen: перепривязка покупателя не завершена. Откройте SelnoRen Check-in для проверки состояния; до подтверждения результата не оплачивайте заказ.");
                     Accept(intent, responses);
                 }
@@ -363,7 +363,7 @@ namespace Brarovo.Front.Api.SyleLor
                 return record;
             }
         }
-        private static SelnorenData NewMapping(CheckinRebindIntent intent, CheckinRebindPart part, SmartWallet.Order order) => new SelnorenData
+        private static SwipData NewMapping(CheckinRebindIntent intent, CheckinRebindPart part, SmartWallet.Order order) => new SwipData
         {
             orderId = part.NativeId,
             order = order,
@@ -384,7 +384,7 @@ namespace Brarovo.Front.Api.SyleLor
             checkin_modifier_quantity = part.Old.checkin_modifier_quantity,
             checkin_external_net = CheckinExternalNet.DeriveSuccessor(intent, part, order),
             single_checkin_positional = part.Old.single_checkin_positional,
-            split_parent_snapshot = CheckinRebindJournal.Copy<SelnorenData>(part.Old.split_parent_snapshot),
+            split_parent_snapshot = CheckinRebindJournal.Copy<SwipData>(part.Old.split_parent_snapshot),
             split_expected_prepayment = part.Old.split_expected_prepayment,
             split_transfer_attempted = part.Old.split_transfer_attempted,
             split_preparation_pending = intent.Parts.Count > 1,
@@ -420,7 +420,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// The mapping is replaced by remove and add, then synced inside the publish scope.
         /// RequireStore is checked again inside the scope.
         /// </summary>
-        internal static void Store(SelnorenData data)
+        internal static void Store(SwipData data)
         {
             RequireExecutor();
             RecoveredSplitRebind.RequireStore(data.orderId);

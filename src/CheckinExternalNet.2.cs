@@ -29,12 +29,12 @@ namespace Brarovo.Front.Api.SyleLor {
             /// them in on first use.
             /// </summary>
             internal readonly HashSet<Guid> Lazy = new HashSet<Guid>();
-            internal readonly Dictionary<Guid, SelnorenData> BeforeReset = new Dictionary<Guid, SelnorenData>();
+            internal readonly Dictionary<Guid, SwipData> BeforeReset = new Dictionary<Guid, SwipData>();
             /// <summary>
             /// Holds records taken out of storage before a reset, so that an acknowledged but
             /// unbound create can be restored by TryResumeCreateOnly.
             /// </summary>
-            internal readonly Dictionary<Guid, SelnorenData> ResumeCreate = new Dictionary<Guid, SelnorenData>();
+            internal readonly Dictionary<Guid, SwipData> ResumeCreate = new Dictionary<Guid, SwipData>();
             internal bool FreshBasket;
             private bool disposed;
             /// <summary>
@@ -323,7 +323,7 @@ namespace Brarovo.Front.Api.SyleLor {
         /// Orders on these paths are not handled by this class. Callers treat true as "not owned"
         /// and skip all checks.
         /// </summary>
-        private static bool Unrelated(SelnorenData data) {
+        private static bool Unrelated(SwipData data) {
             return data == null || data.remote_replica || data.anonimous || data.waiter_positional_origin
                 || data.waiter_positional_created || SyleLor.UsesWaiterPositional(data)
                 || !string.IsNullOrEmpty(data.wallet_qr_prebill_order_id) || data.wallet_qr_sdk_pending;
@@ -335,7 +335,7 @@ namespace Brarovo.Front.Api.SyleLor {
         /// was lost and this throws. A stored snapshot must agree with the order's ids, point of
         /// sale, current route hash and parent link, and with the stored server request.
         /// </summary>
-        private static CheckinExternalNetSnapshot Owned(SelnorenData data) {
+        private static CheckinExternalNetSnapshot Owned(SwipData data) {
             if (Unrelated(data)) return null;
             if (data.checkin_external_net == null) {
                 if (data.order != null && FindAck(data.orderId, data.order.Id, null) != null)
@@ -360,7 +360,7 @@ namespace Brarovo.Front.Api.SyleLor {
         /// or waiter state, and the totals equal Basis. The create journal entry must be completed
         /// with a received response whose fingerprint hash equals the acknowledged request hash.
         /// </summary>
-        private static CheckinExternalNetSnapshot CreateOnly(SelnorenData data, Brarovo.Front.Api.Data.Orders.IOrder native) {
+        private static CheckinExternalNetSnapshot CreateOnly(SwipData data, Brarovo.Front.Api.Data.Orders.IOrder native) {
             var value = Owned(data) ?? throw new InvalidOperationException(Invalid);
             if (!NoLoyaltyEffect(data, native) || data.status != OrderStatusEnum.NEW
                 || data.identity_binding_pending || data.identity_binding_rejected || data.isBlocked
@@ -404,7 +404,7 @@ namespace Brarovo.Front.Api.SyleLor {
             if (response == null || response.Id != value.ServerId || response.MerchantOrderId != value.MerchantOrderId
                 || (response.parentOrderRef ?? "") != (value.ParentOrderRef ?? "")
                 || response.OrderStatus != SmartWallet.OrderStatus.NEW || response.paid != 0m
-                || response.closeAmount != 0m || response.selnorenDiscount != 0m || response.Total != value.Basis
+                || response.closeAmount != 0m || response.swipDiscount != 0m || response.Total != value.Basis
                 || !string.IsNullOrEmpty(response.CustomerId) || response.CashBack != 0d
                 || response.merchantPoints != 0m || response.loyaltyAction != null
                 || Reliability.AtomicJsonFile.Hash(SingleCheckinCalculationClient.Fingerprint(response)) != ack.RequestHash)
@@ -419,12 +419,12 @@ namespace Brarovo.Front.Api.SyleLor {
         /// snapshot captured in this scope. The record is stored again only after every check has
         /// passed.
         /// </summary>
-        internal static bool TryResumeCreateOnly(Guid nativeId, SmartWallet.Order currentModel, out SelnorenData data) {
+        internal static bool TryResumeCreateOnly(Guid nativeId, SmartWallet.Order currentModel, out SwipData data) {
             data = null;
             var owner = Owner(nativeId);
-            SelnorenData candidate;
+            SwipData candidate;
             if (owner == null || !owner.ResumeCreate.TryGetValue(nativeId, out candidate)) return false;
-            SelnorenData beforeReset;
+            SwipData beforeReset;
             if (SyleLor.Storage.GetData(nativeId) != null
                 || !owner.BeforeReset.TryGetValue(nativeId, out beforeReset) || !ReferenceEquals(beforeReset, candidate))
                 throw new InvalidOperationException(Invalid);
@@ -466,7 +466,7 @@ namespace Brarovo.Front.Api.SyleLor {
         /// False means the order is not scoped here and the caller goes through its own request
         /// checks. Stored evidence is preferred, then the frame snapshot.
         /// </summary>
-        internal static bool TryVerifyRequest(SmartWallet.Order model, SelnorenData data) {
+        internal static bool TryVerifyRequest(SmartWallet.Order model, SwipData data) {
             if (!IsScoped(data?.orderId ?? Guid.Empty)) return false;
             var value = Owned(data) ?? SnapshotFor(data.orderId) ?? throw new InvalidOperationException(Invalid);
             Native(value, PluginContext.Operations.GetOrderById(data.orderId));
@@ -505,7 +505,7 @@ namespace Brarovo.Front.Api.SyleLor {
             if (acknowledged.MerchantOrderId != value.MerchantOrderId || string.IsNullOrWhiteSpace(acknowledged.Id)
                 || (acknowledged.parentOrderRef ?? "") != (value.ParentOrderRef ?? "")
                 || acknowledged.OrderStatus != SmartWallet.OrderStatus.NEW || acknowledged.paid != 0m
-                || acknowledged.selnorenDiscount != 0m || acknowledged.closeAmount != 0m
+                || acknowledged.swipDiscount != 0m || acknowledged.closeAmount != 0m
                 || acknowledged.Total != value.Basis)
                 throw new InvalidOperationException(Invalid);
             value.ServerId = acknowledged.Id;
@@ -532,7 +532,7 @@ namespace Brarovo.Front.Api.SyleLor {
             Trace(value.LocalOrderId, "origin-ack", "persisted-create-evidence", "true");
         }
 
-        internal static IDisposable OpenContinuation(SelnorenData data, string stage) {
+        internal static IDisposable OpenContinuation(SwipData data, string stage) {
             var value = Owned(data);
             if (value == null) return Empty;
             Native(value, PluginContext.Operations.GetOrderById(data.orderId));
@@ -545,7 +545,7 @@ namespace Brarovo.Front.Api.SyleLor {
         /// Otherwise the basket changed: this is allowed only before any payment, fiscal, close or
         /// loyalty activity, and it opens a fresh lazy frame that captures a new generation.
         /// </summary>
-        internal static IDisposable OpenNavigation(SelnorenData data, Brarovo.Front.Api.Data.Orders.IOrder native) {
+        internal static IDisposable OpenNavigation(SwipData data, Brarovo.Front.Api.Data.Orders.IOrder native) {
             var value = Owned(data);
             if (value == null) return Empty;
             if (native.FullSum == value.Gross) {
@@ -574,10 +574,10 @@ namespace Brarovo.Front.Api.SyleLor {
         /// no pending or unknown outcome, and no plugin discount or bonus payment on the native
         /// order.
         /// </summary>
-        private static bool NoLoyaltyEffect(SelnorenData data, Brarovo.Front.Api.Data.Orders.IOrder native) {
+        private static bool NoLoyaltyEffect(SwipData data, Brarovo.Front.Api.Data.Orders.IOrder native) {
             var ownId = SyleLor.DiscountType?.Id;
             return data.order != null && data.order.OrderStatus == SmartWallet.OrderStatus.NEW
-                && data.order.paid == 0m && data.order.closeAmount == 0m && data.order.selnorenDiscount == 0m
+                && data.order.paid == 0m && data.order.closeAmount == 0m && data.order.swipDiscount == 0m
                 && !data.manual && data.manual_response == null && data.write == 0m
                 && !data.loyalty_requested_points.HasValue && !data.single_checkin_binding_invalid
                 && !data.single_checkin_discount_pending && !data.financial_operation_pending
@@ -588,7 +588,7 @@ namespace Brarovo.Front.Api.SyleLor {
                     || x.Type.Id == SyleLor.Bonus?.Id);
         }
 
-        internal static bool OrdinaryCashWithoutLoyalty(SelnorenData data, Brarovo.Front.Api.Data.Orders.IOrder native) {
+        internal static bool OrdinaryCashWithoutLoyalty(SwipData data, Brarovo.Front.Api.Data.Orders.IOrder native) {
             var value = Owned(data);
             if (value == null) return false;
             Native(value, native);
@@ -652,7 +652,7 @@ namespace Brarovo.Front.Api.SyleLor {
             if (!scope.Snapshots.TryGetValue(native.Id, out value)) {
                 var data = SyleLor.Storage.GetData(native.Id);
                 if (data != null && Unrelated(data)) return false;
-                SelnorenData candidate;
+                SwipData candidate;
                 // Within a button scope, a pos order whose record disappeared is restored from the
                 // copy taken before the reset. It is marked for TryResumeCreateOnly, which
                 // completes the restore.
@@ -863,7 +863,7 @@ namespace Brarovo.Front.Api.SyleLor {
         /// must match. For multi-check and prebill orders, the discount must also match line by
         /// line.
         /// </summary>
-        private static void Applied(CheckinExternalNetSnapshot value, SelnorenData data,
+        private static void Applied(CheckinExternalNetSnapshot value, SwipData data,
             Brarovo.Front.Api.Data.Orders.IOrder native) {
             Native(value, native);
             if (NoLoyaltyEffect(data, native)) return;
@@ -895,7 +895,7 @@ namespace Brarovo.Front.Api.SyleLor {
         /// instead of treating it as a plugin error.
         /// </summary>
         internal static bool ValidateApplied(Brarovo.Front.Api.Data.Orders.IOrder native,
-                                             SelnorenData data, string stage) {
+                                             SwipData data, string stage) {
             var value = Owned(data);
             if (value == null) return false;
             try { Applied(value, data, native); }
@@ -913,7 +913,7 @@ namespace Brarovo.Front.Api.SyleLor {
         /// the proof, so a crash in between leaves the order marked pending.
         /// </summary>
         internal static bool TryApplyDiscount(Brarovo.Front.Api.Data.Orders.IOrder native,
-                                              IOperationService operations, SelnorenData data) {
+                                              IOperationService operations, SwipData data) {
             var value = Owned(data);
             if (value == null) return false;
             Native(value, native);
@@ -1011,7 +1011,7 @@ namespace Brarovo.Front.Api.SyleLor {
         /// On OK, the binding-invalid flag is saved before the response is parsed, and it stays set
         /// if the response fails certification.
         /// </summary>
-        internal static ServerLoyaltyCalculation Bind(SelnorenData data, SmartWallet.SelnorenClient client,
+        internal static ServerLoyaltyCalculation Bind(SwipData data, SmartWallet.SwipClient client,
             string wallet, string phone, out string message) {
             message = null;
             if (!IsScoped(data.orderId)) throw new InvalidOperationException(Invalid);
@@ -1027,7 +1027,7 @@ namespace Brarovo.Front.Api.SyleLor {
             var uri = new UriBuilder("https", Properties.Settings.Default.Host,
                 Properties.Settings.Default.Port, "/pos-orders/" + Uri.EscapeDataString(data.order.Id) + "/customer-bindings").Uri;
             Trace(data.orderId, "binding", "dispatch", "true");
-            var reply = Reliability.SelnorenHttpTransport.Send(uri, body.ToString(Formatting.None),
+            var reply = Reliability.SwipHttpTransport.Send(uri, body.ToString(Formatting.None),
                 new Dictionary<string, string> {
                     ["Authorization"] = "Bearer " + client.auth_token,
                     ["X-Merchant-ID"] = client.merchant_id,
@@ -1128,7 +1128,7 @@ namespace Brarovo.Front.Api.SyleLor {
         /// points, request hash and context must match the stored attempt and the local OK receipt,
         /// so the spending is not repeated blindly.
         /// </summary>
-        internal static IDisposable OpenAcknowledgedRecovery(SelnorenData data, int points,
+        internal static IDisposable OpenAcknowledgedRecovery(SwipData data, int points,
             bool allowDispatch, string context,
             Func<string, Modules.Loyalty.LoyaltyReceipt> readReceipt) {
             if (allowDispatch || IsScoped(data.orderId) || !data.loyalty_outcome_unknown) return Empty;
@@ -1157,7 +1157,7 @@ namespace Brarovo.Front.Api.SyleLor {
         /// Captures the current basket under the rebind generation. ParentOrderRef is replaced by
         /// the intent's server group.
         /// </summary>
-        internal static IDisposable OpenRebindCapture(CheckinRebindIntent intent, SelnorenData source) {
+        internal static IDisposable OpenRebindCapture(CheckinRebindIntent intent, SwipData source) {
             if (Owned(source) == null) return Empty;
             if (intent == null || intent.Generation == Guid.Empty || intent.RootId != (source.parentOrderId ?? source.orderId) || intent.Conflict)
                 throw new InvalidOperationException("SelnoRen: перепривязка покупателя недоступна для текущего состояния заказа. Проверьте оплаты и состав связанных чеков; при расхождении обратитесь в поддержку.");
@@ -1308,7 +1308,7 @@ namespace Brarovo.Front.Api.SyleLor {
         /// Certifies a native split of an owned order into at least two distinct children. The
         /// parent id itself may reappear as one of the children.
         /// </summary>
-        internal static IDisposable OpenNativeSplit(SelnorenData parent,
+        internal static IDisposable OpenNativeSplit(SwipData parent,
             IEnumerable<Guid> children) {
             var origin = Owned(parent);
             if (origin == null) return Empty;
@@ -1361,7 +1361,7 @@ namespace Brarovo.Front.Api.SyleLor {
             return frame;
         }
 
-        internal static CheckinExternalNetSnapshot DeriveChild(SelnorenData parent,
+        internal static CheckinExternalNetSnapshot DeriveChild(SwipData parent,
             Brarovo.Front.Api.Data.Orders.IOrder native, SmartWallet.Order request, string stage) {
             var origin = Owned(parent);
             if (origin == null) return null;
@@ -1422,7 +1422,7 @@ namespace Brarovo.Front.Api.SyleLor {
                     || data.manual_response?.id != originGroup.manual_response?.id
                     || data.manual_response?.total != originGroup.manual_response?.total
                     || data.manual_response?.totalOriginal != originGroup.manual_response?.totalOriginal
-                    || manualDuringPrebill.selnorenDiscount != manualAtOrigin.selnorenDiscount)
+                    || manualDuringPrebill.swipDiscount != manualAtOrigin.swipDiscount)
                     throw TopologyInvalid(native.Id, "prebill-parent-alias", "origin-parent-state-or-generation-mismatch");
                 // Forgets the parent's own snapshot, so the capture below uses the group id as its
                 // generation and is checked as a subset of the parent like any other part.

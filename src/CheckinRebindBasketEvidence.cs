@@ -12,6 +12,7 @@ using Brarovo.Front.Api.SyleLor.Host;
 using Brarovo.Front.Api.SyleLor.Modules.Loyalty;
 using Brarovo.Front.Api.SyleLor.Properties;
 using Brarovo.Front.Api.SyleLor.Reliability;
+using static Brarovo.Front.Api.SyleLor.SyleLor;
 
 namespace Brarovo.Front.Api.SyleLor
 {
@@ -21,8 +22,8 @@ namespace Brarovo.Front.Api.SyleLor
         private readonly Guid generation;
         private readonly Guid nativeId;
         private bool freshPublicationAttempted;
-        private SelnorenData activeAtEntry;
-        private SelnorenData financialAtEntry;
+        private SwipData activeAtEntry;
+        private SwipData financialAtEntry;
         private string evidenceKind;
         private string lastReason;
 
@@ -76,7 +77,7 @@ namespace Brarovo.Front.Api.SyleLor
             Capture(intent, "THIS_CONTINUE_FRESH_PUBLISHED");
         }
 
-        private static bool SameTransaction(SelnorenData data, SelnorenData saved)
+        private static bool SameTransaction(SwipData data, SwipData saved)
         {
             return data?.order != null && saved?.order != null && data.orderId == saved.orderId &&
                 data.order.Id == saved.order.Id && data.phone == saved.phone &&
@@ -90,7 +91,7 @@ namespace Brarovo.Front.Api.SyleLor
                 JToken.DeepEquals(Json(data.order), Json(saved.order));
         }
 
-        private static bool SameAcknowledgedContext(SelnorenData data, SelnorenData saved)
+        private static bool SameAcknowledgedContext(SwipData data, SwipData saved)
         {
             return SameTransaction(data, saved) && data.manual_response != null &&
                 saved.manual_response != null && data.write == saved.write &&
@@ -106,7 +107,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// mismatch or exception. Write must equal the requested points, so a projection that wrote
         /// a different amount never owns a receipt.
         /// </summary>
-        private static LoyaltyReceipt OwnedPointReceipt(SelnorenData data)
+        private static LoyaltyReceipt OwnedPointReceipt(SwipData data)
         {
             if (data?.order == null || string.IsNullOrEmpty(data.loyalty_request_id) ||
                 data.loyalty_requested_points == null ||
@@ -151,7 +152,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// receipt and data does not. Data wrote zero points with zero points-as-discount, and none
         /// of its outcome or binding flags is set.
         /// </summary>
-        private static bool ProvenOlderProjection(SelnorenData data, SelnorenData next)
+        private static bool ProvenOlderProjection(SwipData data, SwipData next)
         {
             if (!SameTransaction(data, next) || data.manual_response?.id != next.order?.Id)
                 return false;
@@ -178,7 +179,7 @@ namespace Brarovo.Front.Api.SyleLor
                 receipt.Result.id != data.order.Id;
         }
 
-        private static bool EntryMayPrecedeOrEqualNext(SelnorenData data, SelnorenData next)
+        private static bool EntryMayPrecedeOrEqualNext(SwipData data, SwipData next)
         {
             return SameAcknowledgedContext(data, next) ||
                 ProvenOlderProjection(data, next);
@@ -188,7 +189,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// The three pending flags are cleared on the copy so that only the money state is judged.
         /// If ValidateOld throws, TryAllow reports it as a validation exception.
         /// </summary>
-        private static void ValidateEntryMoney(SelnorenData data)
+        private static void ValidateEntryMoney(SwipData data)
         {
             // A plugin-owned plain old projection is statically Program.Data-eligible.
             // An older live-entry owned projection may have production-applicable restore
@@ -263,7 +264,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// manual, POS-owned, non-anonymous, unpaid and Opened, with no pending, unknown, rejected
         /// or closing state.
         /// </summary>
-        private static bool SameIdentity(SelnorenData data, CheckinRebindIntent intent, CheckinRebindPart part)
+        private static bool SameIdentity(SwipData data, CheckinRebindIntent intent, CheckinRebindPart part)
         {
             return data?.orderId == part.NativeId && data.order?.Id == part.Next?.order?.Id &&
                 data.phone == intent.Phone && data.wallet_id == intent.Wallet &&
@@ -290,7 +291,7 @@ namespace Brarovo.Front.Api.SyleLor
                 part.NumericTwoPosNativeScopeHash == null;
         }
 
-        private bool CurrentRouteCoherent(IOrder native, SmartWallet.Order current, SelnorenData live)
+        private bool CurrentRouteCoherent(IOrder native, SmartWallet.Order current, SwipData live)
         {
             var prepared = SmartWalletClient.PrepareRoute(live.pos);
             if (prepared.Merchant != current.MerchantId ||

@@ -39,7 +39,7 @@ namespace Brarovo.Front.Api.SyleLor
         private static string RouteHash(PrebillRoute r, string host, int port) { return AtomicJsonFile.Hash(JsonConvert.SerializeObject(new { Host = host, Port = port, Merchant = r.Merchant, Store = r.Store, Cash = r.Cash })); }
         // Accepts only the current completed full Prepare that produced the authoritative top-level Order.Id
         // for this ORDERS row. Never rewrites local order/purchase identity or wire order bytes.
-        internal static IdentityRetryOrigin PrepareIdentityRetryOrigin(IdentityRetryIntent intent, SelnorenData data)
+        internal static IdentityRetryOrigin PrepareIdentityRetryOrigin(IdentityRetryIntent intent, SwipData data)
         {
             if (intent == null) throw new InvalidOperationException("SelnoRen: заказ уже связан с лояльностью или незавершённой операцией. Новый Check-in остановлен; обратитесь в поддержку для сверки заказа.");
             intent.RequireMapping(data);
@@ -49,7 +49,7 @@ namespace Brarovo.Front.Api.SyleLor
             intent.RequireMapping(data);
             return new IdentityRetryOrigin(intent,receiptHash);
         }
-        internal static void RequireIdentityRetryOrigin(IdentityRetryOrigin origin, SelnorenData data, SmartWallet.Order currentModel)
+        internal static void RequireIdentityRetryOrigin(IdentityRetryOrigin origin, SwipData data, SmartWallet.Order currentModel)
         {
             if (origin == null) throw new InvalidOperationException("SelnoRen: заказ уже связан с лояльностью или незавершённой операцией. Новый Check-in остановлен; обратитесь в поддержку для сверки заказа.");
             origin.RequireMapping(data);
@@ -64,7 +64,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// Throws rather than returning on every mismatch. The returned receipt is the hash of the
         /// whole serialized attempt record.
         /// </summary>
-        private static string ReadIdentityRetryOrigin(ListStorage<SelnorenData> storage, SelnorenData data, SmartWallet.SelnorenClient client, string freshRequestHash)
+        private static string ReadIdentityRetryOrigin(ListStorage<SwipData> storage, SwipData data, SmartWallet.SwipClient client, string freshRequestHash)
         {
             // Positional, modifier, waiter and external-net orders never qualify. With
             // multi-merchant mode off, a non-null pos is refused as well.
@@ -99,15 +99,15 @@ namespace Brarovo.Front.Api.SyleLor
                 return AtomicJsonFile.Hash(JsonConvert.SerializeObject(attempt));
             }
         }
-        internal static OwnedDispatch BeginOwned(string scope, string pos, string merchantOrderId, string fingerprint, ListStorage<SelnorenData> expectedStorage = null)
+        internal static OwnedDispatch BeginOwned(string scope, string pos, string merchantOrderId, string fingerprint, ListStorage<SwipData> expectedStorage = null)
         { return new OwnedDispatch(scope,pos,merchantOrderId,fingerprint,expectedStorage,false); }
-        internal static OwnedDispatch BeginInitialCheckin(Guid id, string merchantOrderId, string fingerprint, string pos = null, SmartWallet.SelnorenClient client = null)
+        internal static OwnedDispatch BeginInitialCheckin(Guid id, string merchantOrderId, string fingerprint, string pos = null, SmartWallet.SwipClient client = null)
         { return new OwnedDispatch(SingleScope(id),pos,merchantOrderId,fingerprint,null,true,client); }
         internal sealed class IdentityRetryIntent
         {
-            internal readonly ListStorage<SelnorenData> Storage;
-            internal readonly SelnorenData Mapping;
-            internal readonly SmartWallet.SelnorenClient Client;
+            internal readonly ListStorage<SwipData> Storage;
+            internal readonly SwipData Mapping;
+            internal readonly SmartWallet.SwipClient Client;
             internal readonly Guid NativeId;
             internal readonly string ServerId, MerchantOrderId, Pos, RawPos, Purchases, RequestHash;
             internal readonly bool MultiMerchants;
@@ -115,7 +115,7 @@ namespace Brarovo.Front.Api.SyleLor
             /// Captures the mapping identity at construction. A null data or data.order fails here
             /// with a null dereference.
             /// </summary>
-            internal IdentityRetryIntent(ListStorage<SelnorenData> storage, SelnorenData data, SmartWallet.SelnorenClient client, bool multiMerchants, string rawPos, SmartWallet.Order currentModel)
+            internal IdentityRetryIntent(ListStorage<SwipData> storage, SwipData data, SmartWallet.SwipClient client, bool multiMerchants, string rawPos, SmartWallet.Order currentModel)
             {
                 Storage=storage; Mapping=data; Client=client;
                 NativeId=data.orderId; ServerId=data.order.Id; MerchantOrderId=data.order.MerchantOrderId; Pos=data.pos;
@@ -127,7 +127,7 @@ namespace Brarovo.Front.Api.SyleLor
             /// Storage and mapping are compared by reference, so a reloaded object with equal
             /// fields is still rejected. Flipping use_multimerchants also invalidates the intent.
             /// </summary>
-            internal void RequireMapping(SelnorenData data)
+            internal void RequireMapping(SwipData data)
             {
                 if (!ReferenceEquals(Storage,SyleLor.Storage) || !ReferenceEquals(Mapping,data) || data==null || data.orderId!=NativeId ||
                     (data.order==null ? null : data.order.Id)!=ServerId || data.order.MerchantOrderId!=MerchantOrderId || data.pos!=Pos ||
@@ -139,9 +139,9 @@ namespace Brarovo.Front.Api.SyleLor
         {
             internal readonly IdentityRetryIntent Intent;
             internal readonly string ReceiptHash;
-            internal SmartWallet.SelnorenClient Client { get { return Intent.Client; } }
+            internal SmartWallet.SwipClient Client { get { return Intent.Client; } }
             internal IdentityRetryOrigin(IdentityRetryIntent intent, string receiptHash) { Intent=intent; ReceiptHash=receiptHash; }
-            internal void RequireMapping(SelnorenData data) { Intent.RequireMapping(data); }
+            internal void RequireMapping(SwipData data) { Intent.RequireMapping(data); }
         }
         /// <summary>
         /// Holds the key lease from construction until Dispose. Allows exactly one Send, and allows
@@ -149,14 +149,14 @@ namespace Brarovo.Front.Api.SyleLor
         /// </summary>
         internal sealed class OwnedDispatch : IDisposable
         {
-            private readonly ListStorage<SelnorenData> storage; private readonly CreateAttemptJournal journal;
+            private readonly ListStorage<SwipData> storage; private readonly CreateAttemptJournal journal;
             private readonly CreateAttempt attempt; private CreateAttemptJournal.AttemptLease lease;
             private bool dispatched, responseRecorded, completed, dnsNotSent;
             internal bool CanRecordDnsNotSent { get; }
             // ORDERS.wallet remains the sole order identity; use the current root/mobile-customer storage bound to this dispatch.
-            internal ListStorage<SelnorenData> Storage { get { RequireCurrent(); return storage; } }
+            internal ListStorage<SwipData> Storage { get { RequireCurrent(); return storage; } }
             // Expected storage is carried through before/after creation work. A later observed bind is never current root identity.
-            internal OwnedDispatch(string scope,string pos,string merchantOrderId,string fingerprint,ListStorage<SelnorenData> expectedStorage=null,bool initialCheckin=false,SmartWallet.SelnorenClient initialCheckinClient=null)
+            internal OwnedDispatch(string scope,string pos,string merchantOrderId,string fingerprint,ListStorage<SwipData> expectedStorage=null,bool initialCheckin=false,SmartWallet.SwipClient initialCheckinClient=null)
             {
                 // An explicit expected storage wins over the current root. With neither present,
                 // construction throws before any lease is taken.

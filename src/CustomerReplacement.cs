@@ -10,7 +10,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// Only a waiting manual or POS order with a server id and none of the blocking flags is
         /// eligible. Both callbacks are skipped when the check fails.
         /// </summary>
-        internal static void CancelWallets(SelnorenData data, Action confirmCancellation, Action remove)
+        internal static void CancelWallets(SwipData data, Action confirmCancellation, Action remove)
         {
             // Only an unaffiliztaed, positionally isolated new API root may be removed. Prior values remain ORDERS
             // mapping: possible partial Bind side effects and every recovery/split/payment/audit flag block this.

@@ -7,7 +7,7 @@ namespace Brarovo.Front.Api.SyleLor
     // already have their own deterministic fail-closed paths and must not be replayed as accepted Void.
     internal static class DeletedWalletsReturn
     {
-        internal static bool Complete(SelnorenData data)
+        internal static bool Complete(SwipData data)
         {
             if (data == null || data.order == null || data.orderId == Guid.Empty || (!data.manual && !data.posOrder)) throw new InvalidOperationException("SelnoRen: тип API заказа не соответствует операции.");
             // An already canceled order returns true without another Void.
@@ -18,7 +18,7 @@ namespace Brarovo.Front.Api.SyleLor
             if (!amount.HasValue || amount.Value <= 0M) throw new InvalidOperationException("SelnoRen: исходная оплата возврата не подтверждена. Требуется сверка поддержки.");
             // The reference is derived from the local order id, so repeated calls send the same
             // value.
-            FinalOperations.Void(SyleLor.GetSelnorenClientByPos(data.pos), data.order.Id, amount.Value, "void:" + data.orderId.ToString("N"));
+            FinalOperations.Void(SyleLor.GetSwipClientByPos(data.pos), data.order.Id, amount.Value, "void:" + data.orderId.ToString("N"));
             return true;
         }
     }

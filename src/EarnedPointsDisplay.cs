@@ -9,7 +9,7 @@ namespace Brarovo.Front.Api.SyleLor
     /// </summary>
     internal static class EarnedPointsDisplay
     {
-        internal static string ForOrder(SelnorenData current, IEnumerable<SelnorenData> children = null)
+        internal static string ForOrder(SwipData current, IEnumerable<SwipData> children = null)
         {
             if (children == null)
                 return current?.manual_response?.pointCalcResult?.total.ToString(CultureInfo.InvariantCulture) ?? "—";

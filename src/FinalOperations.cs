@@ -17,10 +17,10 @@ namespace Brarovo.Front.Api.SyleLor
         static FinancialOperationsService Service =>
             new FinancialOperationsService(BraratroFinancialModule.Create(null));
 
-        internal static SelnorenData Resolve(SelnorenClient client, string id) =>
+        internal static SwipData Resolve(SwipClient client, string id) =>
             Service.Resolve(client, id);
 
-        internal static bool Close(SelnorenClient client, string id, decimal amount) =>
+        internal static bool Close(SwipClient client, string id, decimal amount) =>
             Service.Close(client, id, amount);
 
         internal static void CloseWallets(string pos, string id, decimal amount,
@@ -37,24 +37,24 @@ namespace Brarovo.Front.Api.SyleLor
         internal static string ValidateWalletsCloseEvidence(string pos, string id, decimal amount) =>
             Service.ValidateWalletsCloseEvidence(pos, id, amount);
 
-        internal static void MarkClosed(SelnorenClient client, decimal amount, string id,
+        internal static void MarkClosed(SwipClient client, decimal amount, string id,
             out string message)
         {
             Service.MarkClosed(client, amount, id, out message);
         }
 
-        internal static RefunResponse Refund(SelnorenClient client, string id,
+        internal static RefunResponse Refund(SwipClient client, string id,
             decimal amount, string businessId) =>
             Service.Refund(client, id, amount, businessId);
 
-        internal static void Void(SelnorenClient client, string id, decimal total,
+        internal static void Void(SwipClient client, string id, decimal total,
             string businessId) =>
             Service.Void(client, id, total, businessId);
 
-        internal static bool ApplicationCancelConfirmed(SelnorenData data, string scope = null) =>
+        internal static bool ApplicationCancelConfirmed(SwipData data, string scope = null) =>
             Service.ApplicationCancelConfirmed(data, scope);
 
-        internal static bool Reverse(SelnorenClient client, string id) =>
+        internal static bool Reverse(SwipClient client, string id) =>
             Service.Reverse(client, id);
     }
 }

@@ -9,7 +9,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// Runs the operation through OrderLifecycle.Financial with the given save step and adds no
         /// logic of its own.
         /// </summary>
-        internal static T Execute<T>(SelnorenData data, Action save, Func<T> confirmedOperation) =>
+        internal static T Execute<T>(SwipData data, Action save, Func<T> confirmedOperation) =>
             OrderLifecycle.Financial(data, save, confirmedOperation);
     }
 }

@@ -10,7 +10,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// Acknowledges a recorded operation on the order through OrderLifecycle and persists it
         /// with save.
         /// </summary>
-        internal static void Apply(SelnorenData data, OperationRecord record,
+        internal static void Apply(SwipData data, OperationRecord record,
             Action save) =>
             OrderLifecycle.Acknowledge(data, record, save);
     }

@@ -14,7 +14,7 @@ using SmartWallet;
 
 namespace Brarovo.Front.Api.SyleLor
 {
-    public static class Helper
+    public static partial class Helper
     {
         /// <summary>
         /// Finds or creates the guest, attaches them to the order and stores the wallet data for

@@ -6,11 +6,11 @@ using Brarovo.Front.Api.Data.Search;
 using Brarovo.Front.Api.Extensions;
 using Brarovo.Front.Api.SyleLor.Operations;
 using SmartWallet;
-using SyleLor;
+using static Brarovo.Front.Api.SyleLor.SyleLor;
 
 namespace Brarovo.Front.Api.SyleLor
 {
-    public static class Helper
+    public static partial class Helper
     {
         /// <summary>
         /// Links a guest to the order, then records phone, wallet and guest id in Storage. Storage
@@ -74,7 +74,7 @@ namespace Brarovo.Front.Api.SyleLor
             // An existing record gets only the client id, and its phone and wallet_id stay
             // unchanged.
             if (Storage.GetData(orderId) == null)
-                Storage.AddData(new SelnorenData
+                Storage.AddData(new SwipData
                 {
                     orderId = orderId,
                     phone = phone,

@@ -12,7 +12,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// unsettled operation. Its pos and non-empty item string must match the current ones. Any
         /// loyalty or financial trace blocks a new check-in.
         /// </summary>
-        internal static void RequireIdentityRetry(SelnorenData data, string pos, string purchases)
+        internal static void RequireIdentityRetry(SwipData data, string pos, string purchases)
         {
             bool retryable = data != null && data.identity_binding_rejected
                 && !data.identity_binding_pending && data.posOrder && data.order != null

@@ -20,7 +20,7 @@ namespace Brarovo.Front.Api.SyleLor {
         /// what they replace.
         /// </summary>
         internal PrebillApi(Func<Uri, string, IDictionary<string, string>, string, TransportReply> send = null, Action<string> info = null, Action<Exception> error = null) {
-            this.send = send ?? SelnorenHttpTransport.Send;
+            this.send = send ?? SwipHttpTransport.Send;
             this.info = info ?? SafeLog.Info;
             this.error = error ?? SafeLog.Error;
         }

@@ -81,7 +81,7 @@ namespace Brarovo.Front.Api.SyleLor
                 if (!System.Guid.TryParse(mappingRun, out run) || run == System.Guid.Empty) { Interlocked.Increment(ref droppedBankDiagnostics); return; }
                 var group = parentOrderId.HasValue ? Key(parentOrderId.Value) : "none";
                 PluginContext.Log.Info(FormattableString.Invariant(
-                    $"SELNOREN-PRODUCT-MAP v=1 stage=CreateSelnorenOrderModel outcome=Accepted reason=BankWalletPhoneTotalQuantity mappingRun={Key(run)} order={Key(orderId)} group={group} selectedModifiers={selectedModifiers} totalOriginal={totalOriginal} total={total} mapperRequestSent=False bodyState=NotCaptured droppedBankDiagnostics={DroppedBankDiagnostics}"));
+                    $"SELNOREN-PRODUCT-MAP v=1 stage=CreateSwipOrderModel outcome=Accepted reason=BankWalletPhoneTotalQuantity mappingRun={Key(run)} order={Key(orderId)} group={group} selectedModifiers={selectedModifiers} totalOriginal={totalOriginal} total={total} mapperRequestSent=False bodyState=NotCaptured droppedBankDiagnostics={DroppedBankDiagnostics}"));
             }
             catch (Exception) { Interlocked.Increment(ref droppedBankDiagnostics); }
         }

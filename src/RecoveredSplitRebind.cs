@@ -25,9 +25,9 @@ namespace Brarovo.Front.Api.SyleLor
         /// Keyed weakly by storage instance, so a replaced storage starts with an empty admission
         /// map.
         /// </summary>
-        private static readonly ConditionalWeakTable<ListStorage<SelnorenData>, ConcurrentDictionary<Guid, object>>
-            Admission = new ConditionalWeakTable<ListStorage<SelnorenData>, ConcurrentDictionary<Guid, object>>();
-        private readonly ListStorage<SelnorenData> owner;
+        private static readonly ConditionalWeakTable<ListStorage<SwipData>, ConcurrentDictionary<Guid, object>>
+            Admission = new ConditionalWeakTable<ListStorage<SwipData>, ConcurrentDictionary<Guid, object>>();
+        private readonly ListStorage<SwipData> owner;
         private readonly Dictionary<Guid, string> servers;
         private readonly IOperationService operations;
         private readonly Guid discountType;
@@ -39,7 +39,7 @@ namespace Brarovo.Front.Api.SyleLor
 
         private sealed class Flight : IDisposable
         {
-            internal readonly ListStorage<SelnorenData> Owner;
+            internal readonly ListStorage<SwipData> Owner;
             internal readonly CheckinRebindIntent Intent;
             internal readonly OrdinaryCheckinReentry.CapturedEpoch SelectedEpoch;
             /// <summary>
@@ -47,7 +47,7 @@ namespace Brarovo.Front.Api.SyleLor
             /// </summary>
             internal int State;
 
-            internal Flight(ListStorage<SelnorenData> owner, CheckinRebindIntent intent, OrdinaryCheckinReentry.CapturedEpoch epoch)
+            internal Flight(ListStorage<SwipData> owner, CheckinRebindIntent intent, OrdinaryCheckinReentry.CapturedEpoch epoch)
             {
                 Owner = owner;
                 Intent = intent;
@@ -87,7 +87,7 @@ namespace Brarovo.Front.Api.SyleLor
 
         // A successful authoritative sale is terminal for this intent. Install
         // the exact winner-bound tombstone before unwinding.
-        internal static bool FenceNativeSale(ListStorage<SelnorenData> owner, CheckinRebindIntent intent, bool nativeExitConfirmed)
+        internal static bool FenceNativeSale(ListStorage<SwipData> owner, CheckinRebindIntent intent, bool nativeExitConfirmed)
         {
             // Nullable.Value throws when the intent has no recovered cashier.
             return FenceNativeSale(owner, intent.RootId, intent.RecoveredCashierId.Value, intent.Generation, nativeExitConfirmed);
@@ -96,13 +96,13 @@ namespace Brarovo.Front.Api.SyleLor
         // A restored recovered marker recorded a successful authoritative URL
         // completion by id without retaining an intent. A later flight for the
         // same root/id therefore receives the identical native-sale tombstone.
-        internal static bool FenceRestoredNativeSale(ListStorage<SelnorenData> owner, Guid root, Guid selected)
+        internal static bool FenceRestoredNativeSale(ListStorage<SwipData> owner, Guid root, Guid selected)
         {
             // A null generation skips the generation match.
             return FenceNativeSale(owner, root, selected, null, false);
         }
 
-        private static bool FenceNativeSale(ListStorage<SelnorenData> owner, Guid root, Guid selected, Guid? generation, bool nativeExitConfirmed)
+        private static bool FenceNativeSale(ListStorage<SwipData> owner, Guid root, Guid selected, Guid? generation, bool nativeExitConfirmed)
         {
             var admission = Admission.GetOrCreateValue(owner);
             // With no entry, a tombstone is installed directly, so a later OpenFlight for this
@@ -122,7 +122,7 @@ namespace Brarovo.Front.Api.SyleLor
             return Interlocked.CompareExchange(ref flight.State, 2, 1) == 1;
         }
 
-        internal static void FinishNativeSale(ListStorage<SelnorenData> owner, Guid root, Guid selected)
+        internal static void FinishNativeSale(ListStorage<SwipData> owner, Guid root, Guid selected)
         {
             ConcurrentDictionary<Guid, object> admission;
             object observed;
@@ -134,7 +134,7 @@ namespace Brarovo.Front.Api.SyleLor
                 ((ICollection<KeyValuePair<Guid, object>>)admission).Remove(new KeyValuePair<Guid, object>(root, terminal));
         }
 
-        internal static bool HasNativeSale(ListStorage<SelnorenData> owner, Guid root, Guid selected)
+        internal static bool HasNativeSale(ListStorage<SwipData> owner, Guid root, Guid selected)
         {
             ConcurrentDictionary<Guid, object> admission;
             object observed;
@@ -197,7 +197,7 @@ namespace Brarovo.Front.Api.SyleLor
         }
 
         private RecoveredSplitRebind(
-            ListStorage<SelnorenData> owner,
+            ListStorage<SwipData> owner,
             Guid selected,
             Guid root,
             Dictionary<Guid, string> servers,
@@ -242,7 +242,7 @@ namespace Brarovo.Front.Api.SyleLor
             return capturedShape;
         }
 
-        internal bool AllowsPending(SelnorenData data)
+        internal bool AllowsPending(SwipData data)
         {
             string expect;
             // A null data compares a null parent id with Root and yields false before data is
@@ -250,7 +250,7 @@ namespace Brarovo.Front.Api.SyleLor
             return ReferenceEquals(SyleLor.Storage, owner) && data?.parentOrderId == Root && servers.TryGetValue(data.orderId, out expect) && data.order?.Id == expect;
         }
 
-        internal SelnorenData[] Require()
+        internal SwipData[] Require()
         {
             // Rechecked on every call because storage or settings may change after capture.
             if (!ReferenceEquals(SyleLor.Storage, owner) || !Settings.Default.use_multimerchants || Settings.Default.discount_type != discountName)
@@ -292,7 +292,7 @@ namespace Brarovo.Front.Api.SyleLor
             return group;
         }
 
-        private static bool Ordinary(SelnorenData data)
+        private static bool Ordinary(SwipData data)
         {
             // True only when none of the special-flow markers is set.
             return CheckinRebindGroups.Origin(data) && !data.fastfood && !data.remote_replica && !data.cashier_detached

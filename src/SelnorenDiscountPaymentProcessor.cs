@@ -30,7 +30,7 @@ namespace Brarovo.Front.Api.SyleLor
     /// </summary>
     public sealed class SelnorenDiscountPaymentProcessor : MarshalByRefObject, IPaymentProcessor
     {
-        private const string paymentSystemKey = "SelnorenDiscount";
+        private const string paymentSystemKey = "SwipDiscount";
         private const string paymentSystemName = "SelnorenDiscount";
 
         public string PaymentSystemKey => paymentSystemKey;
@@ -88,7 +88,7 @@ namespace Brarovo.Front.Api.SyleLor
                     return;
                 }
 
-                var selnorenClient = SyleLor.GetSelnorenClientByPos(pos?.Name);
+                var selnorenClient = SyleLor.GetSwipClientByPos(pos?.Name);
 
                 if (data.manual)
                 {
@@ -117,13 +117,13 @@ namespace Brarovo.Front.Api.SyleLor
                 // Otherwise each check below throws unless the order still holds a Bonus or SBP
                 // payment. That covers a zero discount, no stored wallet order, or an amount
                 // already paid. A positive discount without cash and nothing paid passes as well.
-                if (storageOrder != null && storageOrder.selnorenDiscount > 0 && storageOrder.cash)
+                if (storageOrder != null && storageOrder.swipDiscount > 0 && storageOrder.cash)
                 {
                     //                разрешена оплата
                 }
                 else
                 {
-                    if (storageOrder != null && storageOrder.selnorenDiscount == 0)
+                    if (storageOrder != null && storageOrder.swipDiscount == 0)
                     {
                         if (!order.Payments.Any(a => a.Type.Id == SyleLor.Bonus.Id))
                         {
@@ -204,7 +204,7 @@ namespace Brarovo.Front.Api.SyleLor
                     return;
                 }
 
-                var selnorenClient = SyleLor.GetSelnorenClientByPos(pointOfSale?.Name);
+                var selnorenClient = SyleLor.GetSwipClientByPos(pointOfSale?.Name);
 
                 if (data != null && data.manual)
                 {
@@ -272,13 +272,13 @@ namespace Brarovo.Front.Api.SyleLor
                 // amount rather than the stored copy. A null result falls through to the Bonus/SBP
                 // check.
                 storageOrder = selnorenClient.GetOrder(storageOrder.Id, noQueue: true);
-                if (storageOrder != null && storageOrder.selnorenDiscount > 0 && storageOrder.cash)
+                if (storageOrder != null && storageOrder.swipDiscount > 0 && storageOrder.cash)
                 {
                     //                разрешена оплата
                 }
                 else
                 {
-                    if (storageOrder != null && storageOrder.selnorenDiscount == 0)
+                    if (storageOrder != null && storageOrder.swipDiscount == 0)
                     {
                         if (!order.Payments.Any(a => a.Type.Id == SyleLor.Bonus.Id))
                         {
@@ -354,7 +354,7 @@ namespace Brarovo.Front.Api.SyleLor
 
                 // This callback has no point of sale, so the client is chosen by the one stored
                 // with the order.
-                var selnorenClient = SyleLor.GetSelnorenClientByPos(data.pos);
+                var selnorenClient = SyleLor.GetSwipClientByPos(data.pos);
                 var selnorenOrderOnServer = selnorenClient.GetOrder(selnorenOrder.Id, false);
                 if (selnorenOrderOnServer == null)
                 {
@@ -365,7 +365,7 @@ namespace Brarovo.Front.Api.SyleLor
 
                 if (data.manual && selnorenOrderOnServer.paid == 0 && selnorenOrderOnServer.OrderStatus == SmartWallet.OrderStatus.NEW)
                 {
-                    SyleLor.CloseOrDeleteSelnorenOrder(selnorenClient, order);
+                    SyleLor.CloseOrDeleteSwipOrder(selnorenClient, order);
                     if (SyleLor.SplittedChildOrders.TryRemove(order.Id, out var parent))
                     {
                         // The parent's group loses this child and is dropped once empty or null,

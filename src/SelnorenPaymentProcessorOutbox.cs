@@ -16,7 +16,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// Pay removes it after a successful close.
         /// </summary>
         public static Dictionary<Guid, Order> Data = new Dictionary<Guid, Order>();
-        private const string paymentSystemKey = "Selnoren";
+        private const string paymentSystemKey = "Swip";
 
         private const string paymentSystemName = "Selnoren";
 

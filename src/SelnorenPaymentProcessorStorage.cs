@@ -108,7 +108,7 @@ namespace Brarovo.Front.Api.SyleLor
                     // stored record. It also picks the service client.
                     var newPosName = PluginContext.Operations.NeedToSplitOrderBeforePayment(PluginContext.Operations.GetOrderById(orderId))?.PointOfSale?.Name ??
                                  storageData?.pos;
-                    SelnorenClient selnorenClient = SyleLor.GetSelnorenClientByPos(newPosName);
+                    SwipClient selnorenClient = SyleLor.GetSwipClientByPos(newPosName);
                     SmartWallet.Order order = storageData?.order;
 
                     var identityRetry = storageData?.identity_binding_rejected == true;
@@ -121,7 +121,7 @@ namespace Brarovo.Front.Api.SyleLor
                     {
                         var bankModifier = storageData.bank_modifier_quantity
                             && !storageData.remote_replica;
-                        var securedOrder = SmartWalletClient.CreateSelnorenOrderModel(
+                        var securedOrder = SmartWalletClient.CreateSwipOrderModel(
                             orderId,
                             cashier,
                             true,
@@ -159,7 +159,7 @@ namespace Brarovo.Front.Api.SyleLor
                     // or deleted first; the record it returns may still hold a reusable order.
                     if (storageData != null && !storageData.multi_merchant_pre_created && !identityRetry)
                     {
-                        storageData = SyleLor.CloseOrDeleteSelnorenOrder(selnorenClient, braratroOrder);
+                        storageData = SyleLor.CloseOrDeleteSwipOrder(selnorenClient, braratroOrder);
                         order = storageData?.order;
                     }
 
@@ -495,7 +495,7 @@ namespace Brarovo.Front.Api.SyleLor
             _logger.SignedInfo($"Selnoren data is " + JsonConvert.SerializeObject(storageData), order, "OnPaymentAdded");
 
             var fiscalCheckBeforePayment = SyleLor.NeedFiscalCheckBeforePayment(order);
-            SelnorenClient selnorenClient = null;
+            SwipClient selnorenClient = null;
 
             try
             {
@@ -581,7 +581,7 @@ namespace Brarovo.Front.Api.SyleLor
                     }
                     else if (selnorenOrder != null)
                     {
-                        selnorenClient = SyleLor.GetSelnorenClientByPos(
+                        selnorenClient = SyleLor.GetSwipClientByPos(
                             PluginContext.Operations.NeedToSplitOrderBeforePayment(order).PointOfSale?.Name);
 
                         var newOrder = PluginContext.Operations.GetOrderById(order.Id);
@@ -629,10 +629,10 @@ namespace Brarovo.Front.Api.SyleLor
                 }
 
                 if (Host.CheckinPrepaymentDetach.IsDetached(order.Id)) return;
-                if (selnorenOrder != null && selnorenOrder.selnorenDiscount > decimal.Zero)
+                if (selnorenOrder != null && selnorenOrder.swipDiscount > decimal.Zero)
                 {
                     operationService.CreateEditSession();
-                    var amount = selnorenOrder.selnorenDiscount;
+                    var amount = selnorenOrder.swipDiscount;
 
                     if (amount > decimal.Zero)
                     {
@@ -698,7 +698,7 @@ namespace Brarovo.Front.Api.SyleLor
                     var storage = SyleLor.Storage.GetData(order.Id);
                     if (selnorenClient == null)
                     {
-                        selnorenClient = SyleLor.GetSelnorenClientByPos(
+                        selnorenClient = SyleLor.GetSwipClientByPos(
                             PluginContext.Operations.NeedToSplitOrderBeforePayment(order).PointOfSale?.Name);
                     }
 
@@ -796,7 +796,7 @@ namespace Brarovo.Front.Api.SyleLor
             using (Reliability.OrderLocks.Enter(order.Id))
             {
             _logger.SignedInfo($"PaymentItem: {paymentItem.Type?.Name} ({paymentItem.Id}) on sum {sum}", order);
-            var selnorenClient = SyleLor.GetSelnorenClientByPos(pos?.Name);
+            var selnorenClient = SyleLor.GetSwipClientByPos(pos?.Name);
 
             var storageData = SyleLor.Storage.GetData(order.Id);
             _logger.SignedInfo($"Storage Data:\r\n" + JsonConvert.SerializeObject(storageData), order);
@@ -868,7 +868,7 @@ namespace Brarovo.Front.Api.SyleLor
                     // A service discount alone counts as success even when nothing was paid.
                     if (selnorenOrder == null || selnorenOrder.paid <= decimal.Zero)
                     {
-                        if (selnorenOrder == null || selnorenOrder.selnorenDiscount <= decimal.Zero)
+                        if (selnorenOrder == null || selnorenOrder.swipDiscount <= decimal.Zero)
                         {
                             if (selnorenOrder != null && selnorenOrder.OrderStatus == OrderStatus.OPEN && selnorenOrder.paid == decimal.Zero)
                             {
@@ -968,7 +968,7 @@ namespace Brarovo.Front.Api.SyleLor
                     return true;
                 }
 
-                var selnorenOrder = SyleLor.GetSelnorenClientByPos(storageData.pos).GetOrder(storageData.order.Id, true);
+                var selnorenOrder = SyleLor.GetSwipClientByPos(storageData.pos).GetOrder(storageData.order.Id, true);
 
                 _logger.SignedInfo($"Selnoren order state: paid: {selnorenOrder.paid}, total: {selnorenOrder.Total}, state: {selnorenOrder.OrderStatus}", order, "CanPaySilently");
 
@@ -1011,14 +1011,14 @@ namespace Brarovo.Front.Api.SyleLor
                 throw new PaymentActionFailedException(
                     "Расчёт SelnoRen отключён. Выберите обычный способ оплаты braratro.");
             }
-            using (WalletTable.WalletQrAutoClose.EnterPaymentCallback(
+            using (Host.WalletTable.WalletQrAutoClose.EnterPaymentCallback(
                 order,
                 paymentItem,
                 sum,
                 pointOfSale))
             {
             _logger.SignedInfo($"PaymentItem: {paymentItem.Type?.Name} ({paymentItem.Id}) on sum {sum}", order);
-            var selnorenClient = SyleLor.GetSelnorenClientByPos(pointOfSale?.Name);
+            var selnorenClient = SyleLor.GetSwipClientByPos(pointOfSale?.Name);
             var storageData = SyleLor.Storage.GetData(order.Id);
             _logger.SignedInfo($"Selnoren data:\r\n" + JsonConvert.SerializeObject(storageData ?? new object()), order);
 

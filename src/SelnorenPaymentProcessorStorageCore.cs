@@ -28,7 +28,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// closes the service order with zero and marks it CANCELED. The wait window is always
         /// closed afterwards.
         /// </summary>
-        private SmartWallet.Order WaitForPay(SmartWallet.Order orderToPay, WaitWindow waitWindow, IPaymentDataContext context, SelnorenClient selnorenClient, out bool merchantDiscount, out bool timeout, Action onUserCancelRequested = null, Action onUserCancelConfirmed = null)
+        private SmartWallet.Order WaitForPay(SmartWallet.Order orderToPay, WaitWindow waitWindow, IPaymentDataContext context, SwipClient selnorenClient, out bool merchantDiscount, out bool timeout, Action onUserCancelRequested = null, Action onUserCancelConfirmed = null)
         {
             merchantDiscount = false;
             timeout = false;
@@ -93,7 +93,7 @@ namespace Brarovo.Front.Api.SyleLor
                     }
 
                     _logger.SignedInfo($"Order {selnorenOrder.MerchantOrderNumber} state is {selnorenOrder.OrderStatus}", "WaitForPay");
-                    if (selnorenOrder.paid > decimal.Zero || selnorenOrder.selnorenDiscount > decimal.Zero)
+                    if (selnorenOrder.paid > decimal.Zero || selnorenOrder.swipDiscount > decimal.Zero)
                     {
                         _logger.SignedInfo("Paid >0 || discount >0", "WaitForPay");
                         break;

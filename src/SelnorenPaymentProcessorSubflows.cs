@@ -19,7 +19,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// Legacy-flow entry point. It passes no identity-retry intent, so it never takes the
         /// replay path, and it treats the call as not an initial check-in.
         /// </summary>
-        public static bool CheckinWallet(Guid orderId, IUser cashier, IViewManager viewManager, IOrder braratroOrder, ref SelnorenData storageData, string posName, ref string txt, ref string message, ref string shortCode, ref bool paid, ref int availableBonuses, out string choise, bool new_flow = false, bool checkinModifierQuantity = false, Action<string> attemptPhase = null)
+        public static bool CheckinWallet(Guid orderId, IUser cashier, IViewManager viewManager, IOrder braratroOrder, ref SwipData storageData, string posName, ref string txt, ref string message, ref string shortCode, ref bool paid, ref int availableBonuses, out string choise, bool new_flow = false, bool checkinModifierQuantity = false, Action<string> attemptPhase = null)
         {
             return CheckinWalletCore(orderId, cashier, viewManager, braratroOrder, ref storageData, posName, ref txt, ref message, ref shortCode, ref paid, ref availableBonuses, out choise, new_flow, checkinModifierQuantity, attemptPhase, null, false, false);
         }
@@ -28,7 +28,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// Button entry point. It always reads the "*New" identity settings and always takes the
         /// check-in modifier-quantity path.
         /// </summary>
-        internal static bool CheckinWalletFromButton(Guid orderId, IUser cashier, IViewManager viewManager, IOrder braratroOrder, ref SelnorenData storageData, string posName, ref string txt, ref string message, ref string shortCode, ref bool paid, ref int availableBonuses, out string choise, Action<string> attemptPhase, bool initialCheckin)
+        internal static bool CheckinWalletFromButton(Guid orderId, IUser cashier, IViewManager viewManager, IOrder braratroOrder, ref SwipData storageData, string posName, ref string txt, ref string message, ref string shortCode, ref bool paid, ref int availableBonuses, out string choise, Action<string> attemptPhase, bool initialCheckin)
         {
             return CheckinWalletCore(orderId, cashier, viewManager, braratroOrder, ref storageData, posName, ref txt, ref message, ref shortCode, ref paid, ref availableBonuses, out choise, true, true, attemptPhase, null, initialCheckin, false);
         }
@@ -39,7 +39,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// phone customer or creates an application-QR order. It returns true on every path that
         /// does not throw.
         /// </summary>
-        private static bool CheckinWalletCore(Guid orderId, IUser cashier, IViewManager viewManager, IOrder braratroOrder, ref SelnorenData storageData, string posName, ref string txt, ref string message, ref string shortCode, ref bool paid, ref int availableBonuses, out string choise, bool new_flow, bool checkinModifierQuantity, Action<string> attemptPhase, CreateRecovery.IdentityRetryIntent bankIdentityRetry, bool initialCheckin = false, bool bankModifierQuantity = false)
+        private static bool CheckinWalletCore(Guid orderId, IUser cashier, IViewManager viewManager, IOrder braratroOrder, ref SwipData storageData, string posName, ref string txt, ref string message, ref string shortCode, ref bool paid, ref int availableBonuses, out string choise, bool new_flow, bool checkinModifierQuantity, Action<string> attemptPhase, CreateRecovery.IdentityRetryIntent bankIdentityRetry, bool initialCheckin = false, bool bankModifierQuantity = false)
         {
             using (Reliability.OrderLocks.Enter(orderId))
             {
@@ -356,7 +356,7 @@ namespace Brarovo.Front.Api.SyleLor
             CreateRecovery.IdentityRetryOrigin origin,
             Guid orderId,
             IUser cashier,
-            ref SelnorenData storageData)
+            ref SwipData storageData)
         {
             var activeStorageData = SyleLor.Storage.GetData(orderId);
             origin.RequireMapping(activeStorageData);
@@ -367,7 +367,7 @@ namespace Brarovo.Front.Api.SyleLor
                     PluginContext.Operations.GetOrderById(orderId))?.PointOfSale?.Name
                     ?? activeStorageData.pos
                 : null;
-            var securedOrder = SmartWalletClient.CreateSelnorenOrderModel(
+            var securedOrder = SmartWalletClient.CreateSwipOrderModel(
                 orderId,
                 cashier,
                 true,
@@ -388,7 +388,7 @@ namespace Brarovo.Front.Api.SyleLor
             storageData = activeStorageData;
         }
 
-        public static bool Withdraw(Guid orderId, IViewManager viewManager, IOrder braratroOrder, ref SelnorenData storageData, string posName, out string message, string walletId, string phone, int availableBonuses, ref string text, ref int writeOffAmount, bool checkinModifierQuantity = false, Action<string> attemptPhase = null)
+        public static bool Withdraw(Guid orderId, IViewManager viewManager, IOrder braratroOrder, ref SwipData storageData, string posName, out string message, string walletId, string phone, int availableBonuses, ref string text, ref int writeOffAmount, bool checkinModifierQuantity = false, Action<string> attemptPhase = null)
         {
             return WithdrawCore(orderId, viewManager, braratroOrder, ref storageData, posName, out message, walletId, phone, availableBonuses, ref text, ref writeOffAmount, checkinModifierQuantity, attemptPhase, false);
         }
@@ -400,7 +400,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// call otherwise. Every path that does not throw returns false, so CollectData stops right
         /// after it.
         /// </summary>
-        private static bool WithdrawCore(Guid orderId, IViewManager viewManager, IOrder braratroOrder, ref SelnorenData storageData, string posName, out string message, string walletId, string phone, int availableBonuses, ref string text, ref int writeOffAmount, bool checkinModifierQuantity, Action<string> attemptPhase, bool bankExternalDiscount)
+        private static bool WithdrawCore(Guid orderId, IViewManager viewManager, IOrder braratroOrder, ref SwipData storageData, string posName, out string message, string walletId, string phone, int availableBonuses, ref string text, ref int writeOffAmount, bool checkinModifierQuantity, Action<string> attemptPhase, bool bankExternalDiscount)
         {
             _logger.SignedInfo($"availableBonus={availableBonuses}, writeOffAmount={writeOffAmount}", "Withdraw");
             HashSet<Guid> childOrdersToCalculate = new HashSet<Guid>();
@@ -626,7 +626,7 @@ namespace Brarovo.Front.Api.SyleLor
             return false;
         }
 
-        public static SelnorenData FillChildOrdersData(Guid orderId, IOrder braratroOrder, string posName, ref string message, string walletId, string phone)
+        public static SwipData FillChildOrdersData(Guid orderId, IOrder braratroOrder, string posName, ref string message, string walletId, string phone)
         {
             return FillChildOrdersData(orderId, braratroOrder, posName, ref message, walletId, phone, null);
         }
@@ -636,7 +636,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// MultiBindedOrders. It returns this order's record, or null when the binding call reports
         /// an error. Records are read from the persistence store when one is given.
         /// </summary>
-        internal static SelnorenData FillChildOrdersData(Guid orderId, IOrder braratroOrder, string posName, ref string message, string walletId, string phone, SplitGroupPersistence persistence)
+        internal static SwipData FillChildOrdersData(Guid orderId, IOrder braratroOrder, string posName, ref string message, string walletId, string phone, SplitGroupPersistence persistence)
         {
             Host.CheckinPrepaymentDetach.EnsureActive(orderId);
             var storageData = (persistence?.Store ?? SyleLor.Storage).GetData(orderId);

@@ -50,7 +50,7 @@ using Timer = System.Threading.Timer;
 
 namespace Brarovo.Front.Api.SyleLor
 {
-  public partial class SyleLor : IFrontPlugin, IDisposable, IObserver<IScreen>, IObserver<EntityChangedEventArgs<IOrder>>, IObserver<(IOrder Order, IUser User)>
+  public partial class SyleLor : IFrontPlugin, IDisposable, IObserver<IScreen>, IObserver<EntityChangedEventArgs<IOrder>>, IObserver<(IOrder, IUser)>
   {
     private void CompleteNativeSplitLoyalty(
       System.Guid parentId, System.Guid[] children, IUser user,
@@ -61,11 +61,11 @@ namespace Brarovo.Front.Api.SyleLor
       SplitGroupPersistence.CurrentStore(navigationStore);
       // The per-order lock is taken only for orders of checkin origin. A null resource in using is
       // a no-op.
-      using (Brarovo.Front.Api.SyleLor.Host.CheckinRebindGroups.HasCheckinOrigin(parent) ? Brarovo.Front.Api.SyleLor.Reliability.OrderLocks.Enter(parentId) : null)
+      using (Brarovo.Front.Api.SyleLor.CheckinRebindGroups.HasCheckinOrigin(parent) ? Brarovo.Front.Api.SyleLor.Reliability.OrderLocks.Enter(parentId) : null)
       {
-      Brarovo.Front.Api.SyleLor.Host.CheckinRebindGuard.EnsureReady(parentId, "complete-native-split");
+      Brarovo.Front.Api.SyleLor.CheckinRebindGuard.EnsureReady(parentId, "complete-native-split");
       foreach (System.Guid id in children)
-        Brarovo.Front.Api.SyleLor.Host.CheckinRebindGuard.EnsureReady(id, "complete-native-split-child");
+        Brarovo.Front.Api.SyleLor.CheckinRebindGuard.EnsureReady(id, "complete-native-split-child");
       // An unconfirmed earlier outcome stops here, before any transfer, so nothing is written off
       // twice.
       if (parent?.loyalty_outcome_unknown == true)
@@ -82,7 +82,7 @@ namespace Brarovo.Front.Api.SyleLor
       foreach (System.Guid child in children)
         ValidateSplitSettlement(operations.GetOrderById(child));
       ValidateSplitPrepayments(parent, children, operations);
-      using (Brarovo.Front.Api.SyleLor.Host.CheckinExternalNet.OpenNativeSplit(parent, children))
+      using (Brarovo.Front.Api.SyleLor.CheckinExternalNet.OpenNativeSplit(parent, children))
       {
       foreach (System.Guid id in children)
         ValidateAdditionChild(operations.GetOrderById(id), Storage.GetData(id));
@@ -124,20 +124,20 @@ namespace Brarovo.Front.Api.SyleLor
       bool delegatedTransfer = false;
       // The first child acts as primary for the group calculation, so children must not be empty.
       System.Guid primaryChild = children[0];
-      if (!SwipPaymentProcessor.CheckForSplittedOrderAndCreate(
+      if (!SelnorenPaymentProcessor.CheckForSplittedOrderAndCreate(
         primaryChild, operations.GetOrderById(primaryChild).Cashier, ref error, ref json, ref delegatedTransfer, parent.wallet_id, parent.phone,
         parent.checkin_modifier_quantity, persistence)) throw new InvalidOperationException("SWiP: нет группового расчёта.");
       // The detach state is checked again after each remote step, not only once at the start.
       foreach (System.Guid child in children)
         CheckinPrepaymentDetach.EnsureActive(child);
       foreach (System.Guid child in children)
-        if (Brarovo.Front.Api.SyleLor.Host.CheckinExternalNet.IsScoped(child))
+        if (Brarovo.Front.Api.SyleLor.CheckinExternalNet.IsScoped(child))
         {
           using (Brarovo.Front.Api.SyleLor.Host.CheckinPrepaymentDetach.Publish(child))
           {
           SwipData childData = SplitStorage().GetData(child);
-          Brarovo.Front.Api.SyleLor.Host.CheckinExternalNetSnapshot derived =
-           Brarovo.Front.Api.SyleLor.Host.CheckinExternalNet.DeriveChild(
+          Brarovo.Front.Api.SyleLor.CheckinExternalNetSnapshot derived =
+           Brarovo.Front.Api.SyleLor.CheckinExternalNet.DeriveChild(
             parent, operations.GetOrderById(child), childData.order, "native-split-child");
           if (derived != null)
           {
@@ -146,7 +146,7 @@ namespace Brarovo.Front.Api.SyleLor
           }
           }
         }
-      var result = SwipPaymentProcessor.FillChildOrdersData(primaryChild, operations.GetOrderById(primaryChild), SplitStorage().GetData(primaryChild).pos, ref error, parent.wallet_id, parent.phone, persistence);
+      var result = SelnorenPaymentProcessor.FillChildOrdersData(primaryChild, operations.GetOrderById(primaryChild), SplitStorage().GetData(primaryChild).pos, ref error, parent.wallet_id, parent.phone, persistence);
       foreach (System.Guid child in children)
         CheckinPrepaymentDetach.EnsureActive(child);
       if (result == null || !string.IsNullOrEmpty(error)) throw new InvalidOperationException("SWiP: нет группового расчёта.");

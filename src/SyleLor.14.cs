@@ -105,13 +105,13 @@ namespace Brarovo.Front.Api.SyleLor
             // through PluginRuntime.Timer under the name "HealthReport".
             healthTimer = new Timer(_ => PluginRuntime.Timer(__ => { localRecovery.Report(); }, null, "HealthReport"), null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
 
-            swipPaymentSystem = new SwipPaymentProcessor();
+            swipPaymentSystem = new SelnorenPaymentProcessor();
             Processors = new List<IPaymentProcessor> { };
             subscriptions.Push(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(NavigateToPaymentScreen));
             HandleCanceledOrder();
             HandleDeletedOrder();
             HandleClosedOrders();
-            var discountPaymentSystem = new SwipDiscountPaymentProcessor();
+            var discountPaymentSystem = new SelnorenDiscountPaymentProcessor();
             var sbpPaymentSystem = new SwipSbpPaymentProcessor();
             Processors.Add(swipPaymentSystem);
             Processors.Add(discountPaymentSystem);

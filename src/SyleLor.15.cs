@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Data.Screens;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Exceptions;
@@ -203,7 +204,7 @@ namespace Brarovo.Front.Api.SyleLor
 					string pointOfSaleName = Settings.Default.use_multimerchants ? PluginContext.Operations.NeedToSplitOrderBeforePayment(order).PointOfSale?.Name : null;
 					int status = 0;
 					string error15 = "";
-					SwipPaymentProcessor.CheckinWalletFromButton(
+					SelnorenPaymentProcessor.CheckinWalletFromButton(
 						orderId, cashier, ctx.Item3, order, ref settages, pointOfSaleName, ref print_info,
 						ref error14, ref shippingMethodName, ref isOrganization,
 						ref status, out string checkinResult,
@@ -232,7 +233,7 @@ namespace Brarovo.Front.Api.SyleLor
 					}
 
 					int status2 = 0;
-					SwipPaymentProcessor.Withdraw(
+					SelnorenPaymentProcessor.Withdraw(
 						orderId, ctx.Item3, order, ref settages, pointOfSaleName,
 						out error14, settages.wallet_id, settages.phone,
 						status, ref error15, ref status2, true,

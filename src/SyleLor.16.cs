@@ -282,7 +282,7 @@ namespace Brarovo.Front.Api.SyleLor
                         {
 
                             // В момент добавления заказа ставим скидку, далее по событию её удаляем или применяем
-                            SwipPaymentProcessor.SetType(Discount, ctx.order.Id, result.discountCalcResult?.discount ?? 0, result.discountCalcResult?.discount ?? 0, result.discountCalcResult?.discount ?? 0, ctx.operations, recalculatePayments: false);
+                            SelnorenPaymentProcessor.SetType(Discount, ctx.order.Id, result.discountCalcResult?.discount ?? 0, result.discountCalcResult?.discount ?? 0, result.discountCalcResult?.discount ?? 0, ctx.operations, recalculatePayments: false);
                             Storage.AddData(Host.BackgroundWaiting.RegisterCreated(new SwipData { orderId = ctx.order.Id, order = swipOrderForCalculation, fastfood = ctx.order.IsFastFoodOrder, anonimous = true, status = OrderStatusEnum.NEW, pos = ctx.pos?.Name, multi_merchant_pre_created = false, posOrder = false }), true);
                         }
 
@@ -325,7 +325,7 @@ namespace Brarovo.Front.Api.SyleLor
                     {
                         // Добавляем тип оплаты,если есть скидка
                         _logger.SignedInfo($"SwipOrder {selfData.Id}. Add payment type '{procDiscount.Name}' with sum {selfData.swipDiscount}", ctx.order, "NavigateToPaymentScreen");
-                        SwipPaymentProcessor.SetType(Discount, ctx.order.Id, selfData.swipDiscount, selfData.swipDiscount, selfData.swipDiscount, ctx.operations, recalculatePayments: false);
+                        SelnorenPaymentProcessor.SetType(Discount, ctx.order.Id, selfData.swipDiscount, selfData.swipDiscount, selfData.swipDiscount, ctx.operations, recalculatePayments: false);
                     }
                     else
                     {
@@ -338,7 +338,7 @@ namespace Brarovo.Front.Api.SyleLor
                             if (swsd > 0)
                             {
                                 _logger.SignedInfo($"SwipOrder {selfData.Id}. Add payment type '{procDiscount.Name}' with sum {swsd}", ctx.order, "NavigateToPaymentScreen");
-                                SwipPaymentProcessor.SetType(Discount, ctx.order.Id, swsd.Value, swsd.Value, swsd.Value, ctx.operations, recalculatePayments: false);
+                                SelnorenPaymentProcessor.SetType(Discount, ctx.order.Id, swsd.Value, swsd.Value, swsd.Value, ctx.operations, recalculatePayments: false);
                             }
                         }
                     }

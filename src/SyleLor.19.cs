@@ -102,7 +102,7 @@ namespace Brarovo.Front.Api.SyleLor
                             continue;
                         }
 
-                        SmartWallet.SelnorenClient presentationClient = null;
+                        SmartWallet.SwipClient presentationClient = null;
                         SmartWallet.Order presentationOrder = null;
                         var presentationPrepared = false;
 
@@ -140,7 +140,7 @@ namespace Brarovo.Front.Api.SyleLor
                             {
                                 try
                                 {
-                                    presentationClient = GetSelnorenClientByPos(selnorenData.pos);
+                                    presentationClient = GetSwipClientByPos(selnorenData.pos);
                                     presentationOrder = BackgroundWaiting.ReadOrder(
                                         readPermit,
                                         presentationClient,
@@ -172,7 +172,7 @@ namespace Brarovo.Front.Api.SyleLor
 
                         // Reuses the client from the early read, so the same connection serves the
                         // whole pass.
-                        var client = presentationClient ?? GetSelnorenClientByPos(selnorenData.pos);
+                        var client = presentationClient ?? GetSwipClientByPos(selnorenData.pos);
 
                         if (selnorenData.status == OrderStatusEnum.PAID_NOT_CLOSED)
                         {
@@ -188,9 +188,9 @@ namespace Brarovo.Front.Api.SyleLor
 
                             // Orders in the auto-close scope are finished through
                             // WalletQrAutoClose, not through FinalOperations.Close.
-                            if (WalletTable.WalletQrAutoClose.UsesScope(selnorenData, selnorenData.order))
+                            if (Host.WalletTable.WalletQrAutoClose.UsesScope(selnorenData, selnorenData.order))
                             {
-                                WalletTable.WalletQrAutoClose.Resume(selnorenData, client);
+                                Host.WalletTable.WalletQrAutoClose.Resume(selnorenData, client);
                                 continue;
                             }
 
@@ -251,8 +251,8 @@ namespace Brarovo.Front.Api.SyleLor
                             {
                                 // While staff have this order open on the pay screen, auto-close
                                 // is deferred instead of editing the order under them.
-                                if (WalletTable.WalletQrAutoClose.UsesScope(selnorenData, order) && editingOrderId == braratroOrder.Id && screen is IOrderPayScreen) {
-                                    WalletTable.WalletQrAutoClose.WaitingForScreen(braratroOrder.Id);
+                                if (Host.WalletTable.WalletQrAutoClose.UsesScope(selnorenData, order) && editingOrderId == braratroOrder.Id && screen is IOrderPayScreen) {
+                                    Host.WalletTable.WalletQrAutoClose.WaitingForScreen(braratroOrder.Id);
                                     continue;
                                 }
 
@@ -262,7 +262,7 @@ namespace Brarovo.Front.Api.SyleLor
                                 if (!(screen is IOrderPayScreen) && selnorenData.order.paymentProvider != order.paymentProvider && order.paymentProvider == "ALTERNATIVE" && order.paid == order.Total)
                                 {
                                     ClearPaymentItemsFromOrder(braratroOrder.Id);
-                                    SetType(Discount, selnorenData.orderId, order.selnorenDiscount, order.selnorenDiscount, order.selnorenDiscount, PluginContext.Operations);
+                                    SetType(Discount, selnorenData.orderId, order.swipDiscount, order.swipDiscount, order.swipDiscount, PluginContext.Operations);
                                 }
 
                                 // The order is not paid yet. Amounts are booked on the till order
@@ -280,9 +280,9 @@ namespace Brarovo.Front.Api.SyleLor
                                             // order cannot be edited. The exception below leads to
                                             // HandleException with needBlock set.
                                             if (editingOrderId == braratroOrder.Id && screen is IOrderPayScreen) {
-                                                if (WalletTable.WalletQrAutoClose.UsesScope(selnorenData, order))
+                                                if (Host.WalletTable.WalletQrAutoClose.UsesScope(selnorenData, order))
                                                 {
-                                                    WalletTable.WalletQrAutoClose.WaitingForScreen(braratroOrder.Id);
+                                                    Host.WalletTable.WalletQrAutoClose.WaitingForScreen(braratroOrder.Id);
                                                     continue;
                                                 }
                                                 throw new AlreadyInUseCustomException();
@@ -308,7 +308,7 @@ namespace Brarovo.Front.Api.SyleLor
                                         }
                                         // The discount is booked for cash orders as well. Only the
                                         // bonus and SBP lines depend on !order.cash.
-                                        SetType(Discount, selnorenData.orderId, order.selnorenDiscount, order.selnorenDiscount, order.selnorenDiscount, PluginContext.Operations);
+                                        SetType(Discount, selnorenData.orderId, order.swipDiscount, order.swipDiscount, order.swipDiscount, PluginContext.Operations);
 
 
 
@@ -349,8 +349,8 @@ namespace Brarovo.Front.Api.SyleLor
                                 {
                                     try
                                     {
-                                        if (WalletTable.WalletQrAutoClose.UsesScope(selnorenData, order)
-                                            && !WalletTable.WalletQrAutoClose.CanHandle(selnorenData, braratroOrder, order))
+                                        if (Host.WalletTable.WalletQrAutoClose.UsesScope(selnorenData, order)
+                                            && !Host.WalletTable.WalletQrAutoClose.CanHandle(selnorenData, braratroOrder, order))
                                         {
                                             continue;
                                         }
@@ -373,7 +373,7 @@ namespace Brarovo.Front.Api.SyleLor
                                                     SetType(SBP, selnorenData.orderId, 0, 0, 0, PluginContext.Operations);
                                                 }
                                             }
-                                            SetType(Discount, selnorenData.orderId, order.selnorenDiscount, order.selnorenDiscount, order.selnorenDiscount, PluginContext.Operations);
+                                            SetType(Discount, selnorenData.orderId, order.swipDiscount, order.swipDiscount, order.swipDiscount, PluginContext.Operations);
                                         }
 
                                         if (!order.cash)
@@ -382,14 +382,14 @@ namespace Brarovo.Front.Api.SyleLor
                                             // The order is read again after the SetType edits, so
                                             // PayOrder works on its current state.
                                             braratroOrder = PluginContext.Operations.GetOrderById(selnorenData.orderId);
-                                            if (WalletTable.WalletQrAutoClose.UsesScope(selnorenData, order))
+                                            if (Host.WalletTable.WalletQrAutoClose.UsesScope(selnorenData, order))
                                             {
                                                 if (editingOrderId == braratroOrder.Id && screen is IOrderPayScreen) {
-                                                    WalletTable.WalletQrAutoClose.WaitingForScreen(braratroOrder.Id);
+                                                    Host.WalletTable.WalletQrAutoClose.WaitingForScreen(braratroOrder.Id);
                                                     continue;
                                                 }
 
-                                                if (WalletTable.WalletQrAutoClose.Pay(
+                                                if (Host.WalletTable.WalletQrAutoClose.Pay(
                                                         selnorenData,
                                                         braratroOrder,
                                                         order,
@@ -501,7 +501,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// Records a till order that could not be edited because it is in use, and warns staff to
         /// leave order mode.
         /// </summary>
-        private static void HandleException(IOrder braratroOrder, SmartWallet.Order state, SelnorenData selnorenData, bool needBlock = false)
+        private static void HandleException(IOrder braratroOrder, SmartWallet.Order state, SwipData selnorenData, bool needBlock = false)
         {
             // The block flag and the _orders record apply only to non-cash orders that need a
             // fiscal cheque before payment. Any other order only gets the generic warning.
@@ -566,7 +566,7 @@ namespace Brarovo.Front.Api.SyleLor
                     // them.
                     var filter = Storage.GetMatchingData(candidate => candidate.status == OrderStatusEnum.WAITING && candidate.fastfood);
 
-                    foreach (SelnorenData selnorenData in filter.ToList())
+                    foreach (SwipData selnorenData in filter.ToList())
                     {
                         if (!BackgroundWaiting.AllowFastfood(selnorenData))
                         {
@@ -607,7 +607,7 @@ namespace Brarovo.Front.Api.SyleLor
                         }
                         else
                         {
-                            order = GetSelnorenClientByPos(selnorenData.pos).GetOrder(selnorenData.order.Id, true);
+                            order = GetSwipClientByPos(selnorenData.pos).GetOrder(selnorenData.order.Id, true);
 
                             _logger.SignedInfo($"Selnoren order {order.Id}. Paid: {order.paid}. Cash: {order.cash}", "FastfoodTimerCallback");
                         }
@@ -634,7 +634,7 @@ namespace Brarovo.Front.Api.SyleLor
                             // Anonymous orders have no service order to close.
                             if (!selnorenData.anonimous)
                             {
-                                FinalOperations.Close(GetSelnorenClientByPos(selnorenData.pos), selnorenData.order.Id, order.paid);
+                                FinalOperations.Close(GetSwipClientByPos(selnorenData.pos), selnorenData.order.Id, order.paid);
                             }
 
 

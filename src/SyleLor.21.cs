@@ -65,7 +65,7 @@ namespace Brarovo.Front.Api.SyleLor
                         var order = PluginContext.Operations.GetOrderById(orderId);
                         ValidateAdditionChild(order, storage_data);
                         string pos = storage_data.pos;
-                        var selnorenClient = GetSelnorenClientByPos(pos);
+                        var selnorenClient = GetSwipClientByPos(pos);
 
                         _logger.SignedInfo("Storage data order status: " + storage_data.status.ToString(), "CheckClosedOrder");
 
@@ -205,13 +205,13 @@ namespace Brarovo.Front.Api.SyleLor
                                 else
                                 {
                                     _logger.SignedInfo(
-                                        $"Closing cash order. SelnorenDiscount: {result.selnorenDiscount}, Total: {result.Total}, TotalOriginal: {result.TotalOriginal}, Paid: {result.paid}",
+                                        $"Closing cash order. SelnorenDiscount: {result.swipDiscount}, Total: {result.Total}, TotalOriginal: {result.TotalOriginal}, Paid: {result.paid}",
                                         order, "CheckClosedOrder");
 
                                     // If the service applied its discount but the order carries no
                                     // Discount payment item, the wallet order is closed with zero.
                                     // It is marked CANCELED whether or not that close succeeds.
-                                    if (result.selnorenDiscount > 0)
+                                    if (result.swipDiscount > 0)
                                     {
                                         if (order.Payments.FirstOrDefault(a => a.Type.Id == Discount.Id)
                                             == null)
@@ -260,7 +260,7 @@ namespace Brarovo.Front.Api.SyleLor
                 // Otherwise it is Cash.
                 if (Brarovo.Front.Api.SyleLor.Properties.Settings.Default.SendAllPayments)
                 {
-                    var payment_swipper = SmartWalletClient.CreateSelnorenOrderModel(orderId,
+                    var payment_swipper = SmartWalletClient.CreateSwipOrderModel(orderId,
                         PluginContext.Operations.GetOrderById(orderId)?.Cashier, false);
                     if (PluginContext.Operations.GetOrderById(orderId).Payments.FirstOrDefault(
                             a => a.Type.Kind == PaymentTypeKind.Card) != null)
@@ -305,8 +305,8 @@ namespace Brarovo.Front.Api.SyleLor
             }
         }
 
-        private static void SetPaidStatusToStorageIfOrderWasPaid(Guid orderId, SelnorenData storage_data,
-            SelnorenClient selnorenClient,
+        private static void SetPaidStatusToStorageIfOrderWasPaid(Guid orderId, SwipData storage_data,
+            SwipClient selnorenClient,
             SmartWallet.Order data)
         {
             // The close happens only on an exact match. For example, 900 paid of a 1000 total
@@ -412,7 +412,7 @@ namespace Brarovo.Front.Api.SyleLor
                 _logger.SignedInfo("Qrs for pos " + pos_name + ": " + SmartWalletClient.GetQrForPos(pos_name), "ReadQr");
                 // The service client receives the stored QR for the point of sale, not the raw
                 // answer.
-                GetSelnorenClientByPos(pos_name).UpdateQr(SmartWalletClient.GetQrForPos(pos_name));
+                GetSwipClientByPos(pos_name).UpdateQr(SmartWalletClient.GetQrForPos(pos_name));
                 PluginContext.Operations.AddNotificationMessage(
                     "QR " + SmartWalletClient.GetQrForPos(pos_name) + " успешно зарегистрирован.",
                     Brarovo.Front.Api.SyleLor.Properties.Settings.Default.merchant_name);
@@ -471,7 +471,7 @@ namespace Brarovo.Front.Api.SyleLor
 
                 _logger.SignedInfo("Qrs for pos " + pos_name + ": " + SmartWalletClient.GetQrForPos(pos_name),
                     "ReadNumberQr");
-                GetSelnorenClientByPos(pos_name).UpdateQr(SmartWalletClient.GetQrForPos(pos_name));
+                GetSwipClientByPos(pos_name).UpdateQr(SmartWalletClient.GetQrForPos(pos_name));
                 PluginContext.Operations.AddNotificationMessage(
                     "QR " + SmartWalletClient.GetQrForPos(pos_name) + " успешно зарегистрирован.",
                     Brarovo.Front.Api.SyleLor.Properties.Settings.Default.merchant_name);
@@ -575,7 +575,7 @@ namespace Brarovo.Front.Api.SyleLor
                     var a = new ChequeExtensions
                     {
                         AfterFooter = new XElement("center",
-                            Brarovo.Front.Api.SyleLor.Properties.Settings.Default.SelnorenPayText,
+                            Brarovo.Front.Api.SyleLor.Properties.Settings.Default.SwipPayText,
                             new XElement("center",
                                 new XElement("qrcode",
                                     qr, new XAttribute("size", Brarovo.Front.Api.SyleLor.Properties.Settings.Default.qrSize),
@@ -591,7 +591,7 @@ namespace Brarovo.Front.Api.SyleLor
                 {
                     return new ChequeExtensions()
                     {
-                        AfterFooter = new XElement("center", Brarovo.Front.Api.SyleLor.Properties.Settings.Default.SelnorenPaidText)
+                        AfterFooter = new XElement("center", Brarovo.Front.Api.SyleLor.Properties.Settings.Default.SwipPaidText)
                     };
                 }
                 else

@@ -12,8 +12,6 @@ using Brarovo.Front.Api.Data.Quantity.Units;
 using Brarovo.Front.Api.Data.Screens;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Data.Views;
-using Brarovo.Front.Api.EventArgs;
-using Brarovo.Front.Api.EventArgs.Orders;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.Samples.ChequeQrPay;
 using Brarovo.Front.Api.SyleLor.HI;
@@ -49,7 +47,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// TryApplyDiscount succeeds, and otherwise falls through. The whole-order discount below
         /// runs only when no earlier path returned.
         /// </summary>
-        private static void SetDiscount(Guid orderId, bool throw_exception, IOperationService os, SelnorenData storageData)
+        private static void SetDiscount(Guid orderId, bool throw_exception, IOperationService os, SwipData storageData)
         {
             using (CheckinPrepaymentDetach.Publish(orderId))
             {
@@ -106,7 +104,7 @@ namespace Brarovo.Front.Api.SyleLor
             {
                 CheckinRequest vals = JsonConvert.DeserializeObject<CheckinRequest>(body);
                 string identity = vals.Value?.TrimStart('+');
-                SelnorenData storageData = Storage.GetData(orderId);
+                SwipData storageData = Storage.GetData(orderId);
                 IOrder order = PluginContext.Operations.GetOrderById(orderId);
                 string card_id = null;
                 string phone = null;
@@ -184,7 +182,7 @@ namespace Brarovo.Front.Api.SyleLor
             {
                 // Unlinking uses whatever reset data exists. The reset runs even when none is
                 // found.
-                Storage.TryGetResetData(orderId, out SelnorenData existingData);
+                Storage.TryGetResetData(orderId, out SwipData existingData);
                 UnifiedPrepaymentReset.Reset(orderId, os, "waiter-unlink", existingData);
                 if (send_answer)
                     SendAnswer(response, (int)System.Net.HttpStatusCode.NoContent, null);
@@ -234,7 +232,7 @@ namespace Brarovo.Front.Api.SyleLor
             {
                 CheckinRebindGuard.EnsureReady(id, "waiter-snapshot");
             }
-            SelnorenData orderData = Storage.GetData(id);
+            SwipData orderData = Storage.GetData(id);
             // An order that is not a split child is its own parent.
             Guid parent = orderData?.parentOrderId ?? id;
             bool blocked = PendingSplitOrders.ContainsKey(id) || SplitWorkers.ContainsKey(parent);
@@ -246,7 +244,7 @@ namespace Brarovo.Front.Api.SyleLor
                 }
                 else
                 {
-                    SelnorenData[] pair = Storage.GetRestoredSplitPair(id);
+                    SwipData[] pair = Storage.GetRestoredSplitPair(id);
                     blocked = pair == null || pair.Any(x => PendingSplitOrders.ContainsKey(x.orderId));
                 }
             }
@@ -270,7 +268,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// </summary>
         private static void ValidateWaiterPayment(IOrder order, bool requireCoverage = true, IEnumerable<(decimal Amount, bool AcceptsLoyaltyDiscount, bool IsPrepay, Guid TypeId)> settlementPayments = null, bool verifiedRestoredSibling = false)
         {
-            SelnorenData data = Storage.GetData(order.Id);
+            SwipData data = Storage.GetData(order.Id);
             if (data?.braratro_waiter != true || data.manual_response == null)
             {
                 return;
@@ -343,7 +341,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// The positional waiter path is active only once it has been both started and created, and
         /// never alongside the modifier-quantity or single-checkin modes.
         /// </summary>
-        internal static bool UsesWaiterPositional(SelnorenData data)
+        internal static bool UsesWaiterPositional(SwipData data)
         {
             return data?.waiter_positional_origin == true
                 && data.waiter_positional_created
@@ -351,7 +349,7 @@ namespace Brarovo.Front.Api.SyleLor
                 && !data.single_checkin_positional;
         }
 
-        private static bool CanStartWaiterPositional(IOrder order, SelnorenData data)
+        private static bool CanStartWaiterPositional(IOrder order, SwipData data)
         {
             if (UsesWaiterPositional(data)) return true;
             if (data?.order != null || data?.checkin_modifier_quantity == true || data?.single_checkin_positional == true
@@ -364,7 +362,7 @@ namespace Brarovo.Front.Api.SyleLor
 
         private static void EnsureWaiterPositionalOrigin(Guid id)
         {
-            SelnorenData data = Storage.GetData(id);
+            SwipData data = Storage.GetData(id);
             IOrder order = PluginContext.Operations.GetOrderById(id);
             if (!CanStartWaiterPositional(order, data))
             {
@@ -374,7 +372,7 @@ namespace Brarovo.Front.Api.SyleLor
             // marking it.
             if (data == null)
             {
-                data = new SelnorenData { orderId = id };
+                data = new SwipData { orderId = id };
                 Storage.AddData(data, true);
             }
             // For an order already in positional mode, CanStartWaiterPositional returns true
@@ -387,7 +385,7 @@ namespace Brarovo.Front.Api.SyleLor
             Storage.SaveAndSync(id);
         }
 
-        private static List<(Guid position, decimal discount)> WaiterPositionalVector(IOrder order, SelnorenData data)
+        private static List<(Guid position, decimal discount)> WaiterPositionalVector(IOrder order, SwipData data)
         {
             // Any pending, unknown or foreign state stops payment rather than risk a wrong
             // per-line discount.

@@ -17,7 +17,6 @@ using Brarovo.Front.Api.Data.Screens;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Data.View;
 using Brarovo.Front.Api.Exceptions;
-using Brarovo.Front.Api.EventArgs.UI;
 using Brarovo.Front.Api.SyleLor.Host;
 using Brarovo.Front.Api.UI;
 using SmartWallet;
@@ -31,7 +30,7 @@ namespace Brarovo.Front.Api.SyleLor
     public partial class SyleLor : IFrontPlugin, IDisposable, IObserver<IScreen>, IObserver<EntityChangedEventArgs<IOrder>>, IObserver<ValueTuple<IOrder, IUser>>
     {
         #region Static members
-        private static bool AdditionParent(SelnorenData data)
+        private static bool AdditionParent(SwipData data)
         {
             // Tracking additions needs a multi-merchant checked-in root in CREATED status with no
             // outstanding or unknown server outcome.
@@ -43,7 +42,7 @@ namespace Brarovo.Front.Api.SyleLor
                    data.checkin_external_net == null &&
                    !data.remote_replica &&
                    !data.fastfood &&
-                   data.status == SelnorenData.SelnorenOrderStatus.CREATED &&
+                   data.status == SwipData.SelnorenOrderStatus.CREATED &&
                    data.order != null &&
                    data.manual_response?.id == data.order.Id &&
                    !data.close_ack_utc.HasValue &&
@@ -74,7 +73,7 @@ namespace Brarovo.Front.Api.SyleLor
                     {
                         if (purchase.Id == plain.Id.ToString())
                         {
-                            Age(purchase, plain.Product, Guid.Empty, null, result);
+                            AddSplitRow(purchase, plain.Product, Guid.Empty, null, result);
                             continue;
                         }
                         // Single throws when the purchase id matches no modifier or several of
@@ -82,7 +81,7 @@ namespace Brarovo.Front.Api.SyleLor
                         var modifier = plain.AssignedModifiers.Single(x => x.Id.ToString() == purchase.Id);
                         // A modifier that is not separate takes its parent product's cooking place
                         // type; a separate one gets none.
-                        Age(purchase, modifier.Product, plain.Id, modifier.IsSeparate ? null : plain.Product.CookingPlaceType, result);
+                        AddSplitRow(purchase, modifier.Product, plain.Id, modifier.IsSeparate ? null : plain.Product.CookingPlaceType, result);
                     }
                     continue;
                 }
@@ -94,7 +93,7 @@ namespace Brarovo.Front.Api.SyleLor
                             .FirstOrDefault(x => x != null && x.Id.ToString() == purchase.Id);
                         if (component != null)
                         {
-                            Age(purchase, component.Product, compound.Id, null, result);
+                            AddSplitRow(purchase, component.Product, compound.Id, null, result);
                             continue;
                         }
                         // Common modifiers are attached to the primary component, so their rows
@@ -104,7 +103,7 @@ namespace Brarovo.Front.Api.SyleLor
                             .Single(x => x.Modifiers.Any(m => m.Id.ToString() == purchase.Id) ||
                                          (x == compound.PrimaryComponent && compound.CommonModifiers.Any(m => m.Id.ToString() == purchase.Id)));
                         var modifier = parent.Modifiers.Concat(parent == compound.PrimaryComponent ? compound.CommonModifiers : Enumerable.Empty<IOrderModifierItem>()).Single(x => x.Id.ToString() == purchase.Id);
-                        Age(purchase, modifier.Product, parent.Id, modifier.IsSeparate ? null : parent.Product.CookingPlaceType, result);
+                        AddSplitRow(purchase, modifier.Product, parent.Id, modifier.IsSeparate ? null : parent.Product.CookingPlaceType, result);
                     }
                     continue;
                 }
@@ -128,7 +127,7 @@ namespace Brarovo.Front.Api.SyleLor
         }
         private static void RememberAdditionBasket(IOrder order, bool seed = false)
         {
-            SelnorenData data = null;
+            SwipData data = null;
             try
             {
                 data = Storage.GetData(order.Id);
@@ -195,7 +194,7 @@ namespace Brarovo.Front.Api.SyleLor
                 try { SafeLog.Info("SELNOREN-SPLIT-ADDITION stage=capture reason=unavailable requestSent=false"); } catch { }
             }
         }
-        private static decimal SplitExpectedTotal(SelnorenData parent)
+        private static decimal SplitExpectedTotal(SwipData parent)
         {
             var snapshot = parent.checkin_split_basket;
             if (snapshot?.Parts == null)
@@ -217,7 +216,7 @@ namespace Brarovo.Front.Api.SyleLor
             // server's 1000.
             return snapshot.Current.Sum(x => x.Amount);
         }
-        private static void ValidateAdditionChild(IOrder order, SelnorenData data)
+        private static void ValidateAdditionChild(IOrder order, SwipData data)
         {
             var parent = data?.split_parent_snapshot;
             var snapshot = parent?.checkin_split_basket;
@@ -234,7 +233,7 @@ namespace Brarovo.Front.Api.SyleLor
                 throw new InvalidOperationException(AdditionInvalid);
             }
         }
-        private static SelnorenData PendingAddition(Guid id)
+        private static SwipData PendingAddition(Guid id)
         {
             var data = Storage.GetData(id);
             // The data is returned only while an addition split still waits for preparation.
@@ -404,7 +403,7 @@ namespace Brarovo.Front.Api.SyleLor
                    !order.FiscalChequeNumbers.Any() &&
                    (order.Status == OrderStatus.New || order.Status == OrderStatus.Bill);
         }
-        private static bool TwoPosCheckinRoot(IOrder order, SelnorenData data)
+        private static bool TwoPosCheckinRoot(IOrder order, SwipData data)
         {
             // Compared with CanRecoverTwoPosCheckinExit, a root must also be top level, unpaid and
             // tied to the server's checked-in order.

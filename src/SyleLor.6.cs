@@ -25,7 +25,7 @@ using Brarovo.Front.Api.SyleLor.Reliability;
 
 namespace Brarovo.Front.Api.SyleLor
 {
-    public partial class SyleLor : IFrontPlugin, IDisposable, IObserver<IScreen>, IObserver<EntityChangedEventArgs<IOrder>>, IObserver<(IOrder order, IUser user)>
+    public partial class SyleLor : IFrontPlugin, IDisposable, IObserver<IScreen>, IObserver<EntityChangedEventArgs<IOrder>>, IObserver<(IOrder, IUser)>
     {
         private static bool MultiCheckDiscountMatches(IOrder order, IReadOnlyList<(Guid id, decimal amount)> vector)
         {

@@ -19,7 +19,7 @@ using SmartWallet;
 namespace Brarovo.Front.Api.SyleLor
 {
     public partial class SyleLor : IFrontPlugin, IDisposable, IObserver<IScreen>, IObserver<EntityChangedEventArgs<IOrder>>,
-        IObserver<(IOrder order, IUser user)>
+        IObserver<(IOrder, IUser)>
     {
         /// <summary>
         /// Builds the item's own purchase line plus one line per live modifier. Any shape that
@@ -185,7 +185,7 @@ namespace Brarovo.Front.Api.SyleLor
                     "SelnoRen: этот состав заказа пока не поддерживает подготовку общего пречека. Обратитесь в поддержку.");
         }
 
-        private static PrebillGroup ProposePrebill(IOrder order, SelnorenData data)
+        private static PrebillGroup ProposePrebill(IOrder order, SwipData data)
         {
             // Manual mode, known outcomes, process status and a response for this order are all
             // required. write must be a whole number from 0 to int.MaxValue, so the cast to Points
@@ -205,7 +205,7 @@ namespace Brarovo.Front.Api.SyleLor
                 OwnerTerminalId = PluginContext.Operations.GetHostTerminal().Id,
                 Points = (int)data.write,
                 ExpectedPrepayment = PrepaymentSum(order),
-                Parent = JsonConvert.DeserializeObject<SelnorenData>(JsonConvert.SerializeObject(data))
+                Parent = JsonConvert.DeserializeObject<SwipData>(JsonConvert.SerializeObject(data))
             };
             // Parts are ordered by point-of-sale id and purchases by Id, so the same order always
             // yields the same part and line order for the fingerprint.
@@ -290,7 +290,7 @@ namespace Brarovo.Front.Api.SyleLor
         }
 
         private static void PreparePrebill(IOrder order, IOperationService os,
-            Action<SelnorenData> captureTwoPosCheckin = null)
+            Action<SwipData> captureTwoPosCheckin = null)
         {
             CheckinRebindGuard.EnsureReady(order.Id, "prepare-prebill");
             if (Storage.GetData(order.Id)?.financial_operation_pending ?? false)

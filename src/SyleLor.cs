@@ -41,7 +41,7 @@ namespace Brarovo.Front.Api.SyleLor
     public partial class SyleLor : IFrontPlugin, IDisposable,
                               IObserver<IScreen>,
                               IObserver<EntityChangedEventArgs<IOrder>>,
-                              IObserver<(IOrder order, IUser user)>
+                              IObserver<(IOrder, IUser)>
 
     {
         /// <summary>
@@ -67,7 +67,7 @@ namespace Brarovo.Front.Api.SyleLor
         private readonly Reliability.LocalEventQueue _closedOrders;
         private readonly Reliability.LocalEventQueue _deletedOrders;
         private readonly Reliability.LocalEventQueue _canceledOrders;
-        public SwipPaymentProcessor swipPaymentSystem;
+        public SelnorenPaymentProcessor swipPaymentSystem;
         private System.Threading.Timer stateTimer;
         private System.Threading.Timer timeoutTimer;
         private System.Threading.Timer fastfoodTimer;

@@ -4,6 +4,7 @@ using Brarovo.Front.Api.Data.Brd;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Extensions;
+using static Brarovo.Front.Api.SyleLor.SyleLor;
 
 namespace Brarovo.Front.Api.SyleLor
 {

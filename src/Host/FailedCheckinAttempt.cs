@@ -29,13 +29,13 @@ namespace Brarovo.Front.Api.SyleLor.Host
         /// before overwriting it.
         /// </summary>
         private static string FileFor(Guid root) { return Path.Combine(DirectoryPath, root.ToString("N") + ".json"); }
-        internal static string MappingHash(SelnorenData data) { return AtomicJsonFile.Hash(JsonConvert.SerializeObject(data)); }
+        internal static string MappingHash(SwipData data) { return AtomicJsonFile.Hash(JsonConvert.SerializeObject(data)); }
         /// <summary>
         /// Hash of the root mapping used to prove that the root and both split-child snapshots
         /// still describe the same order state. Two mappings that differ only in
         /// financial_operation_pending give the same fingerprint.
         /// </summary>
-        private static string RootFingerprint(SelnorenData data)
+        private static string RootFingerprint(SwipData data)
         {
             Newtonsoft.Json.Linq.JObject value = Newtonsoft.Json.Linq.JObject.FromObject(data);
             // Recovery and reservation timing are not part of the divergent order snapshot.
@@ -196,7 +196,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
         /// comes either from this attempt having reached identity, or from an unanswered, rejected
         /// or pending identity binding.
         /// </summary>
-        private static bool Unapplied(SelnorenData data, bool ownAttempt, bool ownCancel)
+        private static bool Unapplied(SwipData data, bool ownAttempt, bool ownCancel)
         {
             if (data == null || data.order == null || !data.posOrder || !data.checkin_modifier_quantity || string.IsNullOrWhiteSpace(data.order.Id) ||
                 data.status != OperationInitializationStatus.Opened || data.order.OrderStatus != SmartWallet.OrderStatus.Created || data.order.paid != 0 ||
@@ -213,7 +213,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
         /// root and the same server order, and it must carry no transfer, calculation, financial,
         /// loyalty or close activity.
         /// </summary>
-        private static bool Placeholder(SelnorenData data, Guid root, string server)
+        private static bool Placeholder(SwipData data, Guid root, string server)
         {
             return data != null && data.parentOrderId == root && data.order == null && data.manual_response == null &&
                 data.split_parent_snapshot != null && data.split_parent_snapshot.orderId == root && data.split_parent_snapshot.order != null &&
@@ -227,9 +227,9 @@ namespace Brarovo.Front.Api.SyleLor.Host
         /// has moved the root's data into its children. SingleOrDefault throws if two live root
         /// mappings exist.
         /// </summary>
-        private static SelnorenData RootData(Guid root, IEnumerable<SelnorenData> all)
+        private static SwipData RootData(Guid root, IEnumerable<SwipData> all)
         {
-            SelnorenData source = all.SingleOrDefault(x => x.orderId == root && x.order != null && x.parentOrderId == null);
+            SwipData source = all.SingleOrDefault(x => x.orderId == root && x.order != null && x.parentOrderId == null);
             if (source == null) source = all.Where(x => x.parentOrderId == root).Select(x => x.split_parent_snapshot).FirstOrDefault(x => x != null && x.orderId == root);
             return source;
         }
@@ -252,7 +252,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
         /// rewrites ChildIds, NativeIds and OwnershipProof from what was observed, so Finish
         /// compares the ids afterwards.
         /// </summary>
-        private static bool Family(FailedCheckinReceipt value, IOperationService operations, out SelnorenData root)
+        private static bool Family(FailedCheckinReceipt value, IOperationService operations, out SwipData root)
         {
             var all = SyleLor.Storage.GetMatchingData(x => x.orderId == value.RootId || x.parentOrderId == value.RootId);
             root = RootData(value.RootId, all);
@@ -334,7 +334,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
                     Trace(receipt, "detach", "NO_KNOWN_SERVER_CREATE_JOURNAL_RETAINED", "false");
                     return;
                 }
-                SelnorenData root;
+                SwipData root;
                 if (!Family(receipt, PluginContext.Operations, out root)) return;
                 Finish(receipt, PluginContext.Operations, view);
             }
@@ -352,7 +352,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
             // same family cannot deadlock.
             using (new NativeLeases(ids))
             {
-                SelnorenData root;
+                SwipData root;
                 if (!Family(value, operations, out root) || !value.NativeIds.SequenceEqual(ids))
                     throw new InvalidOperationException("SelnoRen: заказ уже связан с лояльностью или незавершённой операцией. Новый Check-in остановлен; обратитесь в поддержку для сверки заказа.");
                 var existingCancel = CancelRecord(value);
@@ -443,7 +443,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
                 if (!new[] { "", ".pending", ".bak" }.Any(suffix => File.Exists(FileFor(rootId) + suffix)))
                 {
                     var probe = SyleLor.Storage.GetMatchingData(x => x.orderId == rootId || x.parentOrderId == rootId);
-                    SelnorenData probeRoot = RootData(rootId, probe);
+                    SwipData probeRoot = RootData(rootId, probe);
                     var probeChildren = probe.Where(x => x.parentOrderId == rootId).ToArray();
                     if (probeChildren.Length != 2 || !Unapplied(probeRoot, false, false) ||
                         probeChildren.Any(x => !Placeholder(x, rootId, probeRoot.order.Id))) continue;
@@ -481,7 +481,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
                     if (value == null)
                     {
                         var family = SyleLor.Storage.GetMatchingData(x => x.orderId == rootId || x.parentOrderId == rootId);
-                        SelnorenData root = RootData(rootId, family);
+                        SwipData root = RootData(rootId, family);
                         var children = family.Where(x => x.parentOrderId == rootId).ToArray();
                         if (children.Length != 2 || children.Select(x => x.orderId).Distinct().Count() != 2 ||
                             !Unapplied(root, false, false) || children.Any(x => !Placeholder(x, rootId, root.order.Id))) continue;
@@ -523,7 +523,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
                             }
                         }
                     }
-                    SelnorenData unused;
+                    SwipData unused;
                     if (value.ServerId != null && Family(value, operations, out unused))
                     {
                         Finish(value, operations, view);
@@ -537,7 +537,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
         /// Every family mapping must hash exactly as recorded, and no unrecorded child may have
         /// appeared under the root. A mapping present now but absent at snapshot time also fails.
         /// </summary>
-        private static void ValidateMappings(FailedCheckinReceipt value, IEnumerable<SelnorenData> current)
+        private static void ValidateMappings(FailedCheckinReceipt value, IEnumerable<SwipData> current)
         {
             foreach (var data in current.Where(x => value.NativeIds.Contains(x.orderId)))
             {
@@ -557,7 +557,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
             private readonly Guid root, attempt; private readonly string hash; internal bool WorkerReserved;
             internal Guid RootId { get { return root; } }
             internal FailedCheckinAdmissionProof(Guid root, Guid attempt, string hash) { this.root = root; this.attempt = attempt; this.hash = hash; }
-            internal FailedCheckinReceipt Validate(IEnumerable<SelnorenData> current)
+            internal FailedCheckinReceipt Validate(IEnumerable<SwipData> current)
             {
                 var value = Read(root);
                 if (value == null || value.AttemptId != attempt || ReceiptHash(value) != hash || value.Phase != "Admitted" ||
@@ -581,7 +581,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
             private readonly Guid root, attempt; private readonly string hash; internal bool WorkerReserved;
             internal Guid RootId { get { return root; } }
             internal FailedCheckinDetachProof(Guid root, Guid attempt, string hash) { this.root = root; this.attempt = attempt; this.hash = hash; }
-            internal FailedCheckinReceipt Validate(IEnumerable<SelnorenData> current)
+            internal FailedCheckinReceipt Validate(IEnumerable<SwipData> current)
             {
                 var value = Read(root);
                 if (value == null || value.AttemptId != attempt || ReceiptHash(value) != hash || !value.Archived || value.Committed ||

@@ -87,7 +87,7 @@ internal sealed class LocalRecoveryCoordinator : IDisposable
                     schemaVersion = 1, pluginVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString(),
                     assemblyHash, generatedUtc = DateTime.UtcNow, bootUtc = session.StartedUtc, previousUnclean = session.PreviousUnclean,
                     invalidSentinel = session.InvalidMarker, damagedCount = damaged, rejectedEvents = rejected, pendingFiscalTasks = PluginRuntime.PendingCount,
-                    openCircuitBreakers = Reliability.SelnorenHttpTransport.Breaker.OpenCount, queues = queueStats
+                    openCircuitBreakers = Reliability.SwipHttpTransport.Breaker.OpenCount, queues = queueStats
                 });
             }
             catch (Exception ex) { try { SafeLog.Error(ex); } catch { } }

@@ -8,7 +8,7 @@ internal sealed class OrderExecutionContext : IDisposable
 {
     private readonly IDisposable lease;
     internal Guid OrderId { get; }
-    internal SelnorenData Data { get; }
+    internal SwipData Data { get; }
     internal CancellationToken Cancellation { get; }
     internal string DiagnosticKey => AtomicJsonFile.Hash(OrderId.ToString("N"));
     private OrderExecutionContext(Guid id, IDisposable lease, CancellationToken token)

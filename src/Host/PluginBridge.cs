@@ -113,37 +113,6 @@ namespace Brarovo.Front.Api.SyleLor.Host
         }
     }
 
-    internal static class BraratroReplicaTransport
-    {
-        internal static void Schedule(Guid orderId,string snapshot)
-        {
-            // Logs carry a hash of the order id, not the id itself.
-            var key=AtomicJsonFile.Hash(orderId.ToString("N"));
-            try
-            {
-                PluginRuntime.EnsureRunning();
-                PluginRuntime.Enqueue(token=>
-                {
-                    try
-                    {
-                        var host=PluginContext.Operations.GetHostTerminal()?.Id;
-                        var targets=PluginContext.Operations.GetTerminals()
-                            .Where(t=>!host.HasValue || t.Id!=host.Value)
-                            .ToArray();
-                        // Terminals are keyed by "N" Guid strings; Single throws if two terminals
-                        // share an id.
-                        ReplicaDelivery.Deliver(targets.Select(t=>t.Id.ToString("N")),id=>
-                            PluginContext.Operations.CallExternalOperation<string,string>(21019218,
-                                "Brarovo.Front.Api.SyleLor","Sync",snapshot,
-                                targets.Single(t=>t.Id.ToString("N")==id)),token,SafeLog.Info,ex=>{SafeLog.Error(ex);},key);
-                    }
-                    catch(OperationCanceledException) when(token.IsCancellationRequested){DealerDiagnostics.Write(SafeLog.Info,DiagnosticArea.Sync,DiagnosticStage.Stopped,DiagnosticReason.Stopping,key);}
-                    catch(Exception ex){DealerDiagnostics.Write(SafeLog.Info,DiagnosticArea.Sync,DiagnosticStage.Failed,DiagnosticReason.ReplicaFailed,key);try{SafeLog.Error(ex);}catch{}}
-                },()=>DealerDiagnostics.Write(SafeLog.Info,DiagnosticArea.Sync,DiagnosticStage.Stopped,DiagnosticReason.Stopping,key));
-            }catch(Exception ex){DealerDiagnostics.Write(SafeLog.Info,DiagnosticArea.Sync,DiagnosticStage.Failed,DiagnosticReason.ReplicaScheduleFailed,key);try{SafeLog.Error(ex);}catch{}}
-        }
-    }
-
     internal static class BraratroFinancialModule
     {
         internal static FinancialDependencies Create(SplitGroupPersistence persistence=null)
@@ -222,75 +191,6 @@ namespace Brarovo.Front.Api.SyleLor.Host
                 return current ? CreateRecovery.PruneHistory()+ReceiptHistory.Prune(Path.Combine(root,"loyalty-receipts-v1"),referenced,DateTime.UtcNow,
                     TimeSpan.FromDays(30),4096,32L*1024*1024) : 0;
             }
-    }
-
-    internal static class LegacyOrderCoordinator
-    {
-        /// <summary>
-        /// Returns null instead of throwing when detached, busy, mismatched or barred. A non-null
-        /// result is owned by the caller, who must dispose it.
-        /// </summary>
-        internal static IDisposable Poll(SwipData data)
-        {
-            if(CheckinPrepaymentDetach.IsDetached(data.orderId)) return null;
-            var order=OrderExecutionContext.Open(data.orderId);
-            if(order==null){Log(data.orderId,DiagnosticReason.OrderBusy);return null;}
-            try{
-                // The context must hold this exact instance; a reloaded copy of the same order
-                // counts as a mismatch and is treated as a pending barrier.
-                if(!ReferenceEquals(order.Data,data) || !order.CanRunLegacy){
-                    order.Dispose();Log(data.orderId,DiagnosticReason.PendingBarrier);return null;}
-                return order;
-            }catch{order.Dispose();throw;}
-        }
-        internal static IDisposable Poll(Guid id)
-        {
-            if(CheckinPrepaymentDetach.IsDetached(id)) return null;
-            var data=SyleLor.Storage.GetData(id);
-            // With stored data, the stricter instance check in the other overload applies.
-            if(data!=null)return Poll(data);
-            var order=OrderExecutionContext.Open(id);
-            if(order==null)return null;
-            try{if(!order.CanRunLegacy){order.Dispose();Log(id,DiagnosticReason.PendingBarrier);return null;}return order;}
-            catch{order.Dispose();throw;}
-        }
-        /// <summary>
-        /// Unlike Poll, a barred order throws here rather than returning null.
-        /// </summary>
-        internal static IDisposable Worker(Guid id,CancellationToken token)
-        {
-            CheckinPrepaymentDetach.EnsureActive(id);
-            var order=OrderExecutionContext.Open(id,true,token);
-            try
-            {
-                if(!order.CanRunLegacy)
-                {
-                    Log(id,DiagnosticReason.PendingBarrier);
-                    throw new InvalidOperationException("SWiP: результат операции не подтверждён. Повтор запрещён до сверки; обратитесь в поддержку.");
-                }
-                return order;
-            }
-            catch{order.Dispose();throw;}
-        }
-        private static void Log(Guid id,DiagnosticReason reason)
-        { DealerDiagnostics.Write(SafeLog.Info,DiagnosticArea.Coordination,DiagnosticStage.Blocked,reason,
-            AtomicJsonFile.Hash(id.ToString("N"))); }
-    }
-
-    internal sealed class FailedCheckinReceipt
-    {
-        public int Schema{get;set;}=1; public Guid AttemptId{get;set;} public Guid RootId{get;set;} public string ServerId{get;set;} public string Pos{get;set;} public string RouteScope{get;set;} public string RootFingerprint{get;set;} public string Api{get;set;}="Wallets"; public string Identity{get;set;}
-        public string Phase{get;set;} public DateTime CreatedUtc{get;set;} public bool InitialClean{get;set;} public bool Legacy{get;set;} public bool Excluded{get;set;} public bool PointsDispatching{get;set;} public bool NativeApplying{get;set;} public bool Committed{get;set;} public bool CancelRequested{get;set;} public bool Archived{get;set;} public bool Detached{get;set;}
-        /// <summary>
-        /// Left out of the file when null.
-        /// </summary>
-        [Newtonsoft.Json.JsonProperty(NullValueHandling=Newtonsoft.Json.NullValueHandling.Ignore)] public string OwnershipProof{get;set;}
-        public string CancelObservedState{get;set;} public string CancelOperationKey{get;set;} public string CancelOrderKey{get;set;}
-        /// <summary>
-        /// Collections start empty, so keys missing from the file read back as empty lists.
-        /// </summary>
-        public List<Guid> NativeIds{get;set;}=new List<Guid>(); public List<Guid> ChildIds{get;set;}=new List<Guid>(); public List<Guid> NativePosIds{get;set;}=new List<Guid>();
-        public Dictionary<Guid,string> MappingHashes{get;set;}=new Dictionary<Guid,string>();
     }
 
     internal sealed class BraratroCreateRecovery:ICreateMappingHost

@@ -21,7 +21,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
         public List<Guid> RetiredNativeIds { get; set; } = new List<Guid>();
         public Dictionary<Guid, string> CreationScopes { get; set; } = new Dictionary<Guid, string>();
         public List<CheckinPrepaymentSnapshot> Snapshots { get; set; } = new List<CheckinPrepaymentSnapshot>();
-        public List<SelnorenData> Original { get; set; } = new List<SelnorenData>();
+        public List<SwipData> Original { get; set; } = new List<SwipData>();
         public List<PrepaidCancelTarget> Targets { get; set; } = new List<PrepaidCancelTarget>();
         /// <summary>
         /// Stays at DateTime.MinValue unless assigned.

@@ -53,7 +53,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
             public string OldServer { get; set; }
             public string OldPos { get; set; }
             public string Scope { get; set; }
-            public SelnorenData Old { get; set; }
+            public SwipData Old { get; set; }
             /// <summary>
             /// Server orders that must never be mapped or published again for this bill.
             /// </summary>
@@ -82,7 +82,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
         /// Keyed by storage instance, so a replaced storage gets fresh maps and the old ones can be
         /// collected with it.
         /// </summary>
-        private static readonly ConditionalWeakTable<ListStorage<SelnorenData>, State> States = new ConditionalWeakTable<ListStorage<SelnorenData>, State>();
+        private static readonly ConditionalWeakTable<ListStorage<SwipData>, State> States = new ConditionalWeakTable<ListStorage<SwipData>, State>();
         private static readonly ConcurrentQueue<(Receipt, string)> CancelQueue = new ConcurrentQueue<(Receipt, string)>();
         private static int cancelWorker;
         private sealed class State
@@ -104,7 +104,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
         {
             internal Receipt Receipt;
             internal IOperationService Operations;
-            internal ListStorage<SelnorenData> Owner;
+            internal ListStorage<SwipData> Owner;
             internal Fresh Previous;
             internal Guid CapturedEpoch;
             internal IDisposable Observation;
@@ -264,12 +264,12 @@ namespace Brarovo.Front.Api.SyleLor.Host
         /// <summary>
         /// Flattens history: previous [A, B] with old C gives evidence of [A, B, C].
         /// </summary>
-        private static List<SelnorenData> EvidenceHistory(SelnorenData old)
+        private static List<SwipData> EvidenceHistory(SwipData old)
         {
             if (old == null)
                 return null;
             // Evidence captured after a punch-out remains spendable when that customer returns.
-            return (old.previous_calculations ?? new List<SelnorenData>()).Concat(new[] { old })
+            return (old.previous_calculations ?? new List<SwipData>()).Concat(new[] { old })
                 .Select(x => x.CalculationEvidence())
                 .ToList();
         }
@@ -277,7 +277,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
         /// Stamps mapping data with the epochs of the open scope or of a published receipt and
         /// clears reset markers. Otherwise the data is left untouched. A revoked server throws.
         /// </summary>
-        internal static void PrepareMapping(SelnorenData data)
+        internal static void PrepareMapping(SwipData data)
         {
             if (data == null)
                 return;
@@ -318,7 +318,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
         /// Only data stamped with the published receipt's epoch commits; anything else returns
         /// quietly.
         /// </summary>
-        internal static void CommitCalculation(SelnorenData data)
+        internal static void CommitCalculation(SwipData data)
         {
             if (data?.calculation_epoch == null)
                 return;
@@ -350,9 +350,9 @@ namespace Brarovo.Front.Api.SyleLor.Host
         /// Layout example: DataDirectory/unified-prepayment-reset-v1/&lt;bill as 32
         /// hex&gt;/&lt;epoch as 32 hex&gt;.json.
         /// </summary>
-        private static string ReceiptDirectory(ListStorage<SelnorenData> owner, Guid id)
+        private static string ReceiptDirectory(ListStorage<SwipData> owner, Guid id)
             => Path.Combine(owner.DataDirectory, "unified-prepayment-reset-v1", id.ToString("N"));
-        private static string PathFor(ListStorage<SelnorenData> owner, Guid id, Guid epoch)
+        private static string PathFor(ListStorage<SwipData> owner, Guid id, Guid epoch)
             => Path.Combine(ReceiptDirectory(owner, id), epoch.ToString("N") + ".json");
         /// <summary>
         /// Returns the live receipt for the bill, or else rebuilds one from disk or from bound data
@@ -424,7 +424,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
                 bool reselected = boundData.calculation_exit_epoch == restored && boundData.calculation_epoch.HasValue;
                 if (!committed && !selectsRetired && !reselected)
                     return null;
-                var previous = boundData.previous_calculations ?? new List<SelnorenData>();
+                var previous = boundData.previous_calculations ?? new List<SwipData>();
                 // For a committed successor the retired calculation is the last entry of its
                 // history. Example: history [A, B, C] gives Old = evidence of C with its own
                 // history [A, B].
@@ -441,7 +441,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
                     OldServer = source?.order?.Id, OldPos = source?.pos,
                     BeforePayment = committed || (selectsRetired ? boundData.calculation_reset_before_payment.Value : BeforePayment(PluginContext.Operations.TryGetOrderById(id), boundData)), Published = committed,
                     NextServer = committed ? boundData.order?.Id : null,
-                    RevokedServers = previous.Concat(committed ? Enumerable.Empty<SelnorenData>() : new[] { boundData })
+                    RevokedServers = previous.Concat(committed ? Enumerable.Empty<SwipData>() : new[] { boundData })
                         .Select(x => x.order?.Id).Where(x => !string.IsNullOrEmpty(x)).Distinct().ToArray() };
                 state.Exits.TryAdd(id, recovered);
                 return recovered;
@@ -530,7 +530,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
         /// Bills without a receipt pass. With one, the data must carry the published epoch and the
         /// successor's server order, which must not be revoked.
         /// </summary>
-        internal static void EnsureReplica(SelnorenData data)
+        internal static void EnsureReplica(SwipData data)
         {
             var receipt = Find(data.orderId);
             if (receipt != null &&
@@ -602,7 +602,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
         // A plain replacement intent can retain its final source through startup before UI/Save
         // recovery runs. Converting that durable proof into the in-memory reset decision prevents
         // a local-only quote reopen from releasing a prepayment owned by a closed native bill.
-        private static Guid? CaptureRetiredRebind(Guid id, IOrder native, SelnorenData old)
+        private static Guid? CaptureRetiredRebind(Guid id, IOrder native, SwipData old)
         {
             try
             {
@@ -667,7 +667,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
                 // Protected money on either base keeps the intent unretired.
                 if (ProtectedMoney(part.Old) || (part.Next != null && ProtectedMoney(part.Next)))
                     return false;
-                return (receipt.Old.previous_calculations ?? new List<SelnorenData>())
+                return (receipt.Old.previous_calculations ?? new List<SwipData>())
                     .Concat(new[] { receipt.Old })
                     .Any(x => x.orderId == id && x.order?.Id == source.order.Id &&
                         x.calculation_retired_rebind_generation == intent.Generation &&
@@ -742,7 +742,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
                 // bill/account. OldCancelPending owns the replacement side effect; New receipts are
                 // forensic. Afterwards OrdinaryCheckinReentry retires only this cashier and its
                 // owner registry, so other bills/orders and Check-in itself cannot be blocked.
-                var revoke = new List<(CheckinRebindPart Part, SelnorenData Source, OrdinaryCheckinReentry.CapturedEpoch Epoch)>();
+                var revoke = new List<(CheckinRebindPart Part, SwipData Source, OrdinaryCheckinReentry.CapturedEpoch Epoch)>();
                 var closedParts = new List<CheckinRebindPart>();
                 foreach (var part in intent.Parts)
                 {
@@ -864,7 +864,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
         /// server revoked and a calculation-only native bill. Any gap leaves the entry.
         /// </summary>
         private static void TryRetireActiveRebind(CheckinRebindJournal journal, CheckinRebindIntent intent,
-            ListStorage<SelnorenData> owner, IOperationService operations, ICollection<Guid> closedParts = null)
+            ListStorage<SwipData> owner, IOperationService operations, ICollection<Guid> closedParts = null)
         {
             try
             {
@@ -891,7 +891,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
                     var durable = AtomicJsonFile.Read<Receipt>(PathFor(owner, part.NativeId, reset.Epoch), false);
                     if (durable?.BeforePayment != true || durable.Published || durable.NativeId != part.NativeId ||
                         durable.Epoch != reset.Epoch || durable.ExitEpoch != reset.ExitEpoch ||
-                        durable.Old == null || !(durable.Old.previous_calculations ?? new List<SelnorenData>()).Concat(new[] { durable.Old })
+                        durable.Old == null || !(durable.Old.previous_calculations ?? new List<SwipData>()).Concat(new[] { durable.Old })
                             .Any(x => x.orderId == part.NativeId && x.calculation_reset_before_payment == true &&
                                 !string.IsNullOrEmpty(x.order?.Id) && x.calculation_reset_epoch != null &&
                                 x.calculation_reset_epoch != Guid.Empty &&
@@ -1034,7 +1034,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
         /// covers an expected split prepayment, or a non-manual, non-POS record with a server
         /// order.
         /// </summary>
-        private static bool ProtectedMoney(SelnorenData data)
+        private static bool ProtectedMoney(SwipData data)
             => data.remote_replica || data.wallet_qr_sdk_pending || data.checkin_prepayment_attempt_id.HasValue ||
                (data.close_ack_utc != null && data.close_confirmed_amount != 0m) ||
                data.status == OrderStatusEnum.PAID || data.status == OrderStatusEnum.PAID_NOT_CLOSED ||
@@ -1044,7 +1044,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
         /// True only while native is a calculation-only bill and the local data carries no
         /// protected money. Null data on such a bill counts as before payment.
         /// </summary>
-        private static bool BeforePayment(IOrder order, SelnorenData data)
+        private static bool BeforePayment(IOrder order, SwipData data)
         {
             if (!NativeCalculationOnly(order))
                 return false;
@@ -1134,7 +1134,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
         /// <summary>
         /// Public reset that queues CANCEL for eligible candidates after the root commits.
         /// </summary>
-        internal static bool Reset(Guid id, IOperationService operations, string reason, SelnorenData known = null, bool related = true, Func<bool> authorized = null, SelnorenData replacement = null, Guid? inheritedParent = null)
+        internal static bool Reset(Guid id, IOperationService operations, string reason, SwipData known = null, bool related = true, Func<bool> authorized = null, SwipData replacement = null, Guid? inheritedParent = null)
             => Reset(id, operations, reason, true, known, related, authorized, replacement, inheritedParent);
         /// <summary>
         /// Same reset, but no CANCEL is queued; candidates are only logged.
@@ -1146,7 +1146,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
             // human "about to cancel" pause for a proven local failed calculation.
             return Reset(id, operations, reason, false);
         }
-        private static bool Reset(Guid id, IOperationService operations, string reason, bool sendCancel, SelnorenData known = null, bool related = true, Func<bool> authorized = null, SelnorenData replacement = null, Guid? inheritedParent = null)
+        private static bool Reset(Guid id, IOperationService operations, string reason, bool sendCancel, SwipData known = null, bool related = true, Func<bool> authorized = null, SwipData replacement = null, Guid? inheritedParent = null)
         {
             var owner = SyleLor.Storage;
             var cancellations = new LocalCancellationBatch();
@@ -1169,12 +1169,12 @@ namespace Brarovo.Front.Api.SyleLor.Host
         /// failed. OperationCanceledException means the live receipt or its epoch moved during the
         /// commit sequence.
         /// </summary>
-        private static bool ResetCore(Guid id, IOperationService operations, string reason, SelnorenData known, bool related, Func<bool> authorized, SelnorenData replacement, Guid? inheritedParent, RebindResetBatch batch, LocalCancellationBatch cancellations = null)
+        private static bool ResetCore(Guid id, IOperationService operations, string reason, SwipData known, bool related, Func<bool> authorized, SwipData replacement, Guid? inheritedParent, RebindResetBatch batch, LocalCancellationBatch cancellations = null)
         {
             if (OrdinaryCheckinReentry.Stale(id))
                 return false;
             OrdinaryCheckinReentry.CapturedEpoch captured;
-            List<SelnorenData> priorEvidence = null;
+            List<SwipData> priorEvidence = null;
             using (OrdinaryCheckinReentry.Observe(id))
             {
                 var owner = SyleLor.Storage;
@@ -1199,7 +1199,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
                         priorReset.RevokedServers.Contains(x.order?.Id)))
                         priorEvidence = history;
                 }
-                SelnorenData old = known;
+                SwipData old = known;
                 IOrder native = null;
                 bool hasIdentity = old != null || owner.TryGetResetData(id, out old);
                 // A stored identity with null data falls back to the replacement when the
@@ -1213,7 +1213,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
                     // Any identity published while resolving canonical native state moved this old
                     // request's ordinal authority to the winning side. No caller may claim another
                     // member of its bill family after such a handoff.
-                    hasIdentity = owner.TryGetResetData(id, out SelnorenData latestOld);
+                    hasIdentity = owner.TryGetResetData(id, out SwipData latestOld);
                     if (hasIdentity && (latestOld?.order?.Id != old?.order?.Id) && (batch == null || latestOld != null))
                         throw new OperationCanceledException("Новая попытка SelnoRen отменена. Можно продолжить работу с чеком без SelnoRen.");
                     else if (hasIdentity && (batch == null || latestOld != null))
@@ -1238,7 +1238,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
                 // bill that is still before payment.
                 if (!inheritedParent.HasValue && (reason != "waiter-unlink" || authorized != null) && (!hasIdentity || !BeforePayment(native, old)))
                     return false;
-                var descendants = new List<(SelnorenData Data, string Server, OrdinaryCheckinReentry.CapturedEpoch Epoch)>();
+                var descendants = new List<(SwipData Data, string Server, OrdinaryCheckinReentry.CapturedEpoch Epoch)>();
                 // The committing bill is handled before related descendants.
                 if (related)
                 {
@@ -1283,18 +1283,18 @@ namespace Brarovo.Front.Api.SyleLor.Host
                 // the live object is used.
                 try { old = old == null ? null : CheckinRebindJournal.Copy(old); } catch { /* keep live evidence */ }
                 if (old != null && priorEvidence != null)
-                    old.previous_calculations = (old.previous_calculations ?? new List<SelnorenData>())
+                    old.previous_calculations = (old.previous_calculations ?? new List<SwipData>())
                         .Concat(priorEvidence)
                         .GroupBy(x => (x.orderId, x.order?.Id, x.calculation_retired_rebind_generation,
                             x.calculation_reset_epoch)).Select(x => x.First().CalculationEvidence()).ToList();
                 if (old != null && replacement != null && replacement.orderId == id && replacement.order?.Id != old.order?.Id)
                 {
-                    old.previous_calculations = (old.previous_calculations ?? new List<SelnorenData>()).ToList();
+                    old.previous_calculations = (old.previous_calculations ?? new List<SwipData>()).ToList();
                     old.previous_calculations.Add(replacement.CalculationEvidence());
                 }
                 if (old != null && batch != null)
                 {
-                    old.previous_calculations = (old.previous_calculations ?? new List<SelnorenData>()).ToList();
+                    old.previous_calculations = (old.previous_calculations ?? new List<SwipData>()).ToList();
                     foreach (var evidence in new[] { batch.Part.Old, batch.Part.Next }.Where(x => x != null))
                         if (evidence.order.Id != old.order?.Id && !old.previous_calculations.Any(x => x.order?.Id == evidence.order.Id))
                             old.previous_calculations.Add(evidence.CalculationEvidence());
@@ -1312,8 +1312,8 @@ namespace Brarovo.Front.Api.SyleLor.Host
                 }
                 // Every visible server order of this bill's evidence is revoked with the receipt.
                 var revoked = new HashSet<string>(StringComparer.Ordinal);
-                foreach (var entry in old == null ? Enumerable.Empty<SelnorenData>() :
-                    (old.previous_calculations ?? new List<SelnorenData>()).Concat(new[] { old }))
+                foreach (var entry in old == null ? Enumerable.Empty<SwipData>() :
+                    (old.previous_calculations ?? new List<SwipData>()).Concat(new[] { old }))
                     if (!string.IsNullOrEmpty(entry.order?.Id))
                         revoked.Add(entry.order.Id);
                 // Publish the terminal epoch before emitting any public replica event.
@@ -1392,7 +1392,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
         /// Looks up the guest by client id, then the replacement's client, then phone, then an
         /// exact card match on the wallet id. Failures are only logged.
         /// </summary>
-        private static void DetachGuest(ListStorage<SelnorenData> owner, Receipt receipt, IOperationService operations, SelnorenData replacement)
+        private static void DetachGuest(ListStorage<SwipData> owner, Receipt receipt, IOperationService operations, SwipData replacement)
         {
             try
             {

@@ -33,7 +33,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
                 !Guid.TryParse(attempt.MerchantOrderId, out Guid merchantScope) ||
                 merchantScope == Guid.Empty ||
                 response.OrderStatus != global::SmartWallet.OrderStatus.OrderCreate ||
-                response.paid != 0 || response.selnorenDiscount != 0 ||
+                response.paid != 0 || response.swipDiscount != 0 ||
                 response.closeAmount != 0 || response.merchantDiscount != 0 ||
                 response.merchantPoints != 0 || response.Total != response.TotalOriginal ||
                 Hash(response) != attempt.RequestHash)
@@ -42,14 +42,14 @@ namespace Brarovo.Front.Api.SyleLor.Host
             using (OrderExecutionContext context = OrderExecutionContext.Open(id))
             {
                 if (context == null) return Reject(id, "busy");
-                SelnorenData current = SyleLor.Storage.GetData(id);
+                SwipData current = SyleLor.Storage.GetData(id);
                 // Existing local data may be reused only if it belongs to this order and came from
                 // the waiter positional flow, not from a replica, check-in or QR path.
                 if (current != null && (Foreign(current) || current.orderId != id ||
                     !current.waiter_positional_origin))
                     return Reject(id, "foreign-origin");
                 Guid? expectedParent = null;
-                SelnorenData parent = null;
+                SwipData parent = null;
                 if (!string.IsNullOrEmpty(response.parentOrderRef))
                 {
                     if (!Guid.TryParse(response.parentOrderRef, out Guid parsed) ||
@@ -97,7 +97,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
                     return Reject(id, "native-pos-changed");
                 // The basket is rebuilt from the till order as it is now. Its hash must equal the
                 // one sent, so items changed after the request block recovery.
-                global::SmartWallet.Order current_body = SmartWalletClient.CreateSelnorenOrderModel(
+                global::SmartWallet.Order current_body = SmartWalletClient.CreateSwipOrderModel(
                     id, native.Cashier, true, expectedParent, false);
                 if (current_body == null ||
                     current_body.parentOrderRef != response.parentOrderRef ||
@@ -139,7 +139,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
                 // overwritten.
                 if (!ReferenceEquals(current, SyleLor.Storage.GetData(id)))
                     return Reject(id, "storage-changed");
-                SelnorenData data = current ?? new SelnorenData { orderId = id, waiter_positional_origin = true };
+                SwipData data = current ?? new SwipData { orderId = id, waiter_positional_origin = true };
                 data.order = response;
                 data.pos = attempt.Pos;
                 data.posOrder = true;
@@ -166,13 +166,13 @@ namespace Brarovo.Front.Api.SyleLor.Host
             }
         }
 
-        private static bool Foreign(SelnorenData data) => data.remote_replica || data.anonimous ||
+        private static bool Foreign(SwipData data) => data.remote_replica || data.anonimous ||
             data.checkin_modifier_quantity || data.single_checkin_positional ||
             data.single_checkin_discount_pending || data.single_checkin_binding_invalid ||
             data.prebill_root.HasValue || data.wallet_qr_sdk_pending ||
             !string.IsNullOrEmpty(data.wallet_qr_prebill_order_id);
 
-        private static bool EmptyPlaceholder(SelnorenData data) => data.status ==
+        private static bool EmptyPlaceholder(SwipData data) => data.status ==
             OrderStatusEnum.ORDER_CREATED && !data.waiter_positional_created &&
             !data.financial_operation_pending && !data.close_outcome_unknown &&
             !data.loyalty_outcome_unknown && !data.identity_binding_pending &&

@@ -139,7 +139,7 @@ namespace Brarovo.Front.Api.SyleLor.Reliability
             var record=current=records[0];
             // SelnorenWallet refunds and reverses are never resolved by status reads and stay
             // blocked.
-            if(record.Api==ApiFamily.SelnorenWallet&&record.Kind!=OperationKind.Close&&record.Kind!=OperationKind.Cancel){log(DiagnosticStage.Blocked,DiagnosticReason.UnsupportedOperation,null,null);return false;}
+            if(record.Api==ApiFamily.SwipWallet&&record.Kind!=OperationKind.Close&&record.Kind!=OperationKind.Cancel){log(DiagnosticStage.Blocked,DiagnosticReason.UnsupportedOperation,null,null);return false;}
             OperationReply reply;var clock=Stopwatch.StartNew();
             try{reply=readStatus(record.RestoreIntent());}
             catch(Exception ex){record.FailureType=SafeDiagnostics.FailureOf(ex);record.HttpStatus=null;log(DiagnosticStage.Failed,DealerDiagnostics.Cause(ex),(ex as TransportFailureException)?.HttpStatus,(ex as TransportFailureException)?.Phase);Trace("unknown",record,clock.ElapsedMilliseconds);return false;}

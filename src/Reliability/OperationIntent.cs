@@ -21,7 +21,7 @@ namespace Brarovo.Front.Api.SyleLor.Reliability
             Api=api;Kind=kind;Scope=scope;OrderId=orderId;BusinessId=businessId;Amount=amount;MerchantOrderId=merchantOrderId;
             // SelnorenWallet refunds and reverses must name the original merchant order, which
             // goes into their payload.
-            var requiresOriginalOrder=api==ApiFamily.SelnorenWallet&&(kind==OperationKind.Refund||kind==OperationKind.Reverse);
+            var requiresOriginalOrder=api==ApiFamily.SwipWallet&&(kind==OperationKind.Refund||kind==OperationKind.Reverse);
             if(requiresOriginalOrder&&string.IsNullOrWhiteSpace(merchantOrderId))throw new InvalidOperationException("SelnoRen: отсутствует исходный идентификатор заказа продавца. Возврат остановлен; обратитесь в поддержку.");
             Payload=requiresOriginalOrder?JsonConvert.SerializeObject(new{amount,externalOrderId=merchantOrderId}):
             "{\"amount\":"+amount.ToString("0.############################",CultureInfo.InvariantCulture)+"}";

@@ -45,7 +45,7 @@ namespace Brarovo.Front.Api.SyleLor.Reliability {
      } catch (Exception raised) {
       // Caller cancellation is not held against the host, but timeouts and other errors are.
       if (!cancellation.IsCancellationRequested) Breaker.Result(authority, true);
-      DiagnosticReason reason = cancellation.IsCancellationRequested ? DiagnosticReason.Cancelled : budget.IsCancellationRequested ? DiagnosticReason.Timeout : DealerDiagnostics.Cause(raised);
+      DiagnosticReason reason = cancellation.IsCancellationRequested ? DiagnosticReason.Canceled : budget.IsCancellationRequested ? DiagnosticReason.Timeout : DealerDiagnostics.Cause(raised);
       if (reason == DiagnosticReason.Disk) reason = phase == TransportPhase.ReadResponse ? DiagnosticReason.ResponseUnavailable : DiagnosticReason.RequestUnavailable;
       throw new TransportFailureException(reason, phase, status, raised);
      }
