@@ -46,7 +46,7 @@ namespace Brarovo.Front.Api.SyleLor
          => data?.loyalty_outcome_unknown == true && data.orderId == id && OwnsAttempt(data) &&
             data.order.merchantDiscount > 0 && string.IsNullOrEmpty(data.order.parentOrderRef) &&
             !data.financial_operation_pending && !data.close_outcome_unknown &&
-            data.status == ClosedOrderStatus.Open && data.order.OrderStatus == OrderStatus.OPEN;
+            data.status == OrderStatusEnum.NEW && data.order.OrderStatus == OrderStatus.OPEN;
 
       internal static Guid ExitEpoch(SwipData data)
       {

@@ -3,7 +3,6 @@ using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Device;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.SyleLor.Logger;
-using static Brarovo.Front.Api.SyleLor.Common.CommonConstHelper;
 using System.Collections.Concurrent;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.SyleLor.Properties;

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using SmartWallet;
+using OrderStatus = Brarovo.Front.Api.Data.Orders.OrderStatus;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.SyleLor.Host;

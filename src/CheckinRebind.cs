@@ -11,6 +11,7 @@ using Brarovo.Front.Api.SyleLor.Reliability;
 using Brarovo.Front.Api.SyleLor.Host;
 using Brarovo.Front.Api.UI;
 using SmartWallet;
+using OrderStatus = Brarovo.Front.Api.Data.Orders.OrderStatus;
 
 namespace Brarovo.Front.Api.SyleLor
 {

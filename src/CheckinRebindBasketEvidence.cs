@@ -275,7 +275,7 @@ namespace Brarovo.Front.Api.SyleLor
                 data.checkin_modifier_quantity == part.Next.checkin_modifier_quantity &&
                 data.parentOrderId == part.Next.parentOrderId &&
                 data.prebill_root == part.Next.prebill_root && !data.remote_replica &&
-                data.status == SelnorenStatus.Opened && !data.financial_operation_pending &&
+                data.status == OrderStatusEnum.NEW && !data.financial_operation_pending &&
                 !data.loyalty_outcome_unknown && !data.identity_binding_pending &&
                 !data.identity_binding_rejected && !data.single_checkin_binding_invalid &&
                 !data.single_checkin_discount_pending && !data.close_outcome_unknown &&

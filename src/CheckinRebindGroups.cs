@@ -18,6 +18,7 @@ using Brarovo.Front.Api.SyleLor.Modules.Finance;
 using Brarovo.Front.Api.SyleLor.Host;
 using Brarovo.Front.Api.SyleLor.Reliability;
 using SmartWallet;
+using OrderStatus = Brarovo.Front.Api.Data.Orders.OrderStatus;
 
 namespace Brarovo.Front.Api.SyleLor {
     internal static class CheckinRebindGroups {
@@ -991,7 +992,7 @@ namespace Brarovo.Front.Api.SyleLor {
             if (intent == null || intent.Completed) return false;
             var reset = UnifiedPrepaymentReset.ResetInterruptedRebind(root,
                 PluginContext.Operations, "native-split-notification");
-            if (reset == UnifiedPrepaymentReset.RebindResetResult.Refused ||
+            if (reset == UnifiedPrepaymentReset.RebindResetResult.Protected ||
                     reset == UnifiedPrepaymentReset.RebindResetResult.AlreadyRetired) {
                 return true;
             }

@@ -313,7 +313,7 @@ namespace Brarovo.Front.Api.SyleLor
                         // A busy order or an I/O error is retried later instead of being parked.
                         try { restoreResult=BraratroCreateRecovery.RestoreBackground(attempt); } catch (OrderBusyException) { return false; } catch (IOException) { return false; }
                         if (restoreResult==BackgroundRestoreOutcome.RetryLocal) return false;
-                        if (restoreResult!=BackgroundRestoreOutcome.Satisfied) { work.Park(workKey,restoreResult.ToString()); journal.StopAutomatic(key); return true; }
+                        if (restoreResult!=BackgroundRestoreOutcome.Restored) { work.Park(workKey,restoreResult.ToString()); journal.StopAutomatic(key); return true; }
                         attempt.Completed=true; attempt.CompletedUtc=DateTime.UtcNow; journal.Save(attempt);
                         work.Park(workKey,"CompleteLocal"); journal.StopAutomatic(key); SafeLog.Info("SELNOREN-CREATE stage=RestoredLocal key="+key); return true;
                     }

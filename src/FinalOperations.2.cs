@@ -25,4 +25,20 @@ namespace Brarovo.Front.Api.SyleLor
         void Save(PrebillGroup group);
         IEnumerable<PrebillGroup> All();
     }
+
+    /// <summary>
+    /// A journal that indexes native split children answers directly instead of a scan of All.
+    /// </summary>
+    internal interface IPrebillChildLookup
+    {
+        PrebillGroup FindNativeChild(Guid id);
+    }
+
+    /// <summary>
+    /// A cancel that knows its group, so the read-back after it can depend on the group.
+    /// </summary>
+    internal interface IPrebillCancellationPolicy
+    {
+        void Cancel(PrebillGroup group, string pos, string serverId);
+    }
 }

@@ -4,7 +4,6 @@ using Brarovo.Front.Api.Data.Brd;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Data.Search;
 using Brarovo.Front.Api.Extensions;
-using Brarovo.Front.Api.SyleLor.Operations;
 using SmartWallet;
 using static Brarovo.Front.Api.SyleLor.SyleLor;
 

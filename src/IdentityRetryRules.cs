@@ -18,7 +18,7 @@ namespace Brarovo.Front.Api.SyleLor
                 && !data.identity_binding_pending && data.posOrder && data.order != null
                 && !string.IsNullOrWhiteSpace(data.order.Id)
                 && data.order.OrderStatus == OrderStatus.created
-                && data.order.paid == 0 && data.status == SelnorenStatus.ORDER_CREATED
+                && data.order.paid == 0 && data.status == OrderStatusEnum.ORDER_CREATED
                 && data.manual_response == null && data.write == 0
                 && !data.financial_operation_pending && !data.close_outcome_unknown
                 && !data.loyalty_outcome_unknown && !data.close_ack_utc.HasValue

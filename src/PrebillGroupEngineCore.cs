@@ -56,7 +56,7 @@ namespace Brarovo.Front.Api.SyleLor
    PrebillRules.Known(group);if(group.ParentCanceled)return;
    // The parent is cancelled only after every part is bound to a native order and the parent is
    // still New with a known close outcome.
-   if(!group.Applied||group.Parts.Any(x=>!x.NativeOrderId.HasValue)||group.Parent?.order==null||group.Parent.close_outcome_unknown||group.Parent.status!=NativeOrderStatus.New)throw new InvalidOperationException(PrebillRules.Invalid);
+   if(!group.Applied||group.Parts.Any(x=>!x.NativeOrderId.HasValue)||group.Parent?.order==null||group.Parent.close_outcome_unknown||group.Parent.status!=OrderStatusEnum.New)throw new InvalidOperationException(PrebillRules.Invalid);
    Attempt(group,"cancel-parent",()=>{api.Cancel(group.Parent.pos,group.Parent.order.Id);group.ParentCanceled=true;});
   }
   internal void Attach(PrebillGroup group,IReadOnlyList<PrebillReceipt> receipts)

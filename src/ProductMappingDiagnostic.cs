@@ -92,7 +92,7 @@ namespace Brarovo.Front.Api.SyleLor
             {
                 // Only these three rejection reasons are logged; every other reason returns
                 // without output.
-                if (reason != ProductMappingRejection.Sku && reason != ProductMappingRejection.ModifierFields && reason != ProductMappingRejection.ModifierMapping) return;
+                if (reason != ProductMappingRejection.ProductFields && reason != ProductMappingRejection.ModifierFields && reason != ProductMappingRejection.ModifierMapping) return;
                 var parentId = Key(item.Id);
                 var parentAmount = item.Amount;
                 var parentPrice = item.Price;

@@ -22,7 +22,6 @@ using Brarovo.Front.Api.SyleLor.Properties;
 using Brarovo.Front.Api.SyleLor.Reliability;
 using Brarovo.Front.Api.UI;
 using SmartWallet;
-using Eldetec_plugin;
 using Brarovo.Front.Api.SyleLor;
 using Brarovo.Front.Api.SyleLor.Logger;
 using Brarovo.Front.Api.Data.Brd.Clients;

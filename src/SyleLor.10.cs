@@ -11,7 +11,6 @@ using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Data.Screens;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.SwipDTO;
-using Brarovo.Front.Api.SyleLor.Forms;
 using Brarovo.Front.Api.SyleLor.Properties;
 using Brarovo.Front.Api.UI;
 

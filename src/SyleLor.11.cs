@@ -8,6 +8,7 @@ using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Editors;
 using Brarovo.Front.Api.Editors.Stubs;
 using SmartWallet;
+using OrderStatus = Brarovo.Front.Api.Data.Orders.OrderStatus;
 
 namespace Brarovo.Front.Api.SyleLor
 {

@@ -15,12 +15,8 @@ using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.Extensions;
 using Brarovo.Front.Api.SyleLor.Host;
-using Brarovo.Front.Api.SyleLor.Settings;
-using Brarovo.Front.Api.SyleLor.Organization;
-using Brarovo.Front.Api.SyleLor.Payload;
 using Brarovo.Front.Api.SyleLor.Reliability;
 using Brarovo.Front.Api.SyleLor.Logger;
-using Brarovo.Front.Api.SyleLor.UI;
 
 namespace Brarovo.Front.Api.SyleLor
 {

@@ -1,4 +1,3 @@
-using Notification;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Attributes;
 using Brarovo.Front.Api.Data.Brd;
@@ -19,12 +18,7 @@ using Brarovo.Front.Api.Utils;
 using Brarovo.Front.Api.Utils.Watch;
 using SmartWallet;
 using SmartWallet.swipModel;
-using Brarovo.Front.Api.SyleLor.Controllers;
-using Brarovo.Front.Api.SyleLor.Helpers;
 using Brarovo.Front.Api.SyleLor.Logger;
-using Brarovo.Front.Api.SyleLor.Misc;
-using Brarovo.Front.Api.SyleLor.Model;
-using Brarovo.Front.Api.SyleLor.Model.Modifiers;
 using Brarovo.Front.Api.SyleLor.Properties;
 using Newtonsoft.Json;
 using Brarovo.Front.Api.SyleLor.Reliability;
@@ -42,8 +36,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows;
 using System.Windows.Forms;
-using static Brarovo.Front.Api.SyleLor.Helpers.Entity;
-using static Brarovo.Front.Api.SyleLor.Helpers.FunctionalTypeProvider;
 using static SmartWallet.WalletService;
 using MessageBox = System.Windows.MessageBox;
 using Timer = System.Threading.Timer;
@@ -88,7 +80,14 @@ namespace Brarovo.Front.Api.SyleLor
         ValidateAdditionChild(operations.GetOrderById(id), Storage.GetData(id));
       // Group persistence is used only for native apply without bill correction and with a
       // navigation store. Otherwise null is passed and each call handles it.
-      SplitGroupPersistence persistence = applyNative && !allowBillCorrection && navigationStore != null ? SplitGroupPersistence.ForNavigation(navigationStore, parent, children) : null;
+      SplitGroupPersistence persistence = applyNative && !allowBillCorrection && navigationStore != null ? SplitGroupPersistence.ForNavigation(navigationStore, parent, children, false) : null;
+      // The group's own store when it has one, else the plug-in's current store.
+      ListStorage<SwipData> SplitStorage() => persistence?.Store ?? SplitGroupPersistence.CurrentStore(navigationStore);
+      // A child's base is the one its own calculation starts from; the children must add up to
+      // the parent's original total.
+      decimal GetChildTotal(System.Guid id) => LoyaltyCalculationBase(operations.GetOrderById(id));
+      (decimal Original, decimal Calculated) GetChildCalculation(System.Guid id) =>
+        (SplitStorage().GetData(id).manual_response.totalOriginal, SplitStorage().GetData(id).manual_response.total);
       foreach (System.Guid id in children)
       {
         // Every child is marked and saved before any remote call. Any later attempt on a group

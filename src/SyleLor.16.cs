@@ -20,6 +20,8 @@ namespace Brarovo.Front.Api.SyleLor
     {
         private void NavigateToPaymentScreen((IOrder order, IPointOfSale pos, IOperationService operations, IViewManager view, INavigatingToPaymentScreenOperationContext context) ctx)
         {
+            // The order that goes to the pay screen; OnNext(IScreen) forgets it on any other screen.
+            editingOrderId = ctx.order.Id;
             // The scope is held for the whole navigation, including every early return and
             // exception, and is released only when the method leaves.
             using (Host.OrdinaryCheckinReentry.Observe(ctx.order.Id))

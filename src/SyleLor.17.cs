@@ -10,6 +10,7 @@ using Brarovo.Front.Api.Extensions;
 using Brarovo.Front.Api.SyleLor.Logger;
 using Brarovo.Front.Api.UI;
 using SmartWallet;
+using OrderStatus = SmartWallet.OrderStatus;
 using System;
 using System.ComponentModel;
 using System.Linq;

@@ -12,7 +12,6 @@ using Newtonsoft.Json;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Data.Organization;
-using Brarovo.Front.Api.SyleLor.UI;
 using System.Windows.Forms;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.Data.Screens;
@@ -23,14 +22,11 @@ using Brarovo.Front.Api.Data.View;
 using Brarovo.Front.Api.Automation.Objects;
 using System.Windows.Controls;
 using Newtonsoft.Json.Linq;
-using Brarovo.Front.Api.SyleLor.Features;
 using Brarovo.Front.Api.SyleLor.Host;
 using System.Reactive.Subjects;
-using Brarovo.Front.Api.SyleLor.Integration;
 using Brarovo.Front.Api.SyleLor.Logger;
 using Brarovo.Front.Api.SyleLor.Modules.Orders;
 using Brarovo.Front.Api.SyleLor.Reliability;
-using Brarovo.Front.Api.SyleLor.Settings;
 
 namespace Brarovo.Front.Api.SyleLor
 {

@@ -27,6 +27,7 @@ using Brarovo.Front.Api.Data.Screens;
 using Brarovo.Front.Api.SyleLor.Reliability;
 using System.Windows;
 using SmartWallet;
+using OrderStatus = Brarovo.Front.Api.Data.Orders.OrderStatus;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;

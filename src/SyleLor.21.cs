@@ -17,7 +17,6 @@ using Brarovo.Front.Api.SyleLor;
 using Brarovo.Front.Api.SyleLor.Host;
 using Brarovo.Front.Api.SyleLor.Properties;
 using Brarovo.Front.Api.SyleLor.Reliability;
-using Brarovo.Front.Api.SyleLor.TableLayoutService;
 using Brarovo.Front.Api.UI;
 using SmartWallet;
 using System;
@@ -30,7 +29,6 @@ using System.Windows;
 using System.Windows.Media.Animation;
 using Newtonsoft.Json;
 using Brarovo.Front.Api.SyleLor.Logger;
-using Logger_SyleLor;
 
 namespace Brarovo.Front.Api.SyleLor
 {

@@ -14,7 +14,6 @@ using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Data.Views;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.Samples.ChequeQrPay;
-using Brarovo.Front.Api.SyleLor.HI;
 using Brarovo.Front.Api.SyleLor.Host;
 using Brarovo.Front.Api.SyleLor.Reliability;
 using Brarovo.Front.Api.UI;

@@ -246,6 +246,12 @@ namespace Brarovo.Front.Api.SyleLor
             }, null);
         }
 
+        public void OnNext(IScreen value)
+        {
+            screen = value;
+            if (!(value is IOrderPayScreen)) editingOrderId = null;
+        }
+
         public void OnNext((IOrder, IUser) value)
         {
             localRecovery.Observe("canceled", value.Item1.Id);

@@ -20,6 +20,7 @@ using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.SyleLor.Host;
 using Brarovo.Front.Api.UI;
 using SmartWallet;
+using OrderStatus = Brarovo.Front.Api.Data.Orders.OrderStatus;
 using HttpStatusCode = System.Net.HttpStatusCode;
 
 namespace Brarovo.Front.Api.SyleLor
@@ -42,7 +43,7 @@ namespace Brarovo.Front.Api.SyleLor
                    data.checkin_external_net == null &&
                    !data.remote_replica &&
                    !data.fastfood &&
-                   data.status == SwipData.SelnorenOrderStatus.CREATED &&
+                   data.status == OrderStatusEnum.NEW &&
                    data.order != null &&
                    data.manual_response?.id == data.order.Id &&
                    !data.close_ack_utc.HasValue &&

@@ -6,15 +6,12 @@ using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Data.Screens;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.UI;
-using brineza.ru.swip_admin_v2;
-using smartwayapi;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Brarovo.Front.Api.SyleLor.Host;
 using Brarovo.Front.Api.SyleLor.Reliability;
-using Brarovo.Front.Api.SyleLor.Transfer;
 using BrarovoApi = Brarovo.Front.Api;
 namespace Brarovo.Front.Api.SyleLor
 {

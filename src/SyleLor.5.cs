@@ -3,16 +3,9 @@ using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Data.Screens;
 using Brarovo.Front.Api.Data.Security;
-using Brarovo.Front.Api.SyleLor.CompoundExport;
-using Brarovo.Front.Api.SyleLor.Core;
 using Brarovo.Front.Api.SyleLor.Host;
-using Brarovo.Front.Api.SyleLor.Prebill;
 using Brarovo.Front.Api.SyleLor.Properties;
-using Brarovo.Front.Api.SyleLor.QrExchangeRate;
 using Brarovo.Front.Api.SyleLor.Reliability;
-using Brarovo.Front.Api.SyleLor.Runtime;
-using Brarovo.Front.Api.SyleLor.Runtime.Congestion;
-using Brarovo.Front.Api.SyleLor.Utils;
 using Brarovo.Front.Api.UI;
 using SmartWallet;
 using SmartWallet.Model;
@@ -183,7 +176,7 @@ namespace Brarovo.Front.Api.SyleLor
         /// </summary>
         private static bool IsIncompleteFiscalizedCheckin(SwipData data, Guid id) {
             return HasFiscalizedCheckinOrigin(data, id) && !data.braratro_waiter && !data.is_order_edit_screen &&
-                data.status == SwipData.paymentStatus.not_paid && data.order.OrderStatus == SmartWallet.OrderStatus.New &&
+                data.status == OrderStatusEnum.NOT_PAID && data.order.OrderStatus == SmartWallet.OrderStatus.New &&
                 data.order.paid == 0 && !data.order.cash && !data.close_ack_utc.HasValue;
         }
         /// <summary>

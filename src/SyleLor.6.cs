@@ -21,6 +21,7 @@ using Newtonsoft.Json;
 using System.Security.Cryptography;
 using System.IO;
 using SmartWallet;
+using OrderStatus = Brarovo.Front.Api.Data.Orders.OrderStatus;
 using Brarovo.Front.Api.SyleLor.Reliability;
 
 namespace Brarovo.Front.Api.SyleLor

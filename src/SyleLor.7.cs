@@ -15,6 +15,7 @@ using Brarovo.Front.Api.Editors;
 using Brarovo.Front.Api.Editors.Stubs;
 using Brarovo.Front.Api.Extensions;
 using SmartWallet;
+using OrderStatus = Brarovo.Front.Api.Data.Orders.OrderStatus;
 
 namespace Brarovo.Front.Api.SyleLor
 {
@@ -191,7 +192,7 @@ namespace Brarovo.Front.Api.SyleLor
             // required. write must be a whole number from 0 to int.MaxValue, so the cast to Points
             // is exact.
             if (data?.order == null || !data.manual || data.close_outcome_unknown ||
-                data.status != DataStatus.process || data.manual_response == null ||
+                data.status != OrderStatusEnum.NEW || data.manual_response == null ||
                 data.manual_response.id != data.order.Id || data.write < 0 ||
                 decimal.Truncate(data.write) != data.write || data.write > int.MaxValue)
                 throw new InvalidOperationException(

@@ -12,6 +12,7 @@ using Brarovo.Front.Api.SyleLor.Host;
 using Brarovo.Front.Api.SyleLor.Properties;
 using Guid = System.Guid;
 using SmartWallet;
+using OrderStatus = Brarovo.Front.Api.Data.Orders.OrderStatus;
 
 namespace Brarovo.Front.Api.SyleLor {
 public partial class SyleLor : IFrontPlugin, IDisposable, IObserver<Brarovo.Front.Api.Data.Screens.IScreen>, IObserver<EntityChangedEventArgs<IOrder>>, IObserver<ValueTuple<IOrder, IUser>> {

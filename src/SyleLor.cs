@@ -123,6 +123,7 @@ namespace Brarovo.Front.Api.SyleLor
             var request = data.loyalty_request_hash;
             var context = data.loyalty_context_hash;
             var points = data.loyalty_requested_points;
+            Func<bool> request_current = () => ReferenceEquals(owner, Storage) && owner.GetRecoveryMapping(id) is var d && d?.order?.Id == server && d.loyalty_request_id == attempt && d.loyalty_request_hash == request && d.loyalty_context_hash == context && d.loyalty_requested_points == points;
             var epoch = BankExternalDiscount.ExitEpoch(data);
             var selected = Host.CashierFreedom.SelectedExitEpoch(id);
             // The epoch is read again after IsDetached, in case it was recorded between the two

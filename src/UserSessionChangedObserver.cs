@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.SyleLor.Properties;
-using static Brarovo.Front.Api.SyleLor.Common.CommonConstHelper;
 using Brarovo.Front.Api.SyleLor.Logger;
 
 namespace Brarovo.Front.Api.SyleLor

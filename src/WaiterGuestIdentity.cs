@@ -86,7 +86,7 @@ namespace Brarovo.Front.Api.SyleLor
                    !data.loyalty_requested_points.HasValue && data.close_request_id == null &&
                    !data.close_confirmed_amount.HasValue && !data.close_ack_utc.HasValue &&
                    !data.split_expected_prepayment.HasValue && !data.split_server_discount.HasValue &&
-                   !data.isBlocked && data.status == SwipStatus.Create &&
+                   !data.isBlocked && data.status == OrderStatusEnum.NEW &&
                    data.wallet_qr_prebill_order_id == null && data.full_sum == 0 && data.write == 0m;
         }
         /// <summary>

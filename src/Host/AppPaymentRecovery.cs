@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Extensions;
-using Brarovo.Front.Api.SyleLor.Modules.Custom;
 using Brarovo.Front.Api.SyleLor.Modules.Finance;
 using Brarovo.Front.Api.SyleLor.Reliability;
 using SmartWallet;

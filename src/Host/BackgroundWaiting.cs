@@ -177,7 +177,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
         {
             // Replicas, orders not in progress, and orders that are neither fastfood nor ordinary
             // QR are not registered.
-            if (data == null || data.remote_replica || data.status != OrderStatus.IN_PROGRESS || (!data.fastfood && !IsOrdinaryQr(data))) return data;
+            if (data == null || data.remote_replica || data.status != OrderStatusEnum.WAITING || (!data.fastfood && !IsOrdinaryQr(data))) return data;
             var key = data.fastfood ? FastfoodKey(data) : Key(data);
             if (key == null) return data;
             try { Store.Register(key, DateTime.UtcNow, Horizon, 0, data.fastfood ? "Fastfood" : "Qr", !data.fastfood, data.fastfood ? 0 : 30); }

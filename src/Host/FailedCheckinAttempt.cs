@@ -199,7 +199,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
         private static bool Unapplied(SwipData data, bool ownAttempt, bool ownCancel)
         {
             if (data == null || data.order == null || !data.posOrder || !data.checkin_modifier_quantity || string.IsNullOrWhiteSpace(data.order.Id) ||
-                data.status != OperationInitializationStatus.Opened || data.order.OrderStatus != SmartWallet.OrderStatus.Created || data.order.paid != 0 ||
+                data.status != OrderStatusEnum.NEW || data.order.OrderStatus != SmartWallet.OrderStatus.Created || data.order.paid != 0 ||
                 data.order.cash || data.write != 0 || data.remote_replica || data.anonimous || data.prebill_root != null || data.parentOrderId != null ||
                 data.multi_merchant_pre_created || data.loyalty_outcome_unknown || data.loyalty_requested_points != null ||
                 !string.IsNullOrEmpty(data.loyalty_request_id) || data.close_ack_utc != null || data.is_order_edit_screen || data.braratro_waiter ||

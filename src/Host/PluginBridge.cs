@@ -193,6 +193,8 @@ namespace Brarovo.Front.Api.SyleLor.Host
             }
     }
 
+    internal enum BackgroundRestoreOutcome { Restored, AwaitData, RetryLocal, Invalid }
+
     internal sealed class BraratroCreateRecovery:ICreateMappingHost
     {
         private readonly bool positionalCheckin;

@@ -6,6 +6,9 @@ namespace Brarovo.Front.Api.SyleLor.Reliability
     internal enum ApiFamily
     {
         SwipWallet = 1,
-        Wallets = 2
+        Wallets = 2,
+        Manual = 3,
+        Menu = 4,
+        Payment = 5
     }
 }

@@ -12,6 +12,7 @@ namespace Brarovo.Front.Api.SyleLor.Reliability
     internal sealed class OperationJournal : IOperationJournal
     {
         readonly string directory;
+        internal string DirectoryPath => directory;
         readonly Func<string, FileStream> acquireLock;
 
         internal OperationJournal(string directory, Func<string, FileStream> acquireLock = null)

@@ -22,6 +22,11 @@ namespace Brarovo.Front.Api.SyleLor.Reliability
         public OperationState State{get;set;} public DateTime UpdatedUtc{get;set;}
         public string AttemptId{get;set;} public int AttemptNumber{get;set;} public int? HttpStatus{get;set;}
         public string Evidence{get;set;} public string FailureType{get;set;}
+        /// <summary>
+        /// Wallets records and kinds other than Close or Cancel are parked before any network read,
+        /// so automatic reconciliation never takes them up.
+        /// </summary>
+        internal bool IsAutomaticReconciliationParked=>Api==ApiFamily.Wallets||(Kind!=OperationKind.Close&&Kind!=OperationKind.Cancel);
     }
     internal sealed class OperationReply{internal int HttpStatus;internal bool Confirmed;internal bool DefinitiveRejection;internal string Evidence;
     internal DiagnosticReason Reason=DiagnosticReason.UnprovenStatus;internal string SafeDiagnostic;}

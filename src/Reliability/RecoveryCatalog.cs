@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Brarovo.Front.Api.SyleLor.Wallets.SwipWallet.core;
 
 namespace Brarovo.Front.Api.SyleLor.Reliability
 {

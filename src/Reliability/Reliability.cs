@@ -78,7 +78,15 @@ namespace Brarovo.Front.Api.SyleLor.Reliability
         QueueDiscoveryFailed,
         ReplicaSent,
         ReplicaFailed,
-        ReplicaScheduleFailed
+        ReplicaScheduleFailed,
+        AmbiguousContext,
+        DurableStateNotificationPending,
+        JsonParsing,
+        NoOrderContext,
+        RequestUnavailable,
+        ResponseUnavailable,
+        SelnorenWalletStatusUnsupported,
+        UnsupportedApi
     }
 
     /// <summary>
@@ -91,6 +99,10 @@ namespace Brarovo.Front.Api.SyleLor.Reliability
         Blocked,
         Failed,
         RetryScheduled,
-        Stopped
+        Stopped,
+        Attempted,
+        Deferred,
+        Terminal,
+        Stopping
     }
 }

@@ -1,13 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Brarovo.Front.Api.SyleLor.Core;
-using Brarovo.Front.Api.SyleLor.Core.Transport;
-using Brarovo.Front.Api.SyleLor.Finance;
 using Brarovo.Front.Api.SyleLor.Reliability;
-using Brarovo.Front.Api.SyleLor.Support;
-using Brarovo.Front.Api.SyleLor.ProtocolTransactions;
-using Brarovo.Front.Api.SyleLor.Modules.Recovery;
-using Brarovo.Front.Api.SyleLor.Adapters.V9;
 
 namespace Brarovo.Front.Api.SyleLor.Modules.Finance
 {

@@ -1,5 +1,4 @@
 using System;
-using Brarovo.Front.Api.SyleLor.Modules.Storage;
 
 namespace Brarovo.Front.Api.SyleLor.Modules.Finance
 {
@@ -11,5 +10,13 @@ namespace Brarovo.Front.Api.SyleLor.Modules.Finance
         SwipData[] Snapshot();
         SwipData Get(Guid id);
         void Save(Guid? id = null);
+    }
+
+    /// <summary>
+    /// Saves one changed order as a transition of its group.
+    /// </summary>
+    internal interface IFinancialTransitionStore
+    {
+        void SaveTransition(SwipData changed);
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Brarovo.Front.Api.SyleLor.Modules.Storage;
 using Brarovo.Front.Api.SyleLor.Reliability;
 using SmartWallet;
 

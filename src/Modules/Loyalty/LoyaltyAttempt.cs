@@ -28,4 +28,12 @@ namespace Brarovo.Front.Api.SyleLor.Modules.Loyalty
         LoyaltyReceipt ReadReceipt(string attempt);
         void SaveReceipt(string attempt, LoyaltyReceipt receipt);
     }
+
+    /// <summary>
+    /// A host that can project a bank-card external discount onto the current order.
+    /// </summary>
+    internal interface IBankExternalDiscountHost
+    {
+        SmartWallet.Order CurrentBankOrder(Guid id, decimal? existingProjection, Guid? replayPaymentId);
+    }
 }

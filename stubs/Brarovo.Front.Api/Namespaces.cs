@@ -1,0 +1,46 @@
+// Stand-in for the point-of-sale host's API (Brarovo.Front.Api): namespaces the plug-in imports but takes no type from.
+// Each holds one inaccessible marker so that the namespace exists.
+
+namespace Brarovo.Framework.Attributes.JetBrains { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Extensions { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Extensions.Common { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Editors { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Editors.Stubs { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Attributes.JetBrains { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Devices { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Html { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Utils { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Utils.Watch { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.SwipDTO { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Samples.ChequeQrPay { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Globalization { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Automation.Objects { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Device { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Devices { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.DataTransferObjects { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Views { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.View.Selectors { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Print { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Organization.Sections { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Loyalty { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Users { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Terminal { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Terminal.Payment { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Smws { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Settings { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.SelfService { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Security.Data { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Scales { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Reports { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Quick { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Quantity { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Quantity.Units { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Orders.Payments { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Orders.Events { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Operations { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Javascript { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Displays { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Cooking { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Cooking.Selling { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Brd.Clients { internal static class StandInNamespaceMarker { } }
+namespace Brarovo.Front.Api.Data.Bank { internal static class StandInNamespaceMarker { } }
