@@ -123,7 +123,7 @@ namespace Brarovo.Front.Api.SyleLor
                 if (child == null)
                 {
                     child = new SwipData { orderId = id };
-                    Storage.AddData(child, sync: true);
+                    Storage.AddData(child, true);
                 }
                 child.split_preparation_pending = true;
                 Storage.SaveAndSync(id);

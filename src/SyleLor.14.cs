@@ -211,6 +211,8 @@ namespace Brarovo.Front.Api.SyleLor
                         PluginContext.Operations.AddButtonToOrderEditScreen("Swip Check-in", SwipCheckinButton)
                     );
 
+                    Host.CashierFreedom.RegisterButtons(subscriptions, PluginContext.Operations);
+
                     subscriptions.Push(
                         PluginContext.Notifications.CafeSessionClosing.Subscribe(
                             a =>

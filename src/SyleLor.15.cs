@@ -389,7 +389,7 @@ namespace Brarovo.Front.Api.SyleLor
 			}
 		}
 
-		public static bool SetDiscount(decimal discount_sum, IOrder order, IOperationService os, List<ValueTuple<Guid, decimal>> itemsIdWithSum)
+		public static bool SetDiscount(decimal discount_sum, IOrder order, IOperationService os, List<ValueTuple<Guid, decimal>> itemsIdWithSum = null)
 		{
 			SafeLog.Info("Discounts: " + JsonConvert.SerializeObject(order.AppliedDiscounts, new JsonSerializerSettings
 			{

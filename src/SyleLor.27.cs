@@ -418,27 +418,17 @@ namespace Brarovo.Front.Api.SyleLor
             }
         }
 
-        private SwipData CheckinAndApplyDiscount(HttpListenerResponse response, Guid orderId, string phone, string wallet_id, bool throw_exception = false)
+        private SwipData CheckinAndApplyDiscount(HttpListenerResponse response, Guid orderId, string phone, string wallet_id, bool throw_exception = false, IOperationService os = null, bool checkinModifierQuantity = false, bool positional = false)
         {
-            var order = PluginContext.Operations.GetOrderById(orderId);
+            os = os ?? PluginContext.Operations;
+            var order = os.GetOrderById(orderId);
             PluginContext.Log.Info("Order status: " + order.Status.ToString());
-            ClearDiscount(PluginContext.Operations, order);
-            CheckinClient("POST", response, JsonConvert.SerializeObject(new { Value = phone ?? wallet_id }), orderId, false);
+            ClearDiscount(os, order);
+            // A re-check-in keeps the positional waiter mode of the session it replaces.
+            if (positional) EnsureWaiterPositionalOrigin(orderId);
+            CheckinClient("POST", response, JsonConvert.SerializeObject(new { Value = phone ?? wallet_id }), orderId, false, os, checkinModifierQuantity);
             var storageData = Storage.GetData(orderId);
-            PluginContext.Log.Info("Total original: " + storageData.manual_response?.totalOriginal);
-            PluginContext.Log.Info("Total: " + storageData.manual_response?.total);
-            var discount = (storageData.manual_response?.totalOriginal - storageData.manual_response?.total).GetValueOrDefault();
-            if (discount > 0)
-            {
-                PluginContext.Log.Info("Try to set discount");
-                if (!SetDiscount(discount, PluginContext.Operations.GetOrderById(orderId), PluginContext.Operations, null))
-                {
-                    if (throw_exception)
-                    {
-                        throw new EntityAlreadyInUseException();
-                    }
-                }
-            }
+            SetDiscount(orderId, throw_exception, os, storageData);
             return storageData;
         }
     }

@@ -281,7 +281,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
 			DirectoryPath, id.ToString("N") + ".json");
 
 		private static Receipt Read(Guid id) => ValidateReceipt(
-			AtomicJsonFile.Read<Receipt>(PathFor(id), required: false), id);
+			AtomicJsonFile.Read<Receipt>(PathFor(id), false), id);
 
 		private static Receipt ValidateReceipt(Receipt r, Guid id)
 		{
@@ -447,7 +447,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
 					Path.Combine(owner.DataDirectory,
 						"ordinary-checkin-reentry-v1",
 						id.ToString("N") + ".json"),
-					required: false);
+					false);
 				// A fresh, unpublished receipt. The prior server and the given server join the
 				// revoked list. For example, prior ["a"] with ServerId "b" and server "c" gives
 				// ["a","b","c"].
@@ -641,7 +641,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
 			// false.
 			foreach (var file in Directory.EnumerateFiles(directory, "*.json"))
 			{
-				var receipt = AtomicJsonFile.Read<Receipt>(file, required: false);
+				var receipt = AtomicJsonFile.Read<Receipt>(file, false);
 				if (receipt == null || receipt.Schema != 1 ||
 					receipt.RevokedServers == null) throw new InvalidOperationException(IntegrityMessage);
 				if (receipt.RevokedServers.Contains(server)) return true;

@@ -69,8 +69,14 @@ namespace Brarovo.Front.Api.StandIn
         }
 
         // ---- Registration: no licence here, ever.
-        private static LicenseRestrictionException NoLicence(string what) =>
-            new LicenseRestrictionException(what + ": the plug-in's licence module is not licensed on this host.");
+        /// <summary>Registrations the plug-in asked for and the host refused.</summary>
+        public List<string> Refused { get; } = new List<string>();
+
+        private LicenseRestrictionException NoLicence(string what)
+        {
+            Refused.Add(what);
+            return new LicenseRestrictionException(what + ": the plug-in's licence module is not licensed on this host.");
+        }
 
         public IDisposable RegisterPaymentSystem(IPaymentProcessor paymentProcessor, bool canProcessPaymentsAsync = false) => throw NoLicence(nameof(RegisterPaymentSystem));
         public IDisposable RegisterChequeTaskProcessor(IChequeTaskProcessor processor) => throw NoLicence(nameof(RegisterChequeTaskProcessor));
