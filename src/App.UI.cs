@@ -98,26 +98,26 @@ namespace Brarovo.Front.Api.SyleLor
             }
             catch (CheckinRebindGuard.NativeOnlyExit exit)
             {
-                // localBeforeResult is unassigned on this path, so the guard's current state from
-                // the exception is passed instead.
+                // The guard's current order from the exception is passed; the later exits read the
+                // current order afresh.
                 ValidateNativeExitQuote(order, exit.Current, operationPayments); return;
             }
             catch (CheckinRebindGuard.EntryException ex) { throw new OperationCanceledException(ex.Message); }
-            // This is observed only when the operation carries payments. Pending state is enforced
-            // without waiting on the remote side.
+            // This is observed only when the operation carries payments. The cheque settles the
+            // native sale, so the amount is checked and the sale fenced.
             var recoveredResult = operationPayments != null && operationPayments.Count > 0
                 ? ObserveRecoveredSplitPayment(
                     order.Id, PluginContext.Operations,
                     operationPayments, order,
-                    enforcePending: true,
-                    allowRemoteWait: false,
-                    localGuardEntered: false)
+                    nativeSettlement: true,
+                    afterFiscal: false,
+                    retainUnresolvedClose: false)
                 : RecoveredSplitPayment.NotApplicable;
             // The native-only outcomes here and at the detach check validate the quote and allow
             // the cheque without the later checks.
             if (recoveredResult == RecoveredSplitPayment.NativeOnly)
             {
-                ValidateNativeExitQuote(order, localBeforeResult, operationPayments); return;
+                ValidateNativeExitQuote(order, PluginContext.Operations.TryGetOrderById(order.Id), operationPayments); return;
             }
             if (recoveredResult == RecoveredSplitPayment.AmountChanged)
                 throw new OperationCanceledException("Сумма изменилась. Требуется повторное подтверждение оплаты.");
@@ -125,7 +125,7 @@ namespace Brarovo.Front.Api.SyleLor
                 throw new OperationCanceledException("SelnoRen: перепривязка покупателя не завершена. Откройте SelnoRen Check-in для проверки состояния; до подтверждения результата не оплачивайте заказ.");
             if (Host.CheckinPrepaymentDetach.IsDetached(order.Id))
             {
-                ValidateNativeExitQuote(order, localBeforeResult, operationPayments); return;
+                ValidateNativeExitQuote(order, PluginContext.Operations.TryGetOrderById(order.Id), operationPayments); return;
             }
             try
             {

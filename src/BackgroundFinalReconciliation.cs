@@ -243,7 +243,7 @@ namespace Brarovo.Front.Api.SyleLor
             !data.loyalty_requested_points.HasValue || CheckinPrepaymentDetach.IsDetached(data.orderId))
             return true;
          string key = Key(data); var work = Work;
-         work.Register(key, Clock(), TimeSpan.FromSeconds(30), 3, "Local");
+         work.Register(key, Clock(), TimeSpan.FromSeconds(30), 3, "Local", false);
          // When no reservation is granted, the result reports only whether the work has stopped.
          if (!work.TryReserve(key, Clock, out var reservation)) return work.IsStopped(key);
          using (reservation)

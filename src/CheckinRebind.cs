@@ -213,7 +213,14 @@ namespace Brarovo.Front.Api.SyleLor
                 "swip - выберите формат", formats);
             if (format < 0 || format >= formats.Count)
                 throw new PaymentActionCancelledException();
-            var phone = formats[format] == "Телефон";
+            return Read(view, formats[format] == "Телефон");
+        }
+        /// <summary>
+        /// The input dialog for one format already chosen: a phone when phone is true, otherwise a
+        /// wallet id.
+        /// </summary>
+        internal static (string? Wallet, string? Phone) Read(IViewManager view, bool phone)
+        {
             var result = view.ShowExtendedInputDialog(phone ? "Введите телефон" : "Введите Wallet Id",
                 "", phone ? new ExtendedInputDialogSettings {
                     EnablePhone = true, EnableCardSlider = true,

@@ -31,7 +31,7 @@ namespace Brarovo.Front.Api.SyleLor
             persistence?.RequireParentCancellation(id, amount);
             (persistence == null ? Service : new FinancialOperationsService(
                 BraratroFinancialModule.Create(persistence))).CloseWallets(
-                pos, id, amount, prebillCancelReadbackEligible);
+                pos, id, amount);
         }
 
         internal static string ValidateWalletsCloseEvidence(string pos, string id, decimal amount) =>

@@ -11,6 +11,7 @@ using Brarovo.Front.Api.Extensions;
 using Brarovo.Front.Api.SyleLor;
 using Brarovo.Front.Api.UI;
 using SmartWallet;
+using static Brarovo.Front.Api.SyleLor.SyleLor;
 
 namespace Brarovo.Front.Api.SyleLor
 {

@@ -180,12 +180,12 @@ namespace Brarovo.Front.Api.SyleLor
                     // storageData is null, so the prompt always appears then.
                     if (string.IsNullOrWhiteSpace(storageData?.wallet_id) && availableAuthTypes[selectedAuthIndex] == "Wallet")
                     {
-                        walletId = GetWalletIdFromUser(viewManager);
+                        walletId = CheckinRebindIdentity.Read(viewManager, false).Wallet;
                     }
 
                     if (string.IsNullOrWhiteSpace(storageData?.phone) && availableAuthTypes[selectedAuthIndex] == "Телефон")
                     {
-                        phone = GetPhoneFromUser(viewManager);
+                        phone = CheckinRebindIdentity.Read(viewManager, true).Phone;
                     }
 
                     // If the cashier enters neither a wallet id nor a phone, the check-in is
@@ -234,13 +234,13 @@ namespace Brarovo.Front.Api.SyleLor
                     if (string.IsNullOrWhiteSpace(phone) && availableAuthTypes[selectedAuthIndex] == "Телефон")
                     {
                         _logger.SignedInfo($"Repeat request for phone number, because it's empty. Order '{storageData.orderId}' with parent '{storageData.parentOrderId}'", braratroOrder, "CheckinWallet");
-                        phone = GetPhoneFromUser(viewManager);
+                        phone = CheckinRebindIdentity.Read(viewManager, true).Phone;
                     }
 
                     if (string.IsNullOrWhiteSpace(walletId) && availableAuthTypes[selectedAuthIndex] == "Wallet")
                     {
                         _logger.SignedInfo($"Repeat request for wallet ID, because it's empty. Order '{storageData.orderId}' with parent '{storageData.parentOrderId}'", braratroOrder, "CheckinWallet");
-                        walletId = GetWalletIdFromUser(viewManager);
+                        walletId = CheckinRebindIdentity.Read(viewManager, false).Wallet;
                     }
 
                     if (attemptPhase != null) attemptPhase("BeforeBind");

@@ -246,11 +246,11 @@ namespace Brarovo.Front.Api.SyleLor
 
                                 if (string.IsNullOrWhiteSpace(storageData?.wallet_id) && availableSwipAuthTypes[swipAuthTypeIndex] == "Wallet")
                                 {
-                                    walletId = GetWalletIdFromUser(viewManager);
+                                    walletId = CheckinRebindIdentity.Read(viewManager, false).Wallet;
                                 }
                                 if (string.IsNullOrWhiteSpace(storageData?.phone) && availableSwipAuthTypes[swipAuthTypeIndex] == "Телефон")
                                 {
-                                    phone = GetPhoneFromUser(viewManager);
+                                    phone = CheckinRebindIdentity.Read(viewManager, true).Phone;
                                 }
 
                                 storageData = FillChildOrdersData(orderId, braratroOrder, posName, ref message, walletId, phone);
@@ -268,12 +268,12 @@ namespace Brarovo.Front.Api.SyleLor
                                 if (string.IsNullOrWhiteSpace(phone) && availableSwipAuthTypes[swipAuthTypeIndex] == "Телефон")
                                 {
                                     _logger.SignedInfo($"Repeat request for phone number, because it's empty. Order '{storageData.orderId}' with parent '{storageData.parentOrderId}'", braratroOrder, "CollectData");
-                                    phone = GetPhoneFromUser(viewManager);
+                                    phone = CheckinRebindIdentity.Read(viewManager, true).Phone;
                                 }
                                 if (string.IsNullOrWhiteSpace(walletId) && availableSwipAuthTypes[swipAuthTypeIndex] == "Wallet")
                                 {
                                     _logger.SignedInfo($"Repeat request for wallet ID, because it's empty. Order '{storageData.orderId}' with parent '{storageData.parentOrderId}'", braratroOrder, "CollectData");
-                                    walletId = GetWalletIdFromUser(viewManager);
+                                    walletId = CheckinRebindIdentity.Read(viewManager, false).Wallet;
                                 }
                                 var resp = SmartWalletClient.BindCustomer(storageData.order.Id, walletId, phone, posName, storageData.parentOrderId, out message);
                                 if (!string.IsNullOrEmpty(message))
@@ -644,7 +644,7 @@ namespace Brarovo.Front.Api.SyleLor
                         if (childOrder != null && (childOrder.Status == Brarovo.Front.Api.Data.Orders.OrderStatus.New || childOrder.Status == Brarovo.Front.Api.Data.Orders.OrderStatus.Bill))
                         {
                             _logger.SignedInfo($"Create child swip order from parent order '{parrentOrderId}'", childOrder, "CheckForSplittedOrderAndCreate");
-                            if (SmartWalletClient.CreateOrder(order, cashier, out message, out paid, out shortCode, multiPreCreated: true, parentOrderId: parrentOrderId) == null)
+                            if (SmartWalletClient.CreateOrder(order, cashier, out message, out paid, out shortCode, posOrder: true, parentOrderId: parrentOrderId) == null)
                             {
                                 return false;
                             }
@@ -664,7 +664,7 @@ namespace Brarovo.Front.Api.SyleLor
             }
             else
             {
-                if (SmartWalletClient.CreateOrder(orderId, cashier, out message, out paid, out shortCode, multiPreCreated: true) == null)
+                if (SmartWalletClient.CreateOrder(orderId, cashier, out message, out paid, out shortCode, posOrder: true) == null)
                 {
                     return false;
                 }

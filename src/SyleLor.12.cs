@@ -103,7 +103,7 @@ namespace Brarovo.Front.Api.SyleLor
             try
             {
                 CompleteNativeSplitLoyalty(parentId, ids, null, data.split_parent_snapshot,
-                    operations, synchronizeParent: false, applyDiscounts: true, navigationStore: store);
+                    operations, allowBillCorrection: false, applyNative: true, navigationStore: store);
             }
             catch (SplitBillCorrectionRequiredException) when (!ordinaryExit)
             { throw new OperationCanceledException("SWiP: скидки не были подготовлены до пречека. Нужна сверка поддержки; повторный вход не исправит этот заказ."); }
@@ -188,7 +188,7 @@ namespace Brarovo.Front.Api.SyleLor
                     try { CheckinPrepaymentRules.EnsureCalculation(operations.GetOrderById(id), context); }
                     catch (CheckinPrepaymentCalculationException)
                     {
-                        CheckinPrepaymentDetach.Exit(id, operations, ownerOrLease: null, fallbackToOperational: false);
+                        CheckinPrepaymentDetach.Exit(id, operations, null, promptAfterExit: false);
                         throw;
                     }
                 }
@@ -399,7 +399,7 @@ namespace Brarovo.Front.Api.SyleLor
                     else
                     {
                         CompleteNativeSplitLoyalty(parentId, children, user, parent,
-                            PluginContext.Operations, synchronizeParent: true, applyDiscounts: parent.checkin_split_basket?.Parts == null, navigationStore: null);
+                            PluginContext.Operations, allowBillCorrection: true, applyNative: parent.checkin_split_basket?.Parts == null, navigationStore: null);
                     }
                 }
                 catch (OperationCanceledException) when (CheckinPrepaymentDetach.IsDetached(parentId)

@@ -152,7 +152,7 @@ namespace Brarovo.Front.Api.SyleLor
 					PluginContext.Operations.GetOrderById(order.Id);
 				EnsureLoyaltyEntryAllowed(
 					checkinSnapshot,
-					splitEffectPublished: true);
+					explicitCheckin: true);
 				// The initial create may be retried only with no prepaid boundary, no stored SWiP
 				// data, the client's permission, and no point change from cancelling the prebill.
 				bool recoverBeforeSwip =
@@ -208,12 +208,12 @@ namespace Brarovo.Front.Api.SyleLor
 						orderId, cashier, ctx.Item3, order, ref settages, pointOfSaleName, ref print_info,
 						ref error14, ref shippingMethodName, ref isOrganization,
 						ref status, out string checkinResult,
-						undoBeforeCheckin: phase =>
+						attemptPhase: phase =>
 						{
 							prepaidInputBoundary?.Note(phase);
 							attempt?.Note(phase);
 						},
-						allowCreateRetry: recoverBeforeSwip);
+						initialCheckin: recoverBeforeSwip);
 					// This result ends the flow without a withdrawal.
 					if (checkinResult == "Приложение")
 					{
@@ -237,7 +237,7 @@ namespace Brarovo.Front.Api.SyleLor
 						orderId, ctx.Item3, order, ref settages, pointOfSaleName,
 						out error14, settages.wallet_id, settages.phone,
 						status, ref error15, ref status2, true,
-						undoBeforeCheckin: phase =>
+						attemptPhase: phase =>
 						{
 							prepaidInputBoundary?.Note(phase);
 							attempt?.Note(phase);
@@ -304,7 +304,7 @@ namespace Brarovo.Front.Api.SyleLor
 						Storage.SaveAndSync(orderId);
 						RememberAdditionBasket(
 							PluginContext.Operations.GetOrderById(orderId),
-							missingAllowed: true);
+							seed: true);
 						UnifiedPrepaymentReset.CommitFresh();
 						attempt?.Complete();
 					}
@@ -320,7 +320,7 @@ namespace Brarovo.Front.Api.SyleLor
 					ctx.Item1.Id,
 					ctx.Item2,
 					null,
-					zeroBuyerAlreadyVoided: false);
+					promptAfterExit: false);
 				ctx.Item3.ShowErrorPopup(
 					UiErrors.ToRussian(ex.Message));
 			}
@@ -340,7 +340,7 @@ namespace Brarovo.Front.Api.SyleLor
 				{
 					attempt?.Fail(
 						ctx.Item3,
-						markPreviousHandled: true);
+						cashierCancelled: true);
 				}
 				catch (Exception ex2)
 				{
@@ -371,7 +371,7 @@ namespace Brarovo.Front.Api.SyleLor
 				{
 					attempt?.Fail(
 						ctx.Item3,
-						markPreviousHandled: false);
+						cashierCancelled: false);
 				}
 				catch (Exception ex2)
 				{

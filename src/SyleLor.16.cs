@@ -53,7 +53,7 @@ namespace Brarovo.Front.Api.SyleLor
                     // recovery. A detached order skips all loyalty calculation.
                     var detachedWasSplitPart = Host.CashierFreedom.SplitPartCarriesSwip(ctx.order.Id, ctx.operations);
                     Host.CheckinPrepaymentDetach.Recover(ctx.order.Id, ctx.operations);
-                    Host.CashierFreedom.CleanupDetachedSplitPart(ctx.order.Id, ctx.operations, freshCaller: true, wasSplitPart: detachedWasSplitPart);
+                    Host.CashierFreedom.CleanupDetachedSplitPart(ctx.order.Id, ctx.operations, notify: true, hadSwip: detachedWasSplitPart);
                     return;
                 }
 
@@ -284,7 +284,7 @@ namespace Brarovo.Front.Api.SyleLor
                         {
 
                             // В момент добавления заказа ставим скидку, далее по событию её удаляем или применяем
-                            SelnorenPaymentProcessor.SetType(Discount, ctx.order.Id, result.discountCalcResult?.discount ?? 0, result.discountCalcResult?.discount ?? 0, result.discountCalcResult?.discount ?? 0, ctx.operations, recalculatePayments: false);
+                            SelnorenPaymentProcessor.SetType(Discount, ctx.order.Id, result.discountCalcResult?.discount ?? 0, result.discountCalcResult?.discount ?? 0, result.discountCalcResult?.discount ?? 0, ctx.operations);
                             Storage.AddData(Host.BackgroundWaiting.RegisterCreated(new SwipData { orderId = ctx.order.Id, order = swipOrderForCalculation, fastfood = ctx.order.IsFastFoodOrder, anonimous = true, status = OrderStatusEnum.NEW, pos = ctx.pos?.Name, multi_merchant_pre_created = false, posOrder = false }), true);
                         }
 
@@ -327,7 +327,7 @@ namespace Brarovo.Front.Api.SyleLor
                     {
                         // Добавляем тип оплаты,если есть скидка
                         _logger.SignedInfo($"SwipOrder {selfData.Id}. Add payment type '{procDiscount.Name}' with sum {selfData.swipDiscount}", ctx.order, "NavigateToPaymentScreen");
-                        SelnorenPaymentProcessor.SetType(Discount, ctx.order.Id, selfData.swipDiscount, selfData.swipDiscount, selfData.swipDiscount, ctx.operations, recalculatePayments: false);
+                        SelnorenPaymentProcessor.SetType(Discount, ctx.order.Id, selfData.swipDiscount, selfData.swipDiscount, selfData.swipDiscount, ctx.operations);
                     }
                     else
                     {
@@ -340,7 +340,7 @@ namespace Brarovo.Front.Api.SyleLor
                             if (swsd > 0)
                             {
                                 _logger.SignedInfo($"SwipOrder {selfData.Id}. Add payment type '{procDiscount.Name}' with sum {swsd}", ctx.order, "NavigateToPaymentScreen");
-                                SelnorenPaymentProcessor.SetType(Discount, ctx.order.Id, swsd.Value, swsd.Value, swsd.Value, ctx.operations, recalculatePayments: false);
+                                SelnorenPaymentProcessor.SetType(Discount, ctx.order.Id, swsd.Value, swsd.Value, swsd.Value, ctx.operations);
                             }
                         }
                     }
@@ -351,7 +351,7 @@ namespace Brarovo.Front.Api.SyleLor
                     // This error is shown but not rethrown, so navigation to the payment screen
                     // continues after the popup. The prepayment state is exited first without
                     // asking the cashier about the bill.
-                    Host.CheckinPrepaymentDetach.Exit(ctx.order.Id, ctx.operations, promptLeavingBill: false);
+                    Host.CheckinPrepaymentDetach.Exit(ctx.order.Id, ctx.operations, null, promptAfterExit: false);
                     ctx.view.ShowErrorPopup(UiErrors.ToRussian(requestError.Message), null);
                 }
                 catch (CheckinRebindGuard.EntryException)
@@ -374,7 +374,7 @@ namespace Brarovo.Front.Api.SyleLor
                     // The reset is tried before anything else. When it succeeds,
                     // EntryException(true) sends the outer handler straight to its
                     // popup-and-cancel path.
-                    if (Host.UnifiedPrepaymentReset.Reset(ctx.order.Id, ctx.operations, "payment-entry", visible:true, replacement:recreateReturned))
+                    if (Host.UnifiedPrepaymentReset.Reset(ctx.order.Id, ctx.operations, "payment-entry", replacement:recreateReturned))
                     {
                         throw new CheckinRebindGuard.EntryException(true);
                     }
@@ -409,7 +409,7 @@ namespace Brarovo.Front.Api.SyleLor
                 }
                 catch
                 {
-                    if (Host.UnifiedPrepaymentReset.Reset(ctx.order.Id, ctx.operations, "payment-entry", visible:true, replacement:recreateReturned))
+                    if (Host.UnifiedPrepaymentReset.Reset(ctx.order.Id, ctx.operations, "payment-entry", replacement:recreateReturned))
                     {
                         ctx.view?.ShowErrorPopup(Host.UnifiedPrepaymentReset.Notice(ctx.order.Id), null);
                         throw new System.OperationCanceledException("Не удалось рассчитать SWiP. Нажмите Check-in ещё раз или продолжите без SWiP");

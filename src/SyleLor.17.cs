@@ -39,7 +39,7 @@ namespace Brarovo.Front.Api.SyleLor
                     // PrepareAdditionAtPayment, at the EnsureReady call below.
                     var orderReady = CheckinRebindGuard.BeforeNativeEntry(tuple.order.Id, "before-payment");
                     var recoveredPayment = ObserveRecoveredSplitPayment(tuple.order.Id, tuple.operationManager,
-                        null, tuple.order, ignoreRevision: true);
+                        null, tuple.order, nativeSettlement: true);
                     if (recoveredPayment == RecoveredSplitPayment.NativeOnly) return;
                     if (recoveredPayment == RecoveredSplitPayment.AmountChanged)
                     {
@@ -68,7 +68,7 @@ namespace Brarovo.Front.Api.SyleLor
                             // After the exit, only a NativeOnly observation lets payment go on.
                             // Any other result falls through to the cancellation below.
                             if (ObserveRecoveredSplitPayment(tuple.order.Id, tuple.operationManager,
-                                    null, changed, ignoreRevision: true) == RecoveredSplitPayment.NativeOnly)
+                                    null, changed, nativeSettlement: true) == RecoveredSplitPayment.NativeOnly)
                                 return;
                         }
                         throw new OperationCanceledException(
@@ -90,7 +90,7 @@ namespace Brarovo.Front.Api.SyleLor
                         {
                             boundInCurrentRun = true;
                             RecoverTwoPosCheckinExitAtEntry(tuple.order, tuple.operationManager,
-                                tuple.viewManager, offerFallback: true);
+                                tuple.viewManager, payment: true);
                             return;
                         }
                         RecoverDetachedAdditionAtPayment(tuple.order.Id, tuple.operationManager,
@@ -104,7 +104,7 @@ namespace Brarovo.Front.Api.SyleLor
 
                     Host.WalletTable.WalletQrAutoClose.EnsurePaymentAllowed(tuple.order);
                     // A VerifiedSibling recovery skips split handling and split preparation, and
-                    // passes rebindIntent to ValidateWaiterPayment.
+                    // passes verifiedRestoredSibling to ValidateWaiterPayment.
                     if (recoveredPayment != RecoveredSplitPayment.VerifiedSibling &&
                         EnsureSplitAtPayment(tuple.order, tuple.operationManager, tuple.viewManager,
                             ref boundInCurrentRun)) return;
@@ -131,7 +131,7 @@ namespace Brarovo.Front.Api.SyleLor
                     ValidateSingleCheckinDiscount(tuple.operationManager.GetOrderById(tuple.order.Id),
                         "before-payment");
                     ValidateWaiterPayment(tuple.operationManager.GetOrderById(tuple.order.Id),
-                        false, null, rebindIntent: rebindIntentStable);
+                        false, null, verifiedRestoredSibling: rebindIntentStable);
                     /// Проверяем внешние скидки
                     var order = tuple.order;
                     // Other discount types block payment only when their sum is above 1, when
@@ -392,6 +392,16 @@ namespace Brarovo.Front.Api.SyleLor
                     catch { }
                 }
             }
+        }
+
+        /// <summary>
+        /// The close step of the stream wait, as the legacy loop does it: the service order is
+        /// closed for the amount the wallet reported paid. True once the close has gone through.
+        /// </summary>
+        private static bool IsNativeSettled(Guid orderId)
+        {
+            var data = Storage.GetData(orderId);
+            return FinalOperations.Close(GetSwipClientByPos(data.pos), data.order.Id, data.order.paid);
         }
 
         private void CheckLegacyPaymentBeforeProceedOrderPayment(WaitWindow waitWindow, SwipData order,

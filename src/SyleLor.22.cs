@@ -291,7 +291,7 @@ namespace Brarovo.Front.Api.SyleLor
                 WaiterPaymentRules.EnsureCovered(data.manual_response.total, coveredBonus);
                 return;
             }
-            decimal appliedDiscount = order.PaymentDiscounts.Where(x => ((IEntity)x.Discount.DiscountType).Id == ((IEntity)PluginContext.Operations.GetDiscountTypeByComment(new ContextualPluginVariables(PluginContext, PluginSettings.Current).LOYALTY_DISCOUNT_COMMENT)).Id).Sum(x => x.DiscountSum);
+            decimal appliedDiscount = order.PaymentDiscounts.Where(x => ((IEntity)x.Discount.DiscountType).Id == ((IEntity)DiscountType).Id).Sum(x => x.DiscountSum);
             decimal realizedTotal = data.manual_response.total;
             decimal realizedDiscount = RealizedTotal(order);
             if (data.close_ack_utc.HasValue || data.status == OrderStatusEnum.PAID)

@@ -132,7 +132,7 @@ namespace Brarovo.Front.Api.SyleLor
                 if (!vectorMatched && (order.Status != OrderStatus.New || order.IsFiscalizedBeforePayment))
                     throw new InvalidOperationException("SWiP: состав заказа или суммы не совпадают с расчётом лояльности. Оплата остановлена; обратитесь в поддержку.");
 
-                decimal pluginTotal = vector.Sum(x => x.balance);
+                decimal pluginTotal = vector.Sum(x => x.discount);
                 // A positive plugin total can only be written as a flexible-sum discount applied
                 // to selected positions.
                 if (pluginTotal > 0m && (DiscountType?.CanApplySelectively != true || !DiscountType.DiscountByFlexibleSum))
@@ -159,7 +159,7 @@ namespace Brarovo.Front.Api.SyleLor
                         if (pluginTotal > 0m)
                         {
                             session.AddFlexibleSumDiscount(pluginTotal, DiscountType, order);
-                            session.ChangeSelectiveDiscount(vector.Where(x => x.balance > 0m).ToArray(), order, DiscountType);
+                            session.ChangeSelectiveDiscount(vector.Where(x => x.discount > 0m).ToArray(), order, DiscountType);
                         }
                     }
                     Host.CheckinPrepaymentDetach.EnsureActive(data);

@@ -581,6 +581,18 @@ namespace Brarovo.Front.Api.SyleLor
 			return new ValueTuple<decimal, int, int>(order.ResultSum, order.AppliedDiscounts.Count((IAppliedDiscountItem d) => IsSwipPaymentType(d.PaymentType)), order.Payments.Count((IPaymentItem p) => IsCashPayment(p)));
 		}
 
+		private static (decimal total, decimal discount, decimal bonus) FinancialState(IOrder order)
+		{
+			// Result sum, the SWiP discount on the order and the bonus paid.
+			return (order.ResultSum, order.AppliedDiscounts.Where((IAppliedDiscountItem d) => d.Discount?.DiscountType?.Id == DiscountType?.Id).Sum((IAppliedDiscountItem d) => d.DiscountSum), order.Payments.Where((IPaymentItem p) => p.Type?.Id == Bonus?.Id).Sum((IPaymentItem p) => p.Sum));
+		}
+
+		private static (decimal sum, decimal total, decimal used) Totals(IOrder order)
+		{
+			// Result sum, all discounts on the order and all payments made on it.
+			return (order.ResultSum, order.AppliedDiscounts.Sum((IAppliedDiscountItem d) => d.DiscountSum), order.Payments.Sum((IPaymentItem p) => p.Sum));
+		}
+
 		private static Guid? MapCooking(Guid? cooking, Dictionary<Guid, Guid> map)
 		{
 			if (!cooking.HasValue || !map.TryGetValue(cooking.Value, out var value))

@@ -70,7 +70,7 @@ namespace Brarovo.Front.Api.SyleLor
             {
                 if (item is IOrderProductItem plain)
                 {
-                    foreach (var purchase in PurchasesForProduct(plain, includeAdjustments: true, forceKitchen: false, allowedCookingPlaceTypes: null))
+                    foreach (var purchase in PurchasesForProduct(plain, checkinModifierQuantity: true, bankModifierQuantity: false, bankQuantitySelected: null))
                     {
                         if (purchase.Id == plain.Id.ToString())
                         {
@@ -195,6 +195,25 @@ namespace Brarovo.Front.Api.SyleLor
                 try { SafeLog.Info("SELNOREN-SPLIT-ADDITION stage=capture reason=unavailable requestSent=false"); } catch { }
             }
         }
+        private static bool PrepareAdditionSplit(SwipData data, Guid[] children)
+        {
+            var snapshot = data.checkin_split_basket;
+            // Only a valid addition basket that is not split yet is divided, and only into two
+            // children. Each part holds its child's rows, and together they must hold exactly the
+            // current rows; otherwise the split is handled as an ordinary one.
+            if (!AdditionParent(data) || snapshot == null || !snapshot.Valid || !snapshot.Addition || snapshot.Parts != null || children.Length != 2)
+            {
+                return false;
+            }
+            var parts = children.ToDictionary(id => id, id => AdditionRows(PluginContext.Operations.GetOrderById(id)));
+            if (!AdditionSame(snapshot.Current, parts.Values.SelectMany(x => x)))
+            {
+                return false;
+            }
+            snapshot.Parts = parts;
+            Storage.SaveAndSync(data.orderId);
+            return true;
+        }
         private static decimal SplitExpectedTotal(SwipData parent)
         {
             var snapshot = parent.checkin_split_basket;
@@ -296,7 +315,7 @@ namespace Brarovo.Front.Api.SyleLor
                 if (pending != null && !snapshot.PreparationFailed && !SplitWorkers.ContainsKey(parent.orderId) && snapshot.Parts.Keys.All(child => Storage.GetData(child)?.split_calculation_ready == true))
                 {
                     PrepareNativeSplitForPayment(pending.orderId, operations, true, false);
-                    EnsureSplitPreparationReady(id, enforceInsufficiency: false);
+                    EnsureSplitPreparationReady(id, ordinaryExit: false);
                     prepared = true;
                 }
             }

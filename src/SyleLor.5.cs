@@ -185,8 +185,8 @@ namespace Brarovo.Front.Api.SyleLor
         /// </summary>
         private static bool HasNoFiscalizedCheckinProjection(IOrder order) =>
             order.AppliedDiscounts.All(x => x?.Discount?.DiscountType != null && x.Discount.DiscountType.Name != Settings.Default.discount_type) &&
-            order.Payments.All(x => human(x?.Type)) &&
-            order.PaymentDiscounts.All(x => x?.Discount != null && (x.Discount.DiscountPaymentItem == null || human(x.Discount.DiscountPaymentItem.Type)));
+            order.Payments.All(x => IsOrdinaryNativeTender(x?.Type)) &&
+            order.PaymentDiscounts.All(x => x?.Discount != null && (x.Discount.DiscountPaymentItem == null || IsOrdinaryNativeTender(x.Discount.DiscountPaymentItem.Type)));
         private static void FiscalizedCheckinNotice(IViewManager view, string message) {
             try { if (view != null) view.ShowOkPopup("SWiP", message, null); } catch {}
         }

@@ -190,7 +190,7 @@ namespace Brarovo.Front.Api.SyleLor
 
         private static IDisposable EnterPrebillForPreparation(IOrder order)
         {
-            return EnterPrebillCore(order.Id, legacyTry: false, freshScope: () => CaptureTwoPosCheckinPrebill(order, persist: false) != null, discoverOrphans: true, allowMissingHint: false);
+            return EnterPrebillCore(order.Id, legacyTry: false, freshScope: () => CaptureTwoPosCheckinPrebill(order, financial: false) != null, discoverOrphans: true, allowMissingHint: false);
         }
 
         private static IDisposable EnterPrebillForStorno(Guid id)

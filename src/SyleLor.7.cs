@@ -270,8 +270,8 @@ namespace Brarovo.Front.Api.SyleLor
             var actual = selnoren[0].DiscountSumByOrderItemId;
             // The match runs both ways. An item missing from the order's map counts as 0, so zero
             // entries in the vector match absent items.
-            return actual.All(x => vector.Any(v => v.itemId == x.Key && v.discount == x.Value)) &&
-                vector.All(x => (actual.TryGetValue(x.itemId, out var a) ? a : 0) == x.discount);
+            return actual.All(x => vector.Any(v => v.id == x.Key && v.discount == x.Value)) &&
+                vector.All(x => (actual.TryGetValue(x.id, out var a) ? a : 0) == x.discount);
         }
 
         private static void WritePrebillDiscounts(IEditSession edit, IOrder order,

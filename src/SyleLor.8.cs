@@ -308,6 +308,21 @@ namespace Brarovo.Front.Api.SyleLor
             throw Invalid(stage + "-unavailable");
             }
         }
+        private static PrebillValidationException Invalid(string code) => new PrebillValidationException(code);
+        /// <summary>
+        /// A payment with a non-empty id and a real tender type.
+        /// </summary>
+        private static bool IsIdentifiedPayment(Brarovo.Front.Api.Data.Payments.IPaymentItem payment) =>
+            payment != null && payment.Id != Guid.Empty && payment.Type?.Id is { } typeId && typeId != Guid.Empty;
+        /// <summary>
+        /// Only the first 12 characters of the hashed order id are logged. The empty catch keeps a
+        /// logging failure from failing the validation.
+        /// </summary>
+        private static void LogCardPaymentEvidence(string reason, Guid orderId,
+            Brarovo.Front.Api.Data.Payments.IPaymentItem[] payments, decimal confirmedAmount, bool confirmed)
+        {
+            try { SafeLog.Info($"SELNOREN-PREBILL-STORNO stage=before-cheque operation={AtomicJsonFile.Hash(orderId.ToString("N")).Substring(0, 12)} payments={payments.Length} tender={payments.Sum(x => x.Sum).ToString(System.Globalization.CultureInfo.InvariantCulture)} confirmedAmount={confirmedAmount.ToString(System.Globalization.CultureInfo.InvariantCulture)} decision={(confirmed ? "allow" : "reject")} reason={reason} requestSent=false"); } catch { }
+        }
         private static void ValidatePrebillPayment(IOrder order)
         {
             using (EnterPrebill(order.Id))

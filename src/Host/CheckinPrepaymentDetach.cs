@@ -596,7 +596,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
             if(answer==0 && Open(operations.TryGetOrderById(order.Id)))Exit(order.Id,operations,view);
             return true;
         }
-        internal static void Exit(Guid id, IOperationService operations, IViewManager view)
+        internal static void Exit(Guid id, IOperationService operations, IViewManager view, bool promptAfterExit = true)
         {
             // CashierFreedom.Exit runs in finally, so the ordinary exit path runs even when the
             // qualified exit throws. Either failure shows the incomplete message.
@@ -606,7 +606,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
             try{ok=ExitQualified(id,operations,null);}
             catch{ok=false;SafeLog.Info("SWIP-CASHIER-EXIT stage=qualified-exit reason=evidence-recovery-required requestSent=unknown");}
             finally{ok &= CashierFreedom.Exit(id,operations);}
-            if(view!=null)view.ShowOkPopup("SWiP",ok ? (OrdinaryCheckinReentry.KnownOrdinary(id) ? "Расчёт SWiP удалён. Можно продолжить работу с чеком или применить SWiP заново." : "Чек отвязан от SWiP. Можно продолжить оплату. Результат операции SWiP требует сверки.") : "Чек отвязан от SWiP. Не удалось полностью убрать скидку SWiP: проверьте скидки перед оплатой. Результат операции на сервере требует сверки.");
+            if(view!=null && promptAfterExit)view.ShowOkPopup("SWiP",ok ? (OrdinaryCheckinReentry.KnownOrdinary(id) ? "Расчёт SWiP удалён. Можно продолжить работу с чеком или применить SWiP заново." : "Чек отвязан от SWiP. Можно продолжить оплату. Результат операции SWiP требует сверки.") : "Чек отвязан от SWiP. Не удалось полностью убрать скидку SWiP: проверьте скидки перед оплатой. Результат операции на сервере требует сверки.");
         }
         /// <summary>
         /// Returns true when there is nothing to detach. Otherwise it returns true only if the exit

@@ -30,6 +30,6 @@ internal sealed class OrderExecutionContext : IDisposable
     /// Legacy work may run only while the stored data is still the same instance loaded when this
     /// context opened.
     /// </summary>
-    internal bool CanRunLegacy => !CheckinRebindGuard.IsPending(OrderId) && SyleLor.Storage.GetData(OrderId) == Data && SyleLor.Modules.Orders.OrderLifecycle.CanRunLegacy(Data);
+    internal bool CanRunLegacy => !CheckinRebindGuard.IsPending(OrderId) && SyleLor.Storage.GetData(OrderId) == Data && Modules.Orders.OrderLifecycle.CanRunLegacy(Data);
     public void Dispose() => lease.Dispose();
 }

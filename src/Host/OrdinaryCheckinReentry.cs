@@ -302,6 +302,24 @@ namespace Brarovo.Front.Api.SyleLor.Host
 				out hash), id)?.SupersededExitEpoch;
 		}
 
+		/// <summary>
+		/// A local exit is confirmed by the unpublished receipt its revoke wrote: the receipt holds
+		/// the owner's current epoch and revokes the stored server and every server of the exit
+		/// marker. A missing receipt confirms nothing; an unreadable one throws.
+		/// </summary>
+		internal static bool ConfirmsLocalExit(
+			ListStorage<SwipData> owner, Guid id, string serverId, string[] serverIds)
+		{
+			var directory = Path.Combine(owner.DataDirectory, "ordinary-checkin-reentry-v1");
+			CashierFreedom.CheckDegradedExitDirectory(directory);
+			var receipt = ValidateReceipt(CashierFreedom.InspectDegradedExitFile<Receipt>(
+				Path.Combine(directory, id.ToString("N") + ".json"), out _), id);
+			return receipt != null && !receipt.Published &&
+				IsCurrentEpoch(owner, id, receipt.Epoch) &&
+				receipt.RevokedServers.Contains(serverId) &&
+				serverIds.All(receipt.RevokedServers.Contains);
+		}
+
 		private static Guid Epoch(Guid id)
 		{
 			// The epoch is resolved in this order: the in-memory value, the restored reset epoch,

@@ -214,7 +214,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
             bool marker;
             if(!CreateMappingRecoveryService.TryReadPositionalMarker(attempt.ResponsePayload,out marker))
             {Trace(attempt.LocalOrderId.Value,false,"invalid-marker",false);return BackgroundRestoreOutcome.Invalid;}
-            var context=OrderExecutionContext.Open(attempt.LocalOrderId.Value);
+            var context=OrderExecutionContext.Open(attempt.LocalOrderId.Value,false);
             // A busy order is retried locally, not marked invalid.
             if(context==null){if(marker)Trace(attempt.LocalOrderId.Value,true,"evidence-mismatch-or-busy",false);return BackgroundRestoreOutcome.RetryLocal;}
             try

@@ -39,7 +39,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
                 Hash(response) != attempt.RequestHash)
                 return Reject(id, "receipt-mismatch");
             // A null context means another operation already holds this order.
-            using (OrderExecutionContext context = OrderExecutionContext.Open(id))
+            using (OrderExecutionContext context = OrderExecutionContext.Open(id, false))
             {
                 if (context == null) return Reject(id, "busy");
                 SwipData current = SyleLor.Storage.GetData(id);

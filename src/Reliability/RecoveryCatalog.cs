@@ -422,7 +422,7 @@ namespace Brarovo.Front.Api.SyleLor.Reliability
         {
             if (!reserved)
             {
-                Work.Register(control, now, TimeSpan.FromSeconds(30), 3, "Local");
+                Work.Register(control, now, TimeSpan.FromSeconds(30), 3, "Local", false);
                 IDisposable first;
                 if (Work.TryReserve(control, Clock, out first)) using (first) Work.EndAttempt(control, Clock);
             }

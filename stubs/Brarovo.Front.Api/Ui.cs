@@ -105,6 +105,7 @@ namespace Brarovo.Front.Api.Exceptions
     public class EntityAlreadyInUseException : Exception
     {
         public EntityAlreadyInUseException(string message) : base(message) { }
+        public EntityAlreadyInUseException() { }
     }
 
     public class EntityUsingException : Exception

@@ -107,7 +107,7 @@ namespace Brarovo.Front.Api.SyleLor.Modules.Finance
             if (open.Length == 0)
             {
                 var id = "finance-local:" + key + ":" + Fingerprint(records);
-                Work.Register(id, now, TimeSpan.FromSeconds(30), 3, "Local");
+                Work.Register(id, now, TimeSpan.FromSeconds(30), 3, "Local", false);
                 if (!Work.TryReserve(id, dependencies.BackgroundClock, out var reservation))
                 {
                     if (Work.IsStopped(id)) Catalog.Update(key, false);
@@ -319,7 +319,7 @@ namespace Brarovo.Front.Api.SyleLor.Modules.Finance
                 var completed = ReconcileBackground(key, token, reader, value => reason = value);
                 DealerDiagnostics.Write(dependencies.Info, DiagnosticArea.Recovery,
                     completed ? DiagnosticStage.Terminal : DiagnosticStage.Deferred, reason,
-                    key, diagnosticOffice, elapsedMs: attemptStopwatch.ElapsedMilliseconds);
+                    key, diagnosticOffice, elapsed: attemptStopwatch.ElapsedMilliseconds);
                 return completed;
             }
             catch (Exception exception)
@@ -330,7 +330,7 @@ namespace Brarovo.Front.Api.SyleLor.Modules.Finance
                 DealerDiagnostics.Write(dependencies.Info, DiagnosticArea.Recovery,
                     token.IsCancellationRequested ? DiagnosticStage.Stopping : DiagnosticStage.Failed,
                     reason,
-                    key, diagnosticOffice, elapsedMs: attemptStopwatch.ElapsedMilliseconds);
+                    key, diagnosticOffice, elapsed: attemptStopwatch.ElapsedMilliseconds);
                 // Error handler failures are ignored so the original exception is still rethrown.
                 try { dependencies.Error?.Invoke(exception); } catch { }
                 throw;
