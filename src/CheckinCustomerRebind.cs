@@ -132,6 +132,133 @@ namespace Brarovo.Front.Api.SyleLor
             return Execute(plugin, order, operations, view, recovery, observed, hasObservation);
         }
         /// <summary>
+        /// An unfinished journal entry is resumed with the members it started with; otherwise the
+        /// group is captured fresh and the cashier confirms and names the customer. False means
+        /// there is nothing to rebind. A recovery captures only its selected order and runs inside
+        /// its flight. With an observation, the journal must still hold the generation the caller
+        /// saw at entry.
+        /// </summary>
+        private static bool Execute(SyleLor plugin, global::Brarovo.Front.Api.Data.Orders.IOrder order, IOperationService operations,
+            global::Brarovo.Front.Api.UI.IViewManager view, RecoveredSplitRebind recovery, CheckinRebindIntent observed, bool hasObservation)
+        {
+            CheckinRebindIntent latest = null;
+            try
+            {
+                var journal = CheckinRebindJournal.Current;
+                var intent = journal.Find(order.Id);
+                var current = SyleLor.Storage.GetData(order.Id);
+                // With no live intent, the order must already carry a manual, POS-side loyalty
+                // calculation, and must not be waiting on a single check-in discount.
+                if (intent == null || (intent.Completed && intent.CompletionObserved))
+                {
+                    if (current?.single_checkin_discount_pending == true) return false;
+                    if (current?.manual_response == null || !current.manual || !current.posOrder) return false;
+                }
+                var local = intent != null && (!intent.Completed || !intent.CompletionObserved)
+                    ? intent : CheckinRebindGroups.Capture(order.Id, recovery);
+                if (local == null) return false;
+                // One run per group: the lease is keyed by the root order.
+                using var globalLease = journal.Lease(local.RootId);
+                var orderLocks = new System.Collections.Generic.List<IDisposable>();
+                IDisposable flight = null, execution = null;
+                try
+                {
+                    foreach (var id in local.Parts.Select(x => x.NativeId).Concat(new[] { local.RootId }).Distinct().OrderBy(x => x))
+                        orderLocks.Add(OrderLocks.Enter(id));
+                    // Re-read under the locks; another run may have created or advanced an intent.
+                    intent = journal.Find(order.Id);
+                    if (hasObservation && intent?.Generation != observed?.Generation)
+                        throw new InvalidOperationException("SelnoRen: перепривязка покупателя не завершена. Откройте SelnoRen Check-in для проверки состояния; до подтверждения результата не оплачивайте заказ.");
+                    if (intent != null && (!intent.Completed || !intent.CompletionObserved))
+                    {
+                        latest = intent;
+                        // A resumed intent must cover exactly the locked orders.
+                        if (!local.Parts.Select(x => x.NativeId).OrderBy(x => x).SequenceEqual(latest.Parts.Select(x => x.NativeId).OrderBy(x => x)))
+                            throw new InvalidOperationException("SelnoRen: перепривязка покупателя не завершена. Откройте SelnoRen Check-in для проверки состояния; до подтверждения результата не оплачивайте заказ.");
+                        // Only the observation flag is missing; nothing is re-sent.
+                        if (latest.Completed)
+                        {
+                            latest.CompletionObserved = true;
+                            journal.Save(latest);
+                            Trace(latest, "completed-recovery", "ready", false);
+                            return true;
+                        }
+                        journal.EnsureMembers(latest);
+                        // A dispatched bind or calculation with no recorded outcome is not repeated.
+                        if ((latest.BindStarted && !latest.Bound) || (latest.CalculationStarted && !latest.Calculated))
+                            throw new InvalidOperationException("SelnoRen: перепривязка покупателя не завершена. Откройте SelnoRen Check-in для проверки состояния; до подтверждения результата не оплачивайте заказ.");
+                        flight = recovery?.OpenFlight(latest);
+                        RestoreMappings(latest);
+                        CheckinRebindGroups.ValidateCurrent(latest);
+                        execution = Track(latest);
+                    }
+                    else
+                    {
+                        latest = CheckinRebindGroups.Capture(order.Id, recovery)
+                            ?? throw new InvalidOperationException("SelnoRen: перепривязка покупателя недоступна для текущего состояния заказа. Проверьте оплаты и состав связанных чеков; при расхождении обратитесь в поддержку.");
+                        // A different root or member set means the group changed while the locks
+                        // were being taken.
+                        if (latest.RootId != local.RootId
+                            || !latest.Parts.Select(x => x.NativeId).OrderBy(x => x).SequenceEqual(local.Parts.Select(x => x.NativeId).OrderBy(x => x)))
+                            throw new InvalidOperationException("SelnoRen: перепривязка покупателя недоступна для текущего состояния заказа. Проверьте оплаты и состав связанных чеков; при расхождении обратитесь в поддержку.");
+                        if (!view.ShowYesNoPopup("SelnoRen",
+                            "Текущий расчёт лояльности SelnoRen будет отменён во всех связанных чеках. Для выбранного покупателя будет выполнен новый расчёт. Продолжить?",
+                            "Продолжить", "Отмена"))
+                        {
+                            Trace(latest, "consent", "declined", false);
+                            return true;
+                        }
+                        Trace(latest, "consent", "accepted", false);
+                        var identity = CheckinRebindIdentity.Read(view);
+                        // Validated again after the popups, which may have taken any time.
+                        CheckinRebindGroups.ValidateCurrent(latest);
+                        foreach (var part in latest.Parts)
+                            CheckinRebindGroups.ValidateOld(SyleLor.Storage.GetData(part.NativeId), recovery);
+                        latest.Wallet = identity.Wallet; latest.Phone = identity.Phone;
+                        if (recovery != null) { latest.RecoveredCashierId = recovery.Selected; latest.RecoveredDiscountType = recovery.DiscountType; }
+                        flight = recovery?.OpenFlight(latest);
+                        SyleLor.RebindBegin(latest, journal);
+                        // Tracked before IntentStarted, which advances the executor epochs.
+                        execution = Track(latest);
+                        OrdinaryCheckinReentry.IntentStarted(latest);
+                        Trace(latest, "intent", "saved", false);
+                        FaultPoints.Hit("rebind.intent-saved");
+                    }
+                    Continue(latest, journal, operations, view, new CheckinRebindBasketEvidence(latest));
+                    return true;
+                }
+                finally
+                {
+                    execution?.Dispose();
+                    flight?.Dispose();
+                    // Locks are released in reverse of their sorted acquisition order.
+                    for (var i = orderLocks.Count - 1; i >= 0; i--) orderLocks[i].Dispose();
+                }
+            }
+            // Inside an explicit re-entry the failed attempt is handed back to its permit.
+            catch (Exception) when (OrdinaryCheckinReentry.DeferFailedAttempt(latest) is { } ended)
+            {
+                throw ended;
+            }
+            catch (Exception exception) when (view != null
+                && !(exception is global::Brarovo.Front.Api.UI.PaymentActionCancelledException)
+                && !OrdinaryCheckinReentry.Stale(order.Id)
+                && !CashierFreedom.IsDetached(order.Id))
+            {
+                var choice = view.ShowChooserPopup(
+                    "SelnoRen — Отменить применение SelnoRen",
+                    new[] { "Отменить расчёт SelnoRen / продолжить без SelnoRen", "Вернуться к заказу" },
+                    -1, global::Brarovo.Front.Api.UI.ButtonWidth.WIDER);
+                // Any choice other than the first button rethrows the original exception.
+                if (choice != 0) throw;
+                var detached = CashierFreedom.Exit(order.Id, operations);
+                view.ShowOkPopup("SelnoRen", detached
+                    ? "Расчёт SelnoRen удалён. Можно продолжить работу с чеком или применить SelnoRen заново."
+                    : "Чек отвязан от SelnoRen. Не удалось полностью убрать скидку SelnoRen: проверьте скидки перед оплатой. Результат операции на сервере требует сверки.", null);
+                return true;
+            }
+        }
+        /// <summary>
         /// Stages run in a fixed order: return bills to New, cancel old loyalty orders, create
         /// successors, bind, compute points, calculate, apply natively, publish, complete. Each
         /// stage journals its start before dispatch and its result after confirmation. A resumed

@@ -113,10 +113,11 @@ namespace Brarovo.Front.Api.SyleLor {
     internal const string Unknown = "SWiP: результат пересчёта лояльности не подтверждён. Не повторяйте списание; обратитесь в поддержку.";
 
     internal static ServerLoyaltyCalculation Recalculate(string id, int points, string pos,
-        Func<Uri, string, IDictionary<string, string>, string, TransportReply> send = null, bool checkinModifierQuantity = false) {
+        Func<Uri, string, IDictionary<string, string>, string, TransportReply> send = null, bool checkinModifierQuantity = false,
+        bool bankExternalDiscount = false, bool allowDispatch = true, Guid? bankReplayPaymentId = null) {
       var service = new Modules.Loyalty.LoyaltyCalculationService(
         new Host.BraratroLoyaltyHost(send, checkinModifierQuantity));
-      return service.Recalculate(id, points, pos, true);
+      return service.Recalculate(id, points, pos, allowDispatch, bankExternalDiscount, bankReplayPaymentId);
     }
 
     internal static bool RecoverStored(Guid orderId) {

@@ -811,7 +811,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
 				{
 					Explicit.Value = permit;
 					if (!CheckinCustomerRebind.TryExecute(
-						plugin, order, operations, view, allowDetached:false))
+						plugin, order, operations, view))
 						throw new InvalidOperationException(ReentryBlockedMessage);
 					EnsureCurrent();
 					var completed = CheckinRebindJournal.Current.Find(order.Id);

@@ -681,6 +681,34 @@ namespace Brarovo.Front.Api.SyleLor.Host
             }
         }
 
+        /// <summary>
+        /// A part is retired when its live reset receipt is before payment and unpublished, has
+        /// revoked every server order of the part, and holds the retired calculation stamped with
+        /// this generation. Any exception gives false.
+        /// </summary>
+        private static bool RetiredRebindPart(CheckinRebindPart part, Guid generation)
+        {
+            try
+            {
+                var receipt = Find(part.NativeId);
+                var servers = new[] { part.Old?.order?.Id, part.Next?.order?.Id }
+                    .Where(x => !string.IsNullOrEmpty(x)).ToArray();
+                return receipt?.BeforePayment == true && !receipt.Published && receipt.Old != null &&
+                    servers.Length > 0 && receipt.RevokedServers != null &&
+                    servers.All(x => receipt.RevokedServers.Contains(x)) &&
+                    (receipt.Old.previous_calculations ?? new List<SwipData>())
+                        .Concat(new[] { receipt.Old })
+                        .Any(x => x.orderId == part.NativeId && servers.Contains(x.order?.Id) &&
+                            x.calculation_retired_rebind_generation == generation &&
+                            x.calculation_reset_before_payment == true &&
+                            x.calculation_reset_epoch != null && x.calculation_reset_epoch != Guid.Empty);
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
         internal static RebindResetResult ResetInterruptedRebind(Guid id, IOperationService operations, string reason) => ResetRebind(id, operations, reason, null);
         internal static RebindResetResult ResetEndedRebind(Guid id, IOperationService operations,
             string reason, CheckinRebindIntent expected) => ResetRebind(id, operations, reason, expected);
