@@ -212,8 +212,10 @@ namespace Brarovo.Front.Api.SyleLor
                         var identity = CheckinRebindIdentity.Read(view);
                         // Validated again after the popups, which may have taken any time.
                         CheckinRebindGroups.ValidateCurrent(latest);
+                        // A recovery revalidates the restored pair it was captured from.
+                        var restored = recovery?.Require();
                         foreach (var part in latest.Parts)
-                            CheckinRebindGroups.ValidateOld(SyleLor.Storage.GetData(part.NativeId), recovery);
+                            CheckinRebindGroups.ValidateOld(restored?.Single(x => x.orderId == part.NativeId) ?? SyleLor.Storage.GetData(part.NativeId), recovery);
                         latest.Wallet = identity.Wallet; latest.Phone = identity.Phone;
                         if (recovery != null) { latest.RecoveredCashierId = recovery.Selected; latest.RecoveredDiscountType = recovery.DiscountType; }
                         flight = recovery?.OpenFlight(latest);
@@ -241,7 +243,7 @@ namespace Brarovo.Front.Api.SyleLor
                 throw ended;
             }
             catch (Exception exception) when (view != null
-                && !(exception is global::Brarovo.Front.Api.UI.PaymentActionCancelledException)
+                && !(exception is global::Brarovo.Front.Api.Exceptions.PaymentActionCancelledException)
                 && !OrdinaryCheckinReentry.Stale(order.Id)
                 && !CashierFreedom.IsDetached(order.Id))
             {

@@ -560,7 +560,7 @@ public static class SmartWalletClient {
     }
 
     /*Send get http request*/
-    public static void SendCall(string url, string user, string password, string orderId, string otp, bool start = true) {
+    public static void SendCall(string url, string user, string password, string orderId = null, string otp = null, bool start = false) {
         try {
             using (var client = new WebClient()) {
                 url = url.TrimEnd('/');

@@ -576,7 +576,7 @@ namespace Brarovo.Front.Api.SyleLor
                 {
                     // The stop call is skipped when the merchant discount path is active or Data
                     // holds the order, because payment is still in progress in those cases.
-                    _ = SmartWalletClient.SendCall(Properties.Settings.Default.stopUrl,
+                    SmartWalletClient.SendCall(Properties.Settings.Default.stopUrl,
                         Properties.Settings.Default.stopUser,
                         Properties.Settings.Default.stopPassword);
                 }
@@ -914,7 +914,7 @@ namespace Brarovo.Front.Api.SyleLor
                             out var timeout);
                         if (Properties.Settings.Default.stopEnable)
                         {
-                            _ = SmartWalletClient.SendCall(Properties.Settings.Default.stopUrl,
+                            SmartWalletClient.SendCall(Properties.Settings.Default.stopUrl,
                                 Properties.Settings.Default.stopUser,
                                 Properties.Settings.Default.stopPassword);
                         }
@@ -1131,7 +1131,7 @@ namespace Brarovo.Front.Api.SyleLor
                     swipOrderData = WaitForPay(swipOrderData, waitWindow, context, swipClient, out _, out var timeout);
                     if (Properties.Settings.Default.stopEnable)
                     {
-                        _ = SmartWalletClient.SendCall(Properties.Settings.Default.stopUrl, Properties.Settings.Default.stopUser, Properties.Settings.Default.stopPassword);
+                        SmartWalletClient.SendCall(Properties.Settings.Default.stopUrl, Properties.Settings.Default.stopUser, Properties.Settings.Default.stopPassword);
                     }
                     if ((swipOrderData?.paid > 0) || (swipOrderData?.swipDiscount > 0))
                     {

@@ -506,17 +506,17 @@ namespace Brarovo.Front.Api.SyleLor
 
             if (_qr != null)
             {
-                SmartWalletClient.SetQR(_qr);
+                SmartWalletClient.SetQR(_qr, null);
                 Settings.Default.qr = _qr;
                 Settings.Default.Save();
                 _logger.SignedInfo("Get qr: " + _qr, "CheckQr");
             }
             else
             {
-                SmartWalletClient.SetQR(Settings.Default.qr);
+                SmartWalletClient.SetQR(Settings.Default.qr, null);
             }
 
-            if (String.IsNullOrEmpty(SmartWalletClient.GetQrForPos()))
+            if (String.IsNullOrEmpty(SmartWalletClient.GetQrForPos(null)))
             {
                 PluginContext.Operations.AddWarningMessage("" + Settings.Default.merchant_name + ": Необходимо выполнить перепривязку QR кода", Settings.Default.merchant_name);
             }

@@ -17,7 +17,7 @@ namespace FrontHost
         {
             var portIndex = Array.IndexOf(args, "--port");
             var port = portIndex >= 0 && portIndex + 1 < args.Length ? int.Parse(args[portIndex + 1]) : (int?)null;
-            var dataDir = args.Where((x, i) => i != portIndex && i != portIndex + 1).FirstOrDefault()
+            var dataDir = args.Where((x, i) => portIndex < 0 || i != portIndex && i != portIndex + 1).FirstOrDefault()
                 ?? Path.Combine(Path.GetTempPath(), "FrontHost-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dataDir);
 
