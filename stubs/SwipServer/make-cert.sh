@@ -1,9 +1,11 @@
 #!/usr/bin/env bash
 # Certificate for the stand-in wallet service (stubs/SwipServer): a self-signed certificate for localhost
-# (DNS:localhost, IP:127.0.0.1) in stubs/SwipServer/cert/ (git-ignored), trusted by the machine's store and by Mono.
+# (DNS:localhost, IP:127.0.0.1), one per machine in /usr/local/share/swipserver/ and copied to stubs/SwipServer/cert/
+# (git-ignored), trusted by the machine's store and by Mono.
 # Idempotent: does nothing when the certificate exists, is valid for another day and is trusted. Needs root.
 set -euo pipefail
-dir="$(cd "$(dirname "$0")" && pwd)/cert"
+checkout="$(cd "$(dirname "$0")" && pwd)/cert"
+dir=/usr/local/share/swipserver
 crt="$dir/localhost.crt"; key="$dir/localhost.key"
 trusted=/usr/local/share/ca-certificates/swipserver-localhost.crt
 fingerprint() { openssl x509 -in "$1" -noout -fingerprint -sha256; }
@@ -13,7 +15,7 @@ mono_trusted() { # cert-sync keeps Mono's machine store as <subject hash>.N file
 if [ -f "$crt" ] && [ -f "$key" ] && openssl x509 -in "$crt" -noout -checkend 86400 >/dev/null \
    && cmp -s "$crt" "$trusted" && openssl verify -CAfile /etc/ssl/certs/ca-certificates.crt "$crt" >/dev/null 2>&1 \
    && { ! command -v cert-sync >/dev/null || mono_trusted; }; then
-  exit 0
+  mkdir -p "$checkout"; cp "$crt" "$key" "$checkout/"; exit 0
 fi
 mkdir -p "$dir"
 if ! { [ -f "$crt" ] && [ -f "$key" ] && openssl x509 -in "$crt" -noout -checkend 86400 >/dev/null; }; then
@@ -25,3 +27,4 @@ fi
 cp "$crt" "$trusted"
 update-ca-certificates >/dev/null
 if command -v cert-sync >/dev/null; then cert-sync --quiet /etc/ssl/certs/ca-certificates.crt; fi
+mkdir -p "$checkout"; cp "$crt" "$key" "$checkout/"

@@ -9,7 +9,7 @@ using Xunit;
 namespace SyleLor.Tests
 {
     /// <summary>The store opens data.json in the data directory of InMemoryHost.Current.</summary>
-    [Collection("InMemoryHost")]
+    
     public class ListStorageTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "sylelor-tests-" + Guid.NewGuid().ToString("N"));
