@@ -6,7 +6,8 @@ using System.Runtime.CompilerServices;
 namespace Brarovo.Front.Api.SyleLor.Logger
 {
     /// <summary>
-    /// Writes signed lines to the plugin log: "{name}.{method} order={id}: {message}". The message
+    /// Writes signed lines to the plugin log: "{name}.{method} order={hash}: {message}", where the
+    /// order is named by the first 12 characters of the hash of its id, never the id. The message
     /// passes through SafeDiagnostics.Message on its own, so a known structured line (for example
     /// SafeDiagnostics.SplitPrepayment) still reaches the log unchanged after the signature, and an
     /// exception is appended as SafeDiagnostics.Exception gives it. The method defaults to the
@@ -55,7 +56,7 @@ namespace Brarovo.Front.Api.SyleLor.Logger
             PluginContext.Log.Error(Signed(message, order, exception, method));
 
         private string Signature(IOrder order, string method) =>
-            name + "." + method + (order == null ? "" : " order=" + order.Id);
+            name + "." + method + (order == null ? "" : " order=" + AtomicJsonFile.Hash(order.Id.ToString("N")).Substring(0, 12));
 
         private string Signed(string message, IOrder order, Exception exception, string method) =>
             Signature(order, method) + ": " + SafeDiagnostics.Message(message)
