@@ -28,8 +28,14 @@ namespace SyleLor.Tests
             store.SaveAndSync(null);
             store.MarkCashierExit(exited);
 
+            store = new ListStorage<SwipData>("data.json");
+            store.GetData(kept).status = OrderStatusEnum.WAITING;
+            store.SaveAndSync(kept);
+
             var reopened = new ListStorage<SwipData>("data.json");
             Assert.Equal("79000000001", reopened.GetData(kept).phone);
+            // A stored state is a number, and the names the code reads for it share it.
+            Assert.Equal(OrderStatusEnum.NEW, reopened.GetData(kept).status);
             Assert.Null(reopened.GetData(exited));
             Assert.True(reopened.HasCashierExit(exited));
             Assert.Equal("79000000002", reopened.GetFinancialData(exited).phone);
