@@ -83,7 +83,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
                 var directory = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "operations-v1");
                 Watch(directory);
                 var scope = new Reliability.FinalOperationProtocol(Settings.Default.Host, Settings.Default.Port, client.auth_token, client.merchant_id, client.merchant_store, client.merchant_cash, null, null).Scope;
-                var operation = new Reliability.OperationIntent(data.manual || data.posOrder ? Reliability.ApiFamily.Manual : Reliability.ApiFamily.Payment, Reliability.OperationKind.Cancel, scope, orderId, "background-observer", 0m, null);
+                var operation = new Reliability.OperationIntent(data.manual || data.posOrder ? Reliability.ApiFamily.Wallets : Reliability.ApiFamily.SwipWallet, Reliability.OperationKind.Cancel, scope, orderId, "background-observer", 0m, null);
                 key = directory + ":" + operation.OrderKey;
                 if (pending.TryGetValue(data, out previous) && previous.JournalKey == key && IsKnownPending(data)) return true;
                 var currentVersion = versions.GetOrAdd(key, _ => new Version { Data = new WeakReference<SwipData>(data) });

@@ -6,9 +6,6 @@ namespace Brarovo.Front.Api.SyleLor.Reliability
     internal enum ApiFamily
     {
         SwipWallet = 1,
-        Wallets = 2,
-        Manual = 3,
-        Menu = 4,
-        Payment = 5
+        Wallets = 2
     }
 }

@@ -41,10 +41,10 @@ namespace Brarovo.Front.Api.SyleLor.Modules.Finance
                 // A zero amount is left as is.
                 if (amount > 0 && (data.manual || data.posOrder))
                     amount = RecoveryPaymentRules.FinalAmount(amount, 0, data.manual_response?.total);
-                // An amount of zero turns the call into a Reverse instead of a Close. Both are
+                // An amount of zero turns the call into a Cancel instead of a Close. Both are
                 // journaled under business id "final", so a later replay finds the same key.
                 var record = Run(Protocol(client), data.manual || data.posOrder ? ApiFamily.Wallets : ApiFamily.SwipWallet,
-                    amount == 0 ? OperationKind.Reverse : OperationKind.Close, id, "final", amount);
+                    amount == 0 ? OperationKind.Cancel : OperationKind.Close, id, "final", amount);
                 SaveAcknowledgement(data, record);
                 return true;
             }
@@ -73,7 +73,7 @@ namespace Brarovo.Front.Api.SyleLor.Modules.Finance
                     throw new InvalidOperationException("SWiP: касса или юридическое лицо операции не совпадает с заказом. Требуется сверка поддержки.");
             }
             Run(dependencies.Gateway.Protocol(route), ApiFamily.Wallets,
-                amount == 0 ? OperationKind.Reverse : OperationKind.Close, id, "final", amount);
+                amount == 0 ? OperationKind.Cancel : OperationKind.Close, id, "final", amount);
         }
         internal void CancelPrepaidDetached(IPrepaidCancellationProof proof)
         {
@@ -254,7 +254,7 @@ namespace Brarovo.Front.Api.SyleLor.Modules.Finance
             if (paid > 0)
             { if (total != paid.Value) throw new InvalidOperationException("SWiP: сумма отменяемого заказа отличается от подтверждённой оплаты. Требуется сверка поддержки."); var due = paid.Value - refunded; if (due > 0) Refund(client, id, due, businessId); else if (due < 0) throw new InvalidOperationException("SWiP: журнал операций недоступен или повреждён. Операция остановлена; обратитесь в поддержку."); return; }
             // With no confirmed payment, a Wallets order still marked PAID is refused. Otherwise
-            // the order is voided through a zero Close, which becomes a Reverse.
+            // the order is voided through a zero Close, which becomes a Cancel.
             if ((data.manual || data.posOrder) && data.status == OrderStatusEnum.PAID) throw new InvalidOperationException("SWiP: исходная оплата возврата не подтверждена. Требуется сверка поддержки.");
             Close(client, id, 0);
         }
@@ -297,12 +297,12 @@ namespace Brarovo.Front.Api.SyleLor.Modules.Finance
             if (data.Length == 0) return settle();
             var secured = data[0]; using var _ = OrderLocks.Enter(secured.orderId);
             // A close confirmed on the order but not pending or unknown is imported into the
-            // journal first, a zero amount as a Reverse. The engine then sees the earlier final
+            // journal first, a zero amount as a Cancel. The engine then sees the earlier final
             // operation and does not repeat it.
             if (!secured.financial_operation_pending && !secured.close_outcome_unknown && secured.close_ack_utc.HasValue && secured.close_confirmed_amount.HasValue)
             {
                 var amountConfirmed = secured.close_confirmed_amount.Value;
-                var importedIntent = new OperationIntent(api, amountConfirmed == 0 ? OperationKind.Reverse : OperationKind.Close, protocol.Scope, id, "final", amountConfirmed);
+                var importedIntent = new OperationIntent(api, amountConfirmed == 0 ? OperationKind.Cancel : OperationKind.Close, protocol.Scope, id, "final", amountConfirmed);
                 engine.ImportFinalAcknowledgement(importedIntent, secured.close_ack_utc.Value);
             }
             // FinancialCommand wraps settlement for the local order, with a save callback that

@@ -168,7 +168,7 @@ namespace Brarovo.Front.Api.SyleLor.Modules.Finance
             }
             var data = matches[0];
             // The API family comes from the order flags and must equal the one recorded.
-            if (((data.manual || data.posOrder) ? ApiFamily.Wallets : ApiFamily.Menu) != record.Api)
+            if (((data.manual || data.posOrder) ? ApiFamily.Wallets : ApiFamily.SwipWallet) != record.Api)
             {
                 Work.Park(workKey, "ApiMismatch");
                 Catalog.Update(key, false);
@@ -371,7 +371,7 @@ namespace Brarovo.Front.Api.SyleLor.Modules.Finance
                     if (dependencies.Orders.Get(data.orderId) != data)
                         return Fail(DiagnosticReason.OrderChanged);
                     if (data.loyalty_outcome_unknown) return Fail(DiagnosticReason.LoyaltyUnknown);
-                    var api = (data.manual || data.posOrder) ? ApiFamily.Wallets : ApiFamily.Menu;
+                    var api = (data.manual || data.posOrder) ? ApiFamily.Wallets : ApiFamily.SwipWallet;
                     if (first.Api != api) return Fail(DiagnosticReason.ApiMismatch);
 
                     // Outcome is set before each risky stage. If an exception escapes, Reconcile
