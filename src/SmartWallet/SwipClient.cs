@@ -95,6 +95,8 @@ namespace SmartWallet
                 var reply = Send("POST", "/pos-orders/" + Uri.EscapeDataString(orderId) + "/customer-bindings", null, body.ToString(Formatting.None));
                 if (reply.Status == 200) return Read<SetWriteoffResponse>(reply.Body);
                 message = Description(reply);
+                // An unknown guest is a refusal for the cashier, worded as the plug-in's own binding clients word it.
+                if (message.Contains("not found")) message = "Покупатель еще не зарегистрирован в системе. Проверьте введенный номер";
             }
             catch (Exception ex)
             {
@@ -340,7 +342,7 @@ namespace SmartWallet
                 if (!string.IsNullOrEmpty(description)) return description;
             }
             catch (Exception) { }
-            return "SWiP: сервер ответил HTTP " + reply.Status.ToString(CultureInfo.InvariantCulture) + ".";
+            return "HTTP " + reply.Status.ToString(CultureInfo.InvariantCulture);
         }
 
         private static void Require(Reply reply, params int[] expected)
