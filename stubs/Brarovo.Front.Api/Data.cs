@@ -170,7 +170,8 @@ namespace Brarovo.Front.Api.Data.Orders
 
     public enum CheckSplitRequiredResult
     {
-        NotRequired, NoNeed, NotNeeded, SplitNotNeeded, CheckSplitDefault, SplitCalcSuppressed, IsSplittedByPos, OrdersWithPosInGUID,
+        // The plug-in names the host's "no split needed" answer SplitNotNeeded in its before-bill check.
+        NotRequired, SplitNotNeeded = NotRequired, NoNeed, NotNeeded, CheckSplitDefault, SplitCalcSuppressed, IsSplittedByPos, OrdersWithPosInGUID,
         CanSplit, CheckForSplit, Required, NeedToSplit, SplitRequired, ShouldBeSplit, NeedSplitToOtherPosNode, SplitDueToMultipleBindings,
         ConflictingCookingPlaceTypes, Unreachable
     }

@@ -54,6 +54,12 @@ namespace SyleLor.Tests
             settings["discount_type"] = DiscountType.Name;
             settings["merchant_name"] = "SWiP";
             Brarovo.Front.Api.SyleLor.SyleLor.Storage = new ListStorage<SwipData>("data.json");
+            // The wallet clients and till QR codes are process-wide caches: start each host without them.
+            foreach (var name in new[] { "_service", "_services", "_qr", "_qrs" })
+            {
+                var field = typeof(SmartWalletClient).GetField(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+                if (field.GetValue(null) is System.Collections.IDictionary cache) cache.Clear(); else field.SetValue(null, null);
+            }
         }
 
         internal ListStorage<SwipData> Storage => Brarovo.Front.Api.SyleLor.SyleLor.Storage;
@@ -90,7 +96,7 @@ namespace SyleLor.Tests
         internal Order NewOrder(decimal price = 300m, decimal amount = 1m, OrderStatus status = OrderStatus.New)
         {
             var order = new Order { Number = Host.Orders.Count + 1, Status = status, Cashier = Cashier, Waiter = Cashier };
-            order.Items.Add(new OrderProductItem { Product = new Product { Name = "Кофе", Number = "A1" }, Price = price, Amount = amount });
+            order.Items.Add(new OrderProductItem { Product = new Product { Name = "Кофе", Number = "A1", MeasuringUnit = new MeasuringUnit { Name = "шт" } }, Price = price, Amount = amount });
             Host.Orders.Add(order);
             return order;
         }

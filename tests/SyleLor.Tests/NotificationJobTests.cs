@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Brarovo.Front.Api.Data.Cheques;
+using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Api.Data.Payments;
+using Brarovo.Front.Api.StandIn;
+using Brarovo.Front.Api.SyleLor;
+using Brarovo.Front.Api.SyleLor.Properties;
+using Brarovo.Front.Api.Data.View;
+using Brarovo.Front.Api.UI;
+using Brarovo.Front.Api;
+using Xunit;
+
+namespace SyleLor.Tests
+{
+    /// <summary>The plug-in's handlers of host notifications (J17, J18, J19, J21, J22, J23).</summary>
+    [Collection("SwipServer")]
+    public class NotificationJobTests
+    {
+        private readonly SwipServerFixture server;
+
+        public NotificationJobTests(SwipServerFixture server) { this.server = server; }
+
+        /// <summary>A table order, as the host gives it (the plug-in reads the section of its first table).</summary>
+        private static Order TableOrder(TestHost host, decimal price = 300m)
+        {
+            var order = host.NewOrder(price);
+            order.Tables.Add(new Table { RestaurantSection = new RestaurantSection() });
+            return order;
+        }
+
+        /// <summary>The pre-bill SWiP order, created by the plug-in's own call, as the bill cheque does it.</summary>
+        private static string Precheck(TestHost host, Order order)
+        {
+            SmartWalletClient.CreateOrder(order.Id, order.Cashier, out var error, out _, out _, "", true, false);
+            return host.Storage.GetData(order.Id)?.order?.Id ?? throw new InvalidOperationException(error);
+        }
+
+        private static void Storno(TestHost host, Order order) =>
+            host.Call("OrderStorned", ((IOrder)order, Guid.NewGuid(), (Brarovo.Front.Api.Data.Security.IUser)host.Cashier));
+
+        [Fact]
+        public void BillChequePrinting_AddsThePayByAppQrOfTheNewSwipOrder()
+        {
+            using (var host = new TestHost(server))
+            {
+                Settings.Default["SwipPayText"] = "Оплатите в приложении";
+                var order = TableOrder(host);
+                var footer = ((ChequeExtensions)host.Call("PrintBillCheque", order.Id)).AfterFooter;
+                var stored = host.Storage.GetData(order.Id);
+                var swip = server.Order(stored.order.Id);
+                Assert.Equal(300m, (decimal)swip["totalOriginal"]);
+                Assert.StartsWith("Оплатите в приложении", footer.Value);
+                Assert.Equal((string)swip["sessionCode"], footer.Descendants("qrcode").Single().Value);
+            }
+        }
+
+        [Fact]
+        public void BillChequePrinting_WithoutQrWhenSwipFailsOrAnotherDiscountBlocks()
+        {
+            using (var host = new TestHost(server))
+            {
+                var order = TableOrder(host);
+                server.Call("POST", "/test/faults", new { status = 500, count = 1 });
+                Assert.Null(host.Call("PrintBillCheque", order.Id));
+                Assert.Null(host.Storage.GetData(order.Id));
+
+                Settings.Default["block_external_discount"] = true;
+                order.AppliedDiscounts.Add(new AppliedDiscountItem { Discount = new DiscountItem { DiscountType = new DiscountType { Name = "Гость" } }, DiscountSum = 30m });
+                Assert.Null(host.Call("PrintBillCheque", order.Id));
+                Assert.Null(host.Storage.GetData(order.Id));
+            }
+        }
+
+        [Fact]
+        public void CashChequePrinting_AddsNothing()
+        {
+            using (var host = new TestHost(server))
+                Assert.Null(host.Call("CashCheque", TableOrder(host).Id));
+        }
+
+        /// <summary>The guest paid in the app, the till closed the order, and the plug-in closed the SWiP order with its amount.</summary>
+        private string PaidAndClosed(TestHost host, Order order)
+        {
+            var swipId = Precheck(host, order);
+            server.Call("POST", $"/test/orders/{swipId}/pay", new { method = "app" });
+            order.Payments.Add(new PaymentItem { Sum = 300m, Type = TestHost.Bonus, Status = PaymentStatus.Processed });
+            order.Status = OrderStatus.Closed;
+            FinalOperations.Close(SmartWalletClient.Instance, swipId, 300m);
+            return swipId;
+        }
+
+        [Fact]
+        public void OrderStorned_RefundsThePaidSwipOrderAndMarksItCanceled()
+        {
+            using (var host = new TestHost(server))
+            {
+                var order = TableOrder(host);
+                var swipId = PaidAndClosed(host, order);
+                Storno(host, order);
+                Assert.Equal(300m, (decimal)server.Order(swipId)["refunded"]);
+                Assert.Equal(OrderStatusEnum.CANCELED, new ListStorage<SwipData>("data.json").GetData(order.Id).status);
+            }
+        }
+
+        [Fact]
+        public void OrderStorned_UnpaidSwipOrderIsClosedWithNothing()
+        {
+            using (var host = new TestHost(server))
+            {
+                var order = TableOrder(host);
+                var swipId = Precheck(host, order);
+                order.Payments.Add(new PaymentItem { Sum = 300m, Type = TestHost.CashType, Status = PaymentStatus.Processed });
+                order.Status = OrderStatus.Closed;
+                Storno(host, order);
+                Assert.Equal("CLOSED", (string)server.Order(swipId)["orderStatus"]);
+                Assert.Equal(0m, (decimal)server.Order(swipId)["closeAmount"]);
+                Assert.Equal(OrderStatusEnum.CANCELED, host.Storage.GetData(order.Id).status);
+            }
+        }
+
+        [Fact]
+        public void OrderStorned_RefusedRefundStaysOpenForTheRetry()
+        {
+            using (var host = new TestHost(server))
+            {
+                var order = TableOrder(host);
+                var swipId = PaidAndClosed(host, order);
+                server.Call("POST", "/test/faults", new { status = 503, count = 1 });
+                Storno(host, order);
+                Assert.Equal(0m, (decimal)server.Order(swipId)["refunded"]);
+                Assert.NotEqual(OrderStatusEnum.CANCELED, host.Storage.GetData(order.Id).status);
+
+                Storno(host, order);
+                Assert.Equal(300m, (decimal)server.Order(swipId)["refunded"]);
+                Assert.Equal(OrderStatusEnum.CANCELED, host.Storage.GetData(order.Id).status);
+            }
+        }
+    
+        [Fact]
+        public void BeforeOrderBill_LetsThePrecheckedOrderBill()
+        {
+            using (var host = new TestHost(server))
+            {
+                var order = TableOrder(host);
+                Precheck(host, order);
+                var view = new ViewManager();
+                host.Call("BeforeOrderBill", ((IOrder)order, (Brarovo.Front.Api.Data.Security.IUser)host.Cashier, (IOperationService)host.Host, (IViewManager)view));
+                Assert.Empty(view.Shown);
+            }
+        }
+
+        [Fact]
+        public void BeforeDoCheque_LetsTheSaleOfAPrecheckedOrderThrough()
+        {
+            using (var host = new TestHost(server))
+            {
+                var order = TableOrder(host);
+                Precheck(host, order);
+                order.Payments.Add(new PaymentItem { Sum = 300m, Type = TestHost.CashType, Status = PaymentStatus.New });
+                host.Call("ValidateBeforeDoCheque", order, (IReadOnlyCollection<IPaymentItem>)order.Payments.ToList());
+            }
+        }
+
+        [Fact]
+        public void OrderSplittedByCashRegisters_RecordsTheParentAndItsChildren()
+        {
+            using (var host = new TestHost(server))
+            {
+                var order = TableOrder(host);
+                Precheck(host, order);
+                var child = TableOrder(host);
+                child.ParentOrderId = order.Id;
+                host.Call("OrderSplittedByCashRegisters", ((IOrder)order, new[] { child.Id }, (Brarovo.Front.Api.Data.Security.IUser)host.Cashier));
+                Assert.Equal(new[] { child.Id }, Brarovo.Front.Api.SyleLor.SyleLor.SplittedOrders[order.Id]);
+                Assert.Equal(order.Id, Brarovo.Front.Api.SyleLor.SyleLor.SplittedChildOrders[child.Id]);
+            }
+        }
+    }
+}
