@@ -22,7 +22,7 @@ namespace SyleLor.Tests
         private readonly SwipServerFixture server;
         public BackgroundJobTests(SwipServerFixture server) { this.server = server; }
 
-        /// <summary>A TestHost whose plug-in also has the fields its class initializes, and fresh wallet clients.</summary>
+        /// <summary>A TestHost whose plug-in also has the fields its class initializes.</summary>
         private TestHost NewHost(Action<string> beforeStart = null)
         {
             var host = new TestHost(server);
@@ -34,18 +34,7 @@ namespace SyleLor.Tests
             // The cashier the background payments act as (remembered at the session change, J27).
             Brarovo.Front.Api.SyleLor.Properties.Settings.Default.user_id = host.Cashier.Id;
             foreach (var name in new[] { "stateTimer", "fastfoodTimer" }) Field(name).SetValue(plugin, new Timer(_ => { }, null, Timeout.Infinite, Timeout.Infinite));
-            typeof(SmartWalletClient).GetField("_service", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
-            ((System.Collections.IDictionary)typeof(SmartWalletClient).GetField("_services", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
             return host;
-        }
-
-        /// <summary>A table order in a section with or without a fiscal cheque before payment.</summary>
-        private static Order TableOrder(TestHost host, decimal price = 300m, bool fiscalBefore = false)
-        {
-            var order = host.NewOrder(price);
-            ((Product)((OrderProductItem)order.Items[0]).Product).MeasuringUnit = new MeasuringUnit { Name = "шт" };
-            order.Tables.Add(new Table { Number = 1, RestaurantSection = new RestaurantSection { FiscalChequeBeforePaymentEnabled = fiscalBefore } });
-            return order;
         }
 
         private static FieldInfo Field(string name) => typeof(Brarovo.Front.Api.SyleLor.SyleLor).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
@@ -74,7 +63,7 @@ namespace SyleLor.Tests
         {
             using (var host = NewHost())
             {
-                var order = TableOrder(host);
+                var order = host.NewOrder();
                 var data = Precheck(host, order);
                 server.Call("POST", $"/test/orders/{data.order.Id}/pay", new { method = "app" });
                 Pay(order, TestHost.Bonus, 300m);
@@ -94,7 +83,7 @@ namespace SyleLor.Tests
         {
             using (var host = NewHost())
             {
-                var order = TableOrder(host);
+                var order = host.NewOrder();
                 var data = Precheck(host, order);
                 order.Status = OrderStatus.Deleted;
 
@@ -111,7 +100,7 @@ namespace SyleLor.Tests
         {
             using (var host = NewHost())
             {
-                var order = TableOrder(host);
+                var order = host.NewOrder();
                 var data = Precheck(host, order);
 
                 host.Call("HandleCanceledOrder");
@@ -129,7 +118,7 @@ namespace SyleLor.Tests
         {
             using (var host = NewHost())
             {
-                var order = TableOrder(host);
+                var order = host.NewOrder();
                 var data = Precheck(host, order);
                 // Watched as the pre-bill leaves it (PrintBillCheque).
                 Brarovo.Front.Api.SyleLor.SyleLor._orders[order.Id] = (DateTime.UtcNow, SmartWallet.OrderStatus.Rejected, false);
@@ -148,7 +137,7 @@ namespace SyleLor.Tests
         {
             using (var host = NewHost())
             {
-                var order = TableOrder(host);
+                var order = host.NewOrder();
                 var data = Precheck(host, order);
                 Brarovo.Front.Api.SyleLor.SyleLor._orders[order.Id] = (DateTime.UtcNow.AddHours(-10).AddMinutes(-1), SmartWallet.OrderStatus.Rejected, false);
                 Brarovo.Front.Api.SyleLor.Host.BackgroundWaiting.RememberProblem(order.Id);
@@ -165,7 +154,7 @@ namespace SyleLor.Tests
         {
             using (var host = NewHost())
             {
-                var order = TableOrder(host);
+                var order = host.NewOrder();
                 var data = Precheck(host, order);
                 server.Call("POST", $"/test/orders/{data.order.Id}/pay", new { method = "app" });
 
@@ -188,7 +177,7 @@ namespace SyleLor.Tests
         {
             using (var host = NewHost())
             {
-                var order = TableOrder(host);
+                var order = host.NewOrder();
                 var data = Precheck(host, order);
                 server.Call("POST", $"/test/orders/{data.order.Id}/pay", new { method = "app" });
                 Field("editingOrderId").SetValue(host.Plugin, (Guid?)order.Id);
@@ -214,7 +203,7 @@ namespace SyleLor.Tests
         {
             using (var host = NewHost())
             {
-                var order = TableOrder(host);
+                var order = host.NewOrder();
                 order.IsFastFoodOrder = true;
                 var data = Precheck(host, order);
                 // The cashier put the SWiP payment on the order; the guest pays it in the app.
@@ -236,7 +225,7 @@ namespace SyleLor.Tests
         {
             using (var host = NewHost())
             {
-                var order = TableOrder(host);
+                var order = host.NewOrder();
                 var data = Precheck(host, order);
                 server.Call("POST", $"/test/orders/{data.order.Id}/pay", new { method = "app" });
                 var client = SmartWalletClient.Instance;
@@ -270,7 +259,7 @@ namespace SyleLor.Tests
             using (var host = NewHost()) clean = (int)Report(host)["damagedCount"];
             using (var host = NewHost(dir => { Directory.CreateDirectory(Path.Combine(dir, "operations-v1")); File.WriteAllText(Path.Combine(dir, "operations-v1", "damaged.json"), "{"); }))
             {
-                var order = TableOrder(host);
+                var order = host.NewOrder();
                 order.Status = OrderStatus.Closed;
                 host.Plugin.OnNext(new EntityChangedEventArgs<IOrder>(order, EntityEventType.Changed));
 
@@ -293,8 +282,8 @@ namespace SyleLor.Tests
             using (var host = NewHost())
             {
                 Brarovo.Front.Api.SyleLor.Properties.Settings.Default["use_multimerchants"] = true;
-                var parent = TableOrder(host);
-                var child = TableOrder(host);
+                var parent = host.NewOrder();
+                var child = host.NewOrder();
                 child.ParentOrderId = parent.Id;
                 host.Host.AddFlexibleSumDiscount(30m, TestHost.DiscountType, child, host.Host.GetDefaultCredentials());
 

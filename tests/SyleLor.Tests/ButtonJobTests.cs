@@ -17,7 +17,7 @@ namespace SyleLor.Tests
         {
             using (var host = new TestHost(server))
             {
-                var order = JobSetup.Order(host, 300m);
+                var order = host.NewOrder(300m);
                 JobSetup.CheckedIn(host, order, JobSetup.Customer(server));
                 host.Host.AddFlexibleSumDiscount(30m, TestHost.DiscountType, order, host.Host.GetDefaultCredentials());
                 var view = new ViewManager();

@@ -64,7 +64,7 @@ namespace SyleLor.Tests
         public void CheckinRouteKeepsTheGuestForTheOrder()
         {
             host.Host.Users.Add(new User { Name = "Официант", Pin = "12344321" });
-            var order = JobSetup.Order(host);
+            var order = host.NewOrder();
             Assert.Equal(204, Send("POST", $"/orders/{order.Id}/checkin", "{\"Value\":\"+79001234567\"}").Status);
             Assert.Equal("79001234567", host.Storage.GetData(order.Id).phone);
             var client = host.Host.Clients.Single(x => order.CustomerIds.Contains(x.Id));
@@ -79,13 +79,13 @@ namespace SyleLor.Tests
         [Fact]
         public void PaymentLimitsRouteAnswersTheGuestsAvailablePoints()
         {
-            var order = JobSetup.Order(host, 300m);
+            var order = host.NewOrder(300m);
             JobSetup.CheckedIn(host, order, JobSetup.Customer(server, points: 70));
             var reply = Send("GET", $"/orders/{order.Id}/paymentLimits");
             Assert.Equal(200, reply.Status);
             Assert.Equal(70m, (decimal)reply.Body["limit"]);
 
-            Assert.Equal(204, Send("GET", $"/orders/{JobSetup.Order(host).Id}/paymentLimits").Status);
+            Assert.Equal(204, Send("GET", $"/orders/{host.NewOrder().Id}/paymentLimits").Status);
 
             Settings.Default["block_external_discount"] = true;
             host.Host.AddFlexibleSumDiscount(15m, new DiscountType { Name = "Акция" }, order, host.Host.GetDefaultCredentials());
@@ -96,7 +96,7 @@ namespace SyleLor.Tests
         [Fact]
         public void OtherRequestsAnswer400Or204AndFailures500()
         {
-            var order = JobSetup.Order(host);
+            var order = host.NewOrder();
             var bad = Send("GET", $"/orders/{order.Id}");
             Assert.Equal(400, bad.Status);
             Assert.Equal("Неизвестная команда", (string)bad.Body["message"]);

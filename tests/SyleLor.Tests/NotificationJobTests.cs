@@ -23,13 +23,6 @@ namespace SyleLor.Tests
         public NotificationJobTests(SwipServerFixture server) { this.server = server; }
 
         /// <summary>A table order, as the host gives it (the plug-in reads the section of its first table).</summary>
-        private static Order TableOrder(TestHost host, decimal price = 300m)
-        {
-            var order = host.NewOrder(price);
-            order.Tables.Add(new Table { RestaurantSection = new RestaurantSection() });
-            return order;
-        }
-
         /// <summary>The pre-bill SWiP order, created by the plug-in's own call, as the bill cheque does it.</summary>
         private static string Precheck(TestHost host, Order order)
         {
@@ -46,7 +39,7 @@ namespace SyleLor.Tests
             using (var host = new TestHost(server))
             {
                 Settings.Default["SwipPayText"] = "Оплатите в приложении";
-                var order = TableOrder(host);
+                var order = host.NewOrder();
                 var footer = ((ChequeExtensions)host.Call("PrintBillCheque", order.Id)).AfterFooter;
                 var stored = host.Storage.GetData(order.Id);
                 var swip = server.Order(stored.order.Id);
@@ -61,7 +54,7 @@ namespace SyleLor.Tests
         {
             using (var host = new TestHost(server))
             {
-                var order = TableOrder(host);
+                var order = host.NewOrder();
                 server.Call("POST", "/test/faults", new { status = 500, count = 1 });
                 Assert.Null(host.Call("PrintBillCheque", order.Id));
                 Assert.Null(host.Storage.GetData(order.Id));
@@ -77,7 +70,7 @@ namespace SyleLor.Tests
         public void CashChequePrinting_AddsNothing()
         {
             using (var host = new TestHost(server))
-                Assert.Null(host.Call("CashCheque", TableOrder(host).Id));
+                Assert.Null(host.Call("CashCheque", host.NewOrder().Id));
         }
 
         /// <summary>The guest paid in the app, the till closed the order, and the plug-in closed the SWiP order with its amount.</summary>
@@ -96,7 +89,7 @@ namespace SyleLor.Tests
         {
             using (var host = new TestHost(server))
             {
-                var order = TableOrder(host);
+                var order = host.NewOrder();
                 var swipId = PaidAndClosed(host, order);
                 Storno(host, order);
                 Assert.Equal(300m, (decimal)server.Order(swipId)["refunded"]);
@@ -109,7 +102,7 @@ namespace SyleLor.Tests
         {
             using (var host = new TestHost(server))
             {
-                var order = TableOrder(host);
+                var order = host.NewOrder();
                 var swipId = Precheck(host, order);
                 order.Payments.Add(new PaymentItem { Sum = 300m, Type = TestHost.CashType, Status = PaymentStatus.Processed });
                 order.Status = OrderStatus.Closed;
@@ -125,7 +118,7 @@ namespace SyleLor.Tests
         {
             using (var host = new TestHost(server))
             {
-                var order = TableOrder(host);
+                var order = host.NewOrder();
                 var swipId = PaidAndClosed(host, order);
                 server.Call("POST", "/test/faults", new { status = 503, count = 1 });
                 Storno(host, order);
@@ -143,7 +136,7 @@ namespace SyleLor.Tests
         {
             using (var host = new TestHost(server))
             {
-                var order = TableOrder(host);
+                var order = host.NewOrder();
                 Precheck(host, order);
                 var view = new ViewManager();
                 host.Call("BeforeOrderBill", ((IOrder)order, (Brarovo.Front.Api.Data.Security.IUser)host.Cashier, (IOperationService)host.Host, (IViewManager)view));
@@ -156,7 +149,7 @@ namespace SyleLor.Tests
         {
             using (var host = new TestHost(server))
             {
-                var order = TableOrder(host);
+                var order = host.NewOrder();
                 Precheck(host, order);
                 order.Payments.Add(new PaymentItem { Sum = 300m, Type = TestHost.CashType, Status = PaymentStatus.New });
                 host.Call("ValidateBeforeDoCheque", order, (IReadOnlyCollection<IPaymentItem>)order.Payments.ToList());
@@ -168,9 +161,9 @@ namespace SyleLor.Tests
         {
             using (var host = new TestHost(server))
             {
-                var order = TableOrder(host);
+                var order = host.NewOrder();
                 Precheck(host, order);
-                var child = TableOrder(host);
+                var child = host.NewOrder();
                 child.ParentOrderId = order.Id;
                 host.Call("OrderSplittedByCashRegisters", ((IOrder)order, new[] { child.Id }, (Brarovo.Front.Api.Data.Security.IUser)host.Cashier));
                 Assert.Equal(new[] { child.Id }, Brarovo.Front.Api.SyleLor.SyleLor.SplittedOrders[order.Id]);

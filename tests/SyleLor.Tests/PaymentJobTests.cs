@@ -10,15 +10,6 @@ namespace SyleLor.Tests
     /// <summary>What the check-in leaves behind, made through the plug-in's own transport (the check-in itself runs in SelnorenPaymentProcessor, which needs WPF).</summary>
     internal static class JobSetup
     {
-        /// <summary>A host order at a table, its product with a measuring unit, as the plug-in's order model needs.</summary>
-        internal static Order Order(TestHost host, decimal price = 300m)
-        {
-            var order = host.NewOrder(price);
-            ((Product)((OrderProductItem)order.Items[0]).Product).MeasuringUnit = new MeasuringUnit { Name = "шт" };
-            order.Tables.Add(new Table { Number = 1, RestaurantSection = new RestaurantSection() });
-            return order;
-        }
-
         internal static string Customer(SwipServerFixture server, int points = 100)
         {
             var phone = "79" + string.Concat(Guid.NewGuid().ToByteArray().Take(9).Select(b => (char)('0' + b % 10)));
@@ -61,7 +52,7 @@ namespace SyleLor.Tests
         {
             using (var host = new TestHost(server))
             {
-                var order = JobSetup.Order(host, 300m);
+                var order = host.NewOrder(300m);
                 var phone = JobSetup.Customer(server);
                 SmartWalletClient.CreateOrder(order.Id, host.Cashier, out _, out _, out _, "", false, true);
                 var id = host.Storage.GetData(order.Id).order.Id;
@@ -90,7 +81,7 @@ namespace SyleLor.Tests
         {
             using (var host = new TestHost(server))
             {
-                var order = JobSetup.Order(host, 300m);
+                var order = host.NewOrder(300m);
                 var phone = JobSetup.Customer(server);
                 var data = JobSetup.CheckedIn(host, order, phone, waiter: true);
                 host.Host.AddFlexibleSumDiscount(30m, TestHost.DiscountType, order, host.Host.GetDefaultCredentials());
@@ -123,7 +114,7 @@ namespace SyleLor.Tests
         {
             using (var host = new TestHost(server))
             {
-                var order = JobSetup.Order(host, 300m);
+                var order = host.NewOrder(300m);
                 var data = JobSetup.CheckedIn(host, order, JobSetup.Customer(server));
                 data.manual_response = SmartWalletClient.SetWriteOiffAmount(data.order.Id, 20, null, out _);
                 var payment = DiscountPayment(host, order, 50m);
@@ -146,7 +137,7 @@ namespace SyleLor.Tests
         {
             using (var host = new TestHost(server))
             {
-                var order = JobSetup.Order(host, 300m);
+                var order = host.NewOrder(300m);
                 SmartWalletClient.CreateOrder(order.Id, host.Cashier, out _, out _, out _, "", false, false);
                 Assert.Equal(0m, host.Storage.GetData(order.Id).order.swipDiscount);
                 var payment = DiscountPayment(host, order, 30m);
@@ -162,7 +153,7 @@ namespace SyleLor.Tests
         {
             using (var host = new TestHost(server))
             {
-                var order = JobSetup.Order(host, 300m);
+                var order = host.NewOrder(300m);
                 SmartWalletClient.CreateOrder(order.Id, host.Cashier, out _, out _, out _, "", false, true);
                 var data = host.Storage.GetData(order.Id);
                 Assert.Null(SmartWalletClient.BindCustomer(data.order.Id, null, "79990000001", null, null, out var message));
@@ -172,7 +163,7 @@ namespace SyleLor.Tests
                 Assert.NotNull(SmartWalletClient.BindCustomer(data.order.Id, null, phone, null, null, out message));
                 Assert.Equal(phone, (string)server.Order(data.order.Id)["customerId"]);
 
-                var other = JobSetup.Order(host, 200m);
+                var other = host.NewOrder(200m);
                 SmartWalletClient.CreateOrder(other.Id, host.Cashier, out _, out _, out _, "", false, true);
                 var id = host.Storage.GetData(other.Id).order.Id;
                 server.Call("POST", "/test/faults", new { status = 502, count = 1 });
@@ -190,7 +181,7 @@ namespace SyleLor.Tests
         {
             using (var host = new TestHost(server))
             {
-                var order = JobSetup.Order(host, 300m);
+                var order = host.NewOrder(300m);
                 var data = JobSetup.CheckedIn(host, order, JobSetup.Customer(server));
                 var payment = DiscountPayment(host, order, 30m);
                 var close = "/pos-orders/" + data.order.Id + "/actions/mark-as-closed";

@@ -92,10 +92,11 @@ namespace SyleLor.Tests
             catch (TargetInvocationException ex) { throw ex.InnerException; }
         }
 
-        /// <summary>A host order with one product line.</summary>
+        /// <summary>A host order at a table with one product line, as the plug-in's order model needs.</summary>
         internal Order NewOrder(decimal price = 300m, decimal amount = 1m, OrderStatus status = OrderStatus.New)
         {
             var order = new Order { Number = Host.Orders.Count + 1, Status = status, Cashier = Cashier, Waiter = Cashier };
+            order.Tables.Add(new Table { Number = 1, RestaurantSection = new RestaurantSection() });
             order.Items.Add(new OrderProductItem { Product = new Product { Name = "Кофе", Number = "A1", MeasuringUnit = new MeasuringUnit { Name = "шт" } }, Price = price, Amount = amount });
             Host.Orders.Add(order);
             return order;
