@@ -29,7 +29,10 @@ internal sealed class LocalRecoveryCoordinator : IDisposable
             this.assemblyHash = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
             // Any failure to read a saved file only raises the damaged count, so one bad file
             // never stops start-up.
-            try { AtomicJsonFile.Read<JToken>(Path.Combine(root, "data.json"), true); } catch { damaged++; }
+            // data.json is the order store's root (SchemaVersion 2) once the store has written it,
+            // and a legacy file before its first start.
+            var store = Path.Combine(root, "data.json");
+            try { try { AtomicJsonFile.ReadStoreRoot<JToken>(store, out _, true); } catch { AtomicJsonFile.Read<JToken>(store, true); } } catch { damaged++; }
             foreach (var dir in new[] { "operations-v1", "loyalty-receipts-v1", "prebill-groups", "create-attempts-v1", "checkin-prepayment-v1" })
             {
                 var full = Path.Combine(root, dir);

@@ -255,8 +255,8 @@ namespace SyleLor.Tests
         [Fact]
         public void HealthReport_CountsDamagedFilesAndQueuedEvents()
         {
-            int clean;
-            using (var host = NewHost()) clean = (int)Report(host)["damagedCount"];
+            // The order store's own data.json is no damage.
+            using (var host = NewHost()) Assert.Equal(0, (int)Report(host)["damagedCount"]);
             using (var host = NewHost(dir => { Directory.CreateDirectory(Path.Combine(dir, "operations-v1")); File.WriteAllText(Path.Combine(dir, "operations-v1", "damaged.json"), "{"); }))
             {
                 var order = host.NewOrder();
@@ -264,7 +264,7 @@ namespace SyleLor.Tests
                 host.Plugin.OnNext(new EntityChangedEventArgs<IOrder>(order, EntityEventType.Changed));
 
                 var report = Report(host);
-                Assert.Equal(clean + 1, (int)report["damagedCount"]);
+                Assert.Equal(1, (int)report["damagedCount"]);
                 Assert.Equal(1, (int)report["queues"].Single(x => (string)x["queue"] == "closed")["pending"]);
                 Assert.Equal(0, (int)report["queues"].Single(x => (string)x["queue"] == "deleted")["pending"]);
             }
