@@ -1,42 +1,15 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
 using System.Net;
-using System.Reflection;
-using System.Reactive.Linq;
 using System.Linq;
-using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
-using System.Xml.Linq;
 
 using Newtonsoft.Json;
-using Brarovo.Front.Api;
-using Brarovo.Front.Api.Attributes;
-using Brarovo.Front.Api.Attributes.JetBrains;
-using Brarovo.Front.Api.Data.Brd;
-using Brarovo.Front.Api.Data.Cheques;
 using Brarovo.Front.Api.Data.Common;
-using Brarovo.Front.Api.Data.Device;
-using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Orders;
-using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Data.Screens;
 using Brarovo.Front.Api.Data.Security;
-using Brarovo.Front.Api.Data.Search;
-using Brarovo.Front.Api.Data.View;
-using Brarovo.Front.Api.Data.View.Selectors;
-using Brarovo.Front.Api.Devices;
-using Brarovo.Front.Api.Editors;
-using Brarovo.Front.Api.Exceptions;
-using Brarovo.Front.Api.Extensions;
-using Brarovo.Front.Api.OperationContexts;
-using Brarovo.Front.Api.UI;
-using Brarovo.Front.Api.SyleLor.Logger;
-
-using SW = SmartWallet;
 
 namespace Brarovo.Front.Api.SyleLor
 {
