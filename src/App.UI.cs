@@ -256,7 +256,7 @@ namespace Brarovo.Front.Api.SyleLor
                     ? operationPayments
                     : CheckinPrepaymentRules.SettlementPayments(order, operationPayments);
                 ValidateWaiterPayment(order, true, effectivePayments.Select(x =>
-                    (x.Sum, x.IsPrepay, x.IsProcessedAsDiscount, x.Type.Id)),
+                    (x.Sum, x.Type.AcceptsLoyaltyDiscount, x.IsPrepay, x.Type.Id)),
                     recoveredResult == RecoveredSplitPayment.VerifiedSibling);
                 return;
             }

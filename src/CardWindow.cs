@@ -32,6 +32,6 @@ namespace Brarovo.Front.Api.SyleLor
             Loaded += (sender, args) => input.Focus();
         }
 
-        public string Track { get; private set; }
+        public string Track { get; private set; } = "";
     }
 }

@@ -181,12 +181,12 @@ namespace Brarovo.Front.Api.SyleLor
 
                                         if (_date.Value.Item3)
                                         {
-                                            // Only payments whose Id is in _swipTypeGuids are
-                                            // handed to the cleanup. A null key means nothing was
+                                            // Only payments whose type is in _swipTypeGuids
+                                            // are handed to the cleanup. A null key means nothing was
                                             // scheduled, so the order is not dropped from polling.
                                             string cleanupKey = BackgroundWaiting.ScheduleCleanup(
                                                 permit, guidOrder, _swipClient,
-                                                _order.Payments.Where(payment => _swipTypeGuids.Contains(payment.Id)).Select(payment => payment.Id));
+                                                _order.Payments.Where(payment => _swipTypeGuids.Contains(payment.Type.Id)).Select(payment => payment.Id));
                                             if (cleanupKey == null)
                                             {
                                                 continue;

@@ -295,7 +295,7 @@ namespace Brarovo.Front.Api.SyleLor
                                             Storage.AddData(new SwipData { phone = phone, wallet_id = walletId, orderId = orderId }, true);
                                             storageData = Storage.GetData(orderId);
                                         }
-                                        Helper.AddOrReplaceStorageData(orderId, storageData.manual_response, walletId, phone, PluginContext.Operations);
+                                        Helper.AddOrReplaceStorageData(orderId, storageData.manual_response, walletId, phone, null, PluginContext.Operations);
                                         SendAnswer(response, 204, null);
                                         return;
                                     }

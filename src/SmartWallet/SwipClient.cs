@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -29,10 +30,15 @@ namespace SmartWallet
         public string merchant_store { get; }
         public string merchant_cash { get; }
 
-        /// <summary>Only keeps the settings: nothing is sent until a method is called.</summary>
+        /// <summary>
+        /// Only keeps the settings: nothing is sent until a method is called. A missing token,
+        /// merchant, store or cash is refused.
+        /// </summary>
         public SwipClient(string host, int port, Action<string, string> onEvent, string accessToken,
             string merchantId, string merchantStore, string merchantCash, int heartBeat, string version)
         {
+            if (new[] { accessToken, merchantId, merchantStore, merchantCash }.Any(string.IsNullOrEmpty))
+                throw new ArgumentException("SWiP: не заданы токен, мерчант, магазин или касса.");
             this.host = host;
             this.port = port;
             this.onEvent = onEvent;

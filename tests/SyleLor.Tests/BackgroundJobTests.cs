@@ -150,6 +150,25 @@ namespace SyleLor.Tests
         }
 
         [Fact]
+        public void TimeoutCallback_DeletesOnlyTheSwipPaymentsOfAFiscalisedOrderAfterTheProblemThreshold()
+        {
+            using (var host = NewHost())
+            {
+                var order = host.NewOrder();
+                order.IsFiscalizedBeforePayment = true;
+                Precheck(host, order);
+                order.Payments.Add(new PaymentItem { Sum = 200m, Type = TestHost.Bonus });
+                order.Payments.Add(new PaymentItem { Sum = 100m, Type = TestHost.CashType });
+                Brarovo.Front.Api.SyleLor.SyleLor._orders[order.Id] = (DateTime.UtcNow.AddHours(-10).AddMinutes(-1), SmartWallet.OrderStatus.Rejected, true);
+                Brarovo.Front.Api.SyleLor.Host.BackgroundWaiting.RememberProblem(order.Id);
+
+                Assert.True(Until(() => { host.Call("TimeoutCallback", (object)null); return order.Payments.Count == 1; }));
+                Assert.Equal(TestHost.CashType.Id, order.Payments.Single().Type.Id);
+                Assert.Contains(host.Host.Messages, x => x.Message == "Необходимо повторно оформить оплату");
+            }
+        }
+
+        [Fact]
         public void StateCallback_PaysAndClosesATableOrderPaidInTheApp()
         {
             using (var host = NewHost())

@@ -63,8 +63,9 @@ namespace SyleLor.Tests
         [Fact]
         public void CheckinRouteKeepsTheGuestForTheOrder()
         {
-            host.Host.Users.Add(new User { Name = "Официант", Pin = "12344321" });
             var order = host.NewOrder();
+            var guest = new Client { Name = "Гость", CardNumber = "1234567" };
+            host.Host.Clients.Add(guest);
             Assert.Equal(204, Send("POST", $"/orders/{order.Id}/checkin", "{\"Value\":\"+79001234567\"}").Status);
             Assert.Equal("79001234567", host.Storage.GetData(order.Id).phone);
             var client = host.Host.Clients.Single(x => order.CustomerIds.Contains(x.Id));
@@ -73,6 +74,7 @@ namespace SyleLor.Tests
             Assert.Equal(204, Send("POST", $"/orders/{order.Id}/checkin", "{\"Value\":\"1234567\"}").Status);
             Assert.Equal("1234567", host.Storage.GetData(order.Id).wallet_id);
             Assert.Null(host.Storage.GetData(order.Id).phone);
+            Assert.Contains(guest.Id, order.CustomerIds);
         }
 
         /// <summary>J39: the limit is the stored calculation's available points; nothing stored or an external discount under the block gives 204.</summary>

@@ -45,6 +45,18 @@ namespace SyleLor.Tests
             }
         }
 
+        /// <summary>A point of sale without its own SWiP settings stops the plug-in (after the client's one-minute pause).</summary>
+        [Fact]
+        public void CheckQr_PointOfSaleWithoutSettingsShutsThePlugInDown()
+        {
+            using (var host = new TestHost(server))
+            {
+                Settings.Default["use_multimerchants"] = true;
+                host.Call("CheckQr");
+                Assert.Equal("Нет настроек для точки оплаты: Касса 1", host.Host.ShutdownReason);
+            }
+        }
+
         [Fact]
         public void ReadNumberQr_RegistersPrefixAndCodeWithSwip()
         {

@@ -144,15 +144,21 @@ namespace SyleLor.Tests
             }
         }
 
+        /// <summary>A waiter order sells once its planned payments cover the loyalty calculation; a short one is refused.</summary>
         [Fact]
-        public void BeforeDoCheque_LetsTheSaleOfAPrecheckedOrderThrough()
+        public void BeforeDoCheque_SellsAWaiterOrderOnlyWhenItsPaymentsCoverTheCalculation()
         {
             using (var host = new TestHost(server))
             {
                 var order = host.NewOrder();
-                Precheck(host, order);
-                order.Payments.Add(new PaymentItem { Sum = 300m, Type = TestHost.CashType, Status = PaymentStatus.New });
+                host.Storage.AddData(new SwipData { orderId = order.Id, braratro_waiter = true, manual_response = new SmartWallet.SetWriteoffResponse { id = "w1", total = 300m } }, true);
+                var payment = new PaymentItem { Sum = 300m, Type = TestHost.CashType, IsProcessedAsDiscount = true };
+                order.Payments.Add(payment);
                 host.Call("ValidateBeforeDoCheque", order, (IReadOnlyCollection<IPaymentItem>)order.Payments.ToList());
+
+                payment.Sum = 200m;
+                var refused = Assert.Throws<OperationCanceledException>(() => host.Call("ValidateBeforeDoCheque", order, (IReadOnlyCollection<IPaymentItem>)order.Payments.ToList()));
+                Assert.Contains("сумма оплаты устарела", refused.Message);
             }
         }
 

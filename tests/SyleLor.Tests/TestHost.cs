@@ -53,7 +53,12 @@ namespace SyleLor.Tests
             settings["MerchantCash"] = SwipServerFixture.Cash;
             settings["discount_type"] = DiscountType.Name;
             settings["merchant_name"] = "SWiP";
+            foreach (var list in new[] { "access_tokens", "merchant_ids", "merchant_stores", "merchant_cashes" }) settings[list] = new System.Collections.Specialized.StringCollection();
             Brarovo.Front.Api.SyleLor.SyleLor.Storage = new ListStorage<SwipData>("data.json");
+            // The class makes its list of SWiP payment type ids once, on first use; make it as under a host with these types.
+            var swipTypes = (System.Collections.Generic.List<Guid>)typeof(Brarovo.Front.Api.SyleLor.SyleLor).GetField("_swipTypeGuids", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            swipTypes.Clear();
+            swipTypes.AddRange(new[] { Bonus.Id, Sbp.Id, Discount.Id });
             // The wallet clients and till QR codes are process-wide caches: start each host without them.
             foreach (var name in new[] { "_service", "_services", "_qr", "_qrs" })
             {

@@ -71,7 +71,7 @@ namespace Brarovo.Front.Api.SyleLor.Modules.Orders
         {
             // The positional variant adds a marker, so the same order hashes differently in the
             // two modes and a mode mismatch fails the compare.
-            return AtomicJsonFile.Hash(positionalCheckin ? JsonConvert.SerializeObject(new { Total = order.TotalOriginal, Purchases = order.Purchases, PositionalDiscount = true })
+            return AtomicJsonFile.Hash(positionalCheckin ? JsonConvert.SerializeObject(new { Total = order.TotalOriginal, Purchases = order.Purchases, Positional = true })
                 : JsonConvert.SerializeObject(new { Total = order.TotalOriginal, Purchases = order.Purchases }));
         }
         internal static bool TryReadPositionalMarker(string payload, out bool positionalCheckin)
