@@ -10,22 +10,32 @@ namespace SmartWallet
     /// <summary>
     /// Order state in the wallet service. The plug-in's files name one state in several ways;
     /// names that stand for one state share one value, so a value stored under one name compares
-    /// equal under the others. The service may send any of these names.
+    /// equal under the others. Names that a method tells apart, or that stand for another event,
+    /// have their own value. The service may send any of these names.
     /// </summary>
     public enum OrderStatus
     {
         // Created, not paid yet.
-        NEW = 0, New = 0, OPEN = 0, Created = 0, created = 0, OrderCreate = 0, approved = 0,
-        NotPrinted = 0, PENDING_PAYMENT = 0, TEMPORARY = 0, CACULATED = 0, Rejected = 0,
-        // Paid by the guest, not closed by the till yet.
+        NEW = 0, New = 0, OPEN = 0, Created = 0, created = 0, OrderCreate = 0,
+        NotPrinted = 0, PENDING_PAYMENT = 0, TEMPORARY = 0,
+        // The state the pre-bill records for its fresh order; the problem timer waits for it to change.
+        Rejected = 0,
+        // The guest pays in the app, the till has not closed it yet: paid 0 while the fiscal
+        // check before payment is awaited, paid = total once paid.
         PAID = 1, Paid = 1, WAITING = 1, waitFiscalisation = 1, pending = 1,
         ISSUED = 1, ISSUEDBYCOURIER = 1,
-        // Closed (paid in full, or with nothing paid when it was called off at the till).
-        CLOSED = 2, Closed = 2, COMPLETED = 2, CANCEL = 2, OPENED = 2,
+        // Closed by the till (paid in full, or with nothing paid when it was called off).
+        CLOSED = 2, Closed = 2, COMPLETED = 2,
         // Cancelled by the service or by the guest.
-        CANCELED = 3, Canceled = 3, cancelled = 3,
+        CANCELED = 3, Canceled = 3, cancelled = 3, CANCEL = 3,
         // A bank hold is authorized, nothing charged yet.
-        AUTHORIZE = 4
+        AUTHORIZE = 4,
+        // Called off at the till while the app payment was awaited (the wait sets it on its own copy).
+        OPENED = 5,
+        // Paid by SBP.
+        approved = 6,
+        // The discount is calculated and the guest pays it at the till (cash, with paid the sum due).
+        CACULATED = 7
     }
 
     public enum PaymentMethod { Card = 0, Cash = 1 }

@@ -317,7 +317,7 @@ namespace SmartWallet
         {
             FloatParseHandling = FloatParseHandling.Decimal
         };
-        private static readonly string[] StatusNames = { "NEW", "PAID", "CLOSED", "CANCELED", "AUTHORIZE" };
+        private static readonly string[] StatusNames = { "NEW", "PAID", "CLOSED", "CANCELED", "AUTHORIZE", "OPENED", "approved", "CACULATED" };
 
         private static string Wire(Order order)
         {

@@ -141,7 +141,6 @@ namespace Brarovo.Front.Api
         IOrder TryGetOrderById(Guid orderId);
         IReadOnlyList<IOrder> GetOrders(bool includeDeleted = false, bool includeClosed = false);
         IOrderSplitCheckResult NeedToSplitOrderBeforePayment(IOrder order);
-        void SplitOrderBetweenCashRegisters(IOrder order, ICredentials credentials);
         void PayOrder(IOrder order, bool flag, ICredentials credentials, object extra = null);
         void PrintFiscalChequeBeforePaymentOrder(IOrder order, bool flag, ICredentials credentials, object extra = null);
         void CancelBill(IOrder order, ICredentials credentials);
@@ -156,7 +155,6 @@ namespace Brarovo.Front.Api
         void ChangePaymentItemSum(decimal sum, decimal minSum, decimal maxSum, IPaymentItem paymentItem, IOrder order, ICredentials credentials);
         void DeletePaymentItem(IPaymentItem paymentItem, IOrder order, ICredentials credentials);
         IReadOnlyList<IDiscountType> GetDiscountTypes();
-        IDiscountType GetDiscountTypeByComment(string comment);
         void AddFlexibleSumDiscount(decimal sum, IDiscountType discountType, IOrder order, ICredentials credentials);
         void ChangeSelectiveDiscount(IEnumerable<(Guid, decimal)> items, IOrder order, IDiscountType discountType, ICredentials credentials);
         void DeleteDiscount(IDiscountItem discount, IOrder order, ICredentials credentials);
@@ -178,7 +176,6 @@ namespace Brarovo.Front.Api
 
         // Clients.
         IReadOnlyList<IClient> SearchClients(string searchValue, ICredentials credentials, SearchType searchType = 0, ClientFields clientFields = 0);
-        IClient GetClientById(Guid clientId);
         IClient TryGetClientById(Guid clientId);
         IClient TryGetClientByPhone(string phone, ICredentials credentials);
         IClient TryGetClientByCardNumber(string cardNumber, ICredentials credentials);

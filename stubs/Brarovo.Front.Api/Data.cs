@@ -166,14 +166,19 @@ namespace Brarovo.Front.Api.Data.Orders
 {
     public enum OrderStatus { New, Bill, Closed, Deleted }
 
-    public enum PaymentStatus { New, Added, Proposed, Wait, WaitingForPrint, Processed, Confirmed, LinkedToOrderPaymentsPrepayment, Storned, Deleted }
+    public enum PaymentStatus { New, Added, Proposed, WaitingForPrint, Processed, Confirmed, LinkedToOrderPaymentsPrepayment, Storned, Deleted }
 
     public enum CheckSplitRequiredResult
     {
-        // The plug-in names the host's "no split needed" answer SplitNotNeeded in its before-bill check.
-        NotRequired, SplitNotNeeded = NotRequired, NoNeed, NotNeeded, CheckSplitDefault, SplitCalcSuppressed, IsSplittedByPos, OrdersWithPosInGUID,
-        CanSplit, CheckForSplit, Required, NeedToSplit, SplitRequired, ShouldBeSplit, NeedSplitToOtherPosNode, SplitDueToMultipleBindings,
-        ConflictingCookingPlaceTypes, Unreachable
+        // The plug-in names each of the host's answers under several names: the names of one answer share its value.
+        // No split needed (the items go to one point of sale).
+        NotRequired, SplitNotNeeded = NotRequired, NoNeed = NotRequired, NotNeeded = NotRequired, SplitCalcSuppressed = NotRequired,
+        IsSplittedByPos = NotRequired, OrdersWithPosInGUID = NotRequired, Unreachable = NotRequired,
+        // The order can and should be split between the points of sale of its items.
+        SplitRequired, CanSplit = SplitRequired, ShouldBeSplit = SplitRequired, Required = SplitRequired, NeedToSplit = SplitRequired,
+        CheckForSplit = SplitRequired, CheckSplitDefault = SplitRequired, NeedSplitToOtherPosNode = SplitRequired,
+        // A split required because the order has several bindings.
+        SplitDueToMultipleBindings
     }
 
     public interface IDiscountType : IEntity
@@ -303,8 +308,6 @@ namespace Brarovo.Front.Api.Data.Cheques
 {
     public class CashCheque { }
 
-    public class ShortenedChequeExtensions : CashCheque { }
-
     public class ChequeExtensions
     {
         public XElement AfterFooter { get; set; }
@@ -321,7 +324,7 @@ namespace Brarovo.Front.Api.Data.Search
     public enum SearchType
     {
         Exact, Equals = Exact, ExactMatch = Exact, Full = Exact,
-        Contains, ByAnyOccurenceAndSearchNoEmailAndNNMode = Contains,
+        ByAnyOccurenceAndSearchNoEmailAndNNMode,
         ByCard, BY_CARD_TRACK = ByCard
     }
 
@@ -329,7 +332,7 @@ namespace Brarovo.Front.Api.Data.Search
     public enum ClientFields
     {
         Id = 1, Name = 2, Card = 4, Cards = Card, CARD_NUMBER = Card, MagneticCardString = 8,
-        Any = Id | Name | Card | MagneticCardString, All = Any, AllSearchClientFields = Any
+        All = Id | Name | Card | MagneticCardString, AllSearchClientFields = All
     }
 }
 

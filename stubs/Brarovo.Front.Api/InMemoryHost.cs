@@ -121,20 +121,6 @@ namespace Brarovo.Front.Api.StandIn
                 : new OrderSplitCheckResult(CheckSplitRequiredResult.NotRequired, points.FirstOrDefault() ?? PointsOfSale.FirstOrDefault());
         }
 
-        /// <summary>Moves the items of each further point of sale into a new child order.</summary>
-        public void SplitOrderBetweenCashRegisters(IOrder order, ICredentials credentials)
-        {
-            var parent = Own(order);
-            foreach (var group in parent.Items.Where(x => !x.Deleted).GroupBy(PointOfSaleOf).Skip(1).ToList())
-            {
-                var child = new Order { Number = Orders.Max(x => x.Number) + 1, ParentOrderId = parent.Id, Cashier = parent.Cashier, Waiter = parent.Waiter };
-                child.Items.AddRange(group);
-                parent.Items.RemoveAll(group.Contains);
-                Orders.Add(child);
-            }
-            Changed(parent);
-        }
-
         /// <summary>Closes the order: its payments must cover ResultSum; they become Processed and a cheque is printed.</summary>
         public void PayOrder(IOrder order, bool flag, ICredentials credentials, object extra = null)
         {
@@ -212,7 +198,6 @@ namespace Brarovo.Front.Api.StandIn
         public void DeleteDiscount(IDiscountItem discount, IOrder order, ICredentials credentials) => Apply(order, RemoveDiscount(discount));
 
         public IReadOnlyList<IDiscountType> GetDiscountTypes() => DiscountTypes;
-        public IDiscountType GetDiscountTypeByComment(string comment) => DiscountTypes.FirstOrDefault(x => x.Comment == comment);
 
         public IEditSession CreateEditSession() => new EditSession();
 
@@ -293,16 +278,15 @@ namespace Brarovo.Front.Api.StandIn
         // ---- Clients.
         public IReadOnlyList<IClient> SearchClients(string searchValue, ICredentials credentials, SearchType searchType = 0, ClientFields clientFields = 0)
         {
-            if (clientFields == 0) clientFields = ClientFields.Any;
+            if (clientFields == 0) clientFields = ClientFields.All;
             bool Fits(string value) => value != null && searchValue != null &&
-                (searchType == SearchType.Contains ? value.IndexOf(searchValue, StringComparison.OrdinalIgnoreCase) >= 0 : string.Equals(value, searchValue, StringComparison.OrdinalIgnoreCase));
+                (searchType == SearchType.ByAnyOccurenceAndSearchNoEmailAndNNMode ? value.IndexOf(searchValue, StringComparison.OrdinalIgnoreCase) >= 0 : string.Equals(value, searchValue, StringComparison.OrdinalIgnoreCase));
             return Clients.Where(x =>
                 (clientFields.HasFlag(ClientFields.Id) && Fits(x.Id.ToString())) ||
                 (clientFields.HasFlag(ClientFields.Name) && searchType != SearchType.ByCard && Fits(x.Name)) ||
                 ((clientFields.HasFlag(ClientFields.Card) || clientFields.HasFlag(ClientFields.MagneticCardString)) && Fits(x.CardNumber))).ToList();
         }
 
-        public IClient GetClientById(Guid clientId) => TryGetClientById(clientId) ?? throw new ArgumentException("Client not found: " + clientId);
         public IClient TryGetClientById(Guid clientId) => Clients.FirstOrDefault(x => x.Id == clientId);
         public IClient TryGetClientByPhone(string phone, ICredentials credentials) => Clients.FirstOrDefault(x => x.Phones.Any(p => p.PhoneValue == phone));
         public IClient TryGetClientByCardNumber(string cardNumber, ICredentials credentials) => Clients.FirstOrDefault(x => x.CardNumber != null && x.CardNumber == cardNumber);

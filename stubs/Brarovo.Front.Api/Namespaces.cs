@@ -19,7 +19,6 @@ namespace Brarovo.Front.Api.Data.Device { internal static class StandInNamespace
 namespace Brarovo.Front.Api.Data.Devices { internal static class StandInNamespaceMarker { } }
 namespace Brarovo.Front.Api.Data.DataTransferObjects { internal static class StandInNamespaceMarker { } }
 namespace Brarovo.Front.Api.Data.Views { internal static class StandInNamespaceMarker { } }
-namespace Brarovo.Front.Api.Data.View.Selectors { internal static class StandInNamespaceMarker { } }
 namespace Brarovo.Front.Api.Data.Print { internal static class StandInNamespaceMarker { } }
 namespace Brarovo.Front.Api.Data.Organization.Sections { internal static class StandInNamespaceMarker { } }
 namespace Brarovo.Front.Api.Data.Loyalty { internal static class StandInNamespaceMarker { } }

@@ -171,8 +171,6 @@ namespace Brarovo.Front.Api.StandIn
         public Guid Id { get; set; } = Guid.NewGuid();
         public string Name { get; set; }
         public string FullName { get; set; }
-        /// <summary>Comment of the discount type (GetDiscountTypeByComment).</summary>
-        public string Comment { get; set; }
         public bool CanApplySelectively { get; set; }
         public bool DiscountByFlexibleSum { get; set; }
     }

@@ -27,9 +27,7 @@ namespace Brarovo.Front.Api.UI
 
 namespace Brarovo.Front.Api.Data.View
 {
-    public enum InputDialogTypes { Number, NumberInput, Card }
-
-    public enum NumericInputMode { WholeNumber }
+    public enum InputDialogTypes { Number, Card }
 
     public class ExtendedInputDialogSettings
     {
@@ -38,7 +36,6 @@ namespace Brarovo.Front.Api.Data.View
         public bool EnablePhone { get; set; }
         public string TabTitleBarcode { get; set; }
         public string TabTitlePhone { get; set; }
-        public NumericInputMode NumericInputMode { get; set; }
     }
 
     public interface IInputDialogResult { }
@@ -47,12 +44,6 @@ namespace Brarovo.Front.Api.Data.View
     {
         public NumberInputDialogResult(int number) { Number = number; }
         public int Number { get; }
-    }
-
-    public class StringInputDialogResult : IInputDialogResult
-    {
-        public StringInputDialogResult(string result) { Result = result; }
-        public string Result { get; }
     }
 
     public class PhoneInputDialogResult : IInputDialogResult
@@ -85,8 +76,7 @@ namespace Brarovo.Front.Api.Attributes
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class PluginLicenseModuleIdAttribute : Attribute
     {
-        public PluginLicenseModuleIdAttribute(int moduleId) { ModuleId = moduleId; }
-        public int ModuleId { get; }
+        public PluginLicenseModuleIdAttribute(int moduleId) { }
     }
 }
 

@@ -1,8 +1,7 @@
 // Stand-in for the wallet/loyalty web service (SWiP), which can't be had: an HTTPS server on 127.0.0.1 that keeps
 // orders, customers, wallets, points and cash-desk QR codes in memory and answers the calls the plug-in makes.
-// Start: dotnet SwipServer.dll <port> [--parent <pid>] [--route token,merchant,store,cash]... [--cert-dir <dir>]
-//        [--anonymous-percent <n>]. Routes also come from SWIP_ROUTES ("token,merchant,store,cash;..."). Port 0 picks a
-// free port; the first stdout line names it. Stops on Ctrl-C or when the --parent process ends.
+// Start: dotnet SwipServer.dll <port> [--parent <pid>] [--anonymous-percent <n>]. Port 0 picks a free port; the first
+// stdout line names it. Stops on Ctrl-C or when the --parent process ends.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -13,26 +12,22 @@ using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 
 var port = -1; int? parentPid = null; decimal anonymousPercent = 0;
-var certDir = Environment.GetEnvironmentVariable("SWIP_CERT_DIR") ?? Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "cert"));
-var routes = new List<string[]>();
-foreach (var r in (Environment.GetEnvironmentVariable("SWIP_ROUTES") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries)) routes.Add(r.Split(','));
+var certDir = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "cert"));
 for (var i = 0; i < args.Length; i++)
     switch (args[i])
     {
         case "--parent": parentPid = int.Parse(args[++i]); break;
-        case "--route": routes.Add(args[++i].Split(',')); break;
-        case "--cert-dir": certDir = args[++i]; break;
         case "--anonymous-percent": anonymousPercent = decimal.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture); break;
         default: port = int.Parse(args[i]); break;
     }
-if (port < 0 || routes.Any(x => x.Length != 4 || x.Any(string.IsNullOrWhiteSpace)))
+if (port < 0)
 {
-    Console.Error.WriteLine("usage: SwipServer <port> [--parent <pid>] [--route token,merchant,store,cash]... [--cert-dir <dir>] [--anonymous-percent <n>]");
+    Console.Error.WriteLine("usage: SwipServer <port> [--parent <pid>] [--anonymous-percent <n>]");
     return 2;
 }
-// Without a route the server accepts these test values (tests give them to the plug-in's AccessToken, MerchantId,
-// MerchantStore and MerchantCash settings).
-if (routes.Count == 0) routes.Add(new[] { "test-token", "test-merchant", "test-store", "test-cash" });
+// The server accepts these test values (tests give them to the plug-in's AccessToken, MerchantId, MerchantStore and
+// MerchantCash settings).
+var route = new[] { "test-token", "test-merchant", "test-store", "test-cash" };
 var certificate = X509Certificate2.CreateFromPemFile(Path.Combine(certDir, "localhost.crt"), Path.Combine(certDir, "localhost.key"));
 
 var builder = WebApplication.CreateBuilder(Array.Empty<string>());
@@ -61,9 +56,6 @@ app.Use(async (context, next) =>
             var fault = wallet.Faults[0];
             if (--fault.Count <= 0) wallet.Faults.RemoveAt(0);
             entry["fault"] = fault.Status;
-            if (fault.DelayMs > 0) await Task.Delay(fault.DelayMs);
-            if (fault.Drop) { context.Abort(); return; }
-            if (fault.RetryAfter != null) context.Response.Headers["Retry-After"] = fault.RetryAfter;
             await Api.Error(fault.Status, "Injected fault").ExecuteAsync(context);
             entry["status"] = fault.Status;
             return;
@@ -71,8 +63,8 @@ app.Use(async (context, next) =>
         var auth = (string)request.Headers.Authorization ?? "";
         var token = auth.StartsWith("Bearer ", StringComparison.Ordinal) ? auth.Substring(7) : null;
         var merchant = (string)request.Headers["X-Merchant-ID"];
-        if (token == null || !routes.Any(x => x[0] == token)) { await Api.Error(401, "Invalid access token").ExecuteAsync(context); entry["status"] = 401; return; }
-        if (!routes.Any(x => x[0] == token && x[1] == merchant && x[2] == request.Headers["X-Store-ID"] && x[3] == request.Headers["X-Cash-ID"])) { await Api.Error(403, "Merchant, store or cash is not allowed for this token").ExecuteAsync(context); entry["status"] = 403; return; }
+        if (token != route[0]) { await Api.Error(401, "Invalid access token").ExecuteAsync(context); entry["status"] = 401; return; }
+        if (merchant != route[1] || request.Headers["X-Store-ID"] != route[2] || request.Headers["X-Cash-ID"] != route[3]) { await Api.Error(403, "Merchant, store or cash is not allowed for this token").ExecuteAsync(context); entry["status"] = 403; return; }
         var requestId = (string)request.Headers["X-Request-ID"];
         var key = HttpMethods.IsGet(request.Method) || string.IsNullOrEmpty(requestId) ? null : merchant + "\n" + requestId;
         var fingerprint = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(request.Method + " " + request.Path + request.QueryString + "\n" + body)));
@@ -220,7 +212,7 @@ app.MapGet("/customers", (HttpContext c) =>
 {
     var query = c.Request.Query;
     var customer = wallet.Customer(new JsonObject { ["phone"] = (string)query["phone"], ["passId"] = (string)query["passId"] });
-    return customer == null ? Api.Error(404, "Customer not found") : Api.Json(new JsonObject { ["name"] = customer.Name, ["phone"] = "+" + customer.Phone, ["balance"] = customer.Points });
+    return customer == null ? Api.Error(404, "Customer not found") : Api.Json(new JsonObject { ["name"] = customer.Name, ["phone"] = customer.Phone == null ? null : "+" + customer.Phone, ["balance"] = customer.Points });
 });
 app.MapPost("/anonymous-calculations", (HttpContext c) =>
 {
@@ -252,8 +244,6 @@ app.MapPost("/test/customers", (HttpContext c) =>
     customer.Phone = phone ?? customer.Phone; customer.PassId = passId == null ? customer.PassId : (long)passId;
     customer.Name = (string)body["name"] ?? customer.Name ?? "Гость";
     customer.Points = (int)(Api.Dec(body["points"]) ?? customer.Points);
-    customer.DiscountPercent = Api.Dec(body["discountPercent"]) ?? customer.DiscountPercent;
-    customer.EarnPercent = Api.Dec(body["earnPercent"]) ?? customer.EarnPercent;
     return Api.Json(customer.ToJson());
 });
 app.MapPost("/test/orders/{id}/pay", (HttpContext c, string id) =>
@@ -282,9 +272,12 @@ app.MapPost("/test/orders/{id}/pay", (HttpContext c, string id) =>
     }
     else if (points > 0) return Api.Error(400, "points need a customer (phone or passId)");
     if (!again) { order.SwipDiscount = discount; order.Total -= discount; }
-    order.Status = "PAID"; order.CashFlag = method == "cash";
-    order.Provider = method switch { "sbp" => "SBP", "card" => "CARD", "app" => "ALTERNATIVE", _ => null };
-    order.Paid = order.CashFlag ? 0 : Api.Dec(body["amount"]) ?? order.Total;
+    // Each word is the one the plug-in reads for the event: PAID (paid 0: the fiscal check before payment is
+    // awaited), approved for SBP, CACULATED with cash and the sum due in paid when the guest pays it at the till.
+    order.CashFlag = method == "cash";
+    order.Provider = method switch { "sbp" => "SBP", "card" => "CARD", "cash" => "ALTERNATIVE", _ => "WALLET" };
+    order.Paid = Api.Dec(body["amount"]) ?? order.Total;
+    order.Status = order.CashFlag ? "CACULATED" : method == "sbp" && order.Paid > 0 ? "approved" : "PAID";
     return Api.Json(order.ToJson());
 });
 app.MapPost("/test/orders/{id}/cancel", (string id) =>
@@ -292,13 +285,13 @@ app.MapPost("/test/orders/{id}/cancel", (string id) =>
     var order = wallet.Orders.FirstOrDefault(x => x.Id == id);
     if (order == null || order.Pos) return Api.Error(404, "Application order not found");
     if (order.Status != "NEW" || order.Paid > 0) return Api.Error(409, "Order is already paid or closed");
-    order.Status = "CANCELED";
+    order.Status = "CANCEL";
     return Api.Json(order.ToJson());
 });
 app.MapPost("/test/faults", (HttpContext c) =>
 {
     var body = Api.Body(c);
-    wallet.Faults.Add(new Fault { Status = (int)(Api.Dec(body["status"]) ?? 500), Count = (int)(Api.Dec(body["count"]) ?? 1), RetryAfter = body["retryAfter"]?.ToString(), DelayMs = (int)(Api.Dec(body["delayMs"]) ?? 0), Drop = body["drop"]?.GetValue<bool>() == true });
+    wallet.Faults.Add(new Fault { Status = (int)(Api.Dec(body["status"]) ?? 500), Count = (int)(Api.Dec(body["count"]) ?? 1) });
     return Results.NoContent();
 });
 app.MapGet("/test/state", () => Api.Json(new JsonObject
@@ -331,7 +324,7 @@ await app.WaitForShutdownAsync();
 return 0;
 
 sealed record Reply(string Fingerprint, int Status, byte[] Body);
-sealed class Fault { public int Status, Count, DelayMs; public string RetryAfter; public bool Drop; }
+sealed class Fault { public int Status, Count; }
 
 sealed class Customer
 {
@@ -349,7 +342,7 @@ sealed class Order
     public bool Pos, Positional, CashFlag, FiscalPrinted;
     public JsonObject Request; public List<Line> Lines = new();
     public decimal TotalOriginal, Total, MerchantDiscount, MerchantPoints, Paid, CloseAmount, Refunded, SwipDiscount, PercentDiscount;
-    public int PointsUsed, Earned; public Customer Customer;
+    public int PointsUsed, Earned, Spendable; public Customer Customer;
 
     // Line discounts: floor(amount x percent) / 100 per line for a bound customer, then the redeemed points
     // (1 point = 1.00) spread over the lines in order; every line stays within its amount and has 2 decimals.
@@ -358,6 +351,8 @@ sealed class Order
         foreach (var line in Lines) line.Discount = Customer == null ? 0 : Math.Floor(line.Amount * Customer.DiscountPercent) / 100;
         if (Lines.Sum(x => x.Discount) > TotalOriginal) { foreach (var line in Lines) line.Discount = 0; Spread(Math.Floor(TotalOriginal * 100) / 100); }
         PercentDiscount = Lines.Sum(x => x.Discount);
+        // The points the guest can spend on this order: no more than its total after the discount.
+        Spendable = (int)Math.Floor(Capacity());
         if (PointsUsed > Capacity()) return "Points exceed the order total";
         Spread(PointsUsed);
         SwipDiscount = Lines.Sum(x => x.Discount);
@@ -404,7 +399,7 @@ sealed class Order
                 if (x.Quantity == 1) line["priceWithoutDiscount"] = x.Amount - x.Discount;
                 return (JsonNode)line;
             }).ToArray()),
-            ["pointCalcResult"] = new JsonObject { ["total"] = Earned, ["availablePoints"] = Customer?.Points ?? 0, ["pointsAsDiscount"] = (double)PointsUsed, ["pointRate"] = 1.0 },
+            ["pointCalcResult"] = new JsonObject { ["total"] = Earned, ["availablePoints"] = Math.Min(Customer?.Points ?? 0, Spendable), ["pointsAsDiscount"] = (double)PointsUsed, ["pointRate"] = 1.0 },
             ["loyaltyCalcStats"] = new JsonObject { ["collectedTotal"] = (double)Earned, ["awardsTotal"] = 0.0, ["favoriteDiscount"] = 0.0, ["discount"] = (double)PercentDiscount }
         };
         if (Positional) result["positionalDiscount"] = true;

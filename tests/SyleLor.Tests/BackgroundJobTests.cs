@@ -188,6 +188,38 @@ namespace SyleLor.Tests
             }
         }
 
+        [Fact]
+        public void StateCallback_DropsAnOrderTheGuestCancelled()
+        {
+            using (var host = NewHost())
+            {
+                var order = host.NewOrder();
+                var data = Precheck(host, order);
+                server.Call("POST", $"/test/orders/{data.order.Id}/cancel");
+
+                host.Call("StateCallback", (object)null);
+
+                Assert.Null(new ListStorage<SwipData>("data.json").GetData(order.Id));
+            }
+        }
+
+        [Fact]
+        public void StateCallback_TellsTheStaffTheGuestPaysAtTheTill()
+        {
+            using (var host = NewHost())
+            {
+                var order = host.NewOrder();
+                var data = Precheck(host, order);
+                server.Call("POST", $"/test/orders/{data.order.Id}/pay", new { method = "cash" });
+
+                host.Call("StateCallback", (object)null);
+
+                Assert.NotEqual(OrderStatus.Closed, order.Status);
+                Assert.Equal(OrderStatusEnum.CASH, new ListStorage<SwipData>("data.json").GetData(order.Id).status);
+                Assert.Contains(host.Host.Messages, x => x.Message == $"Заказ {order.Number}: гость выбрал оплату пластиковой картой/наличными");
+            }
+        }
+
         private sealed class PayScreen : Brarovo.Front.Api.Data.Screens.IOrderPayScreen { }
         private sealed class OtherScreen : Brarovo.Front.Api.Data.Screens.IScreen { }
 

@@ -77,15 +77,18 @@ namespace SyleLor.Tests
             Assert.Contains(guest.Id, order.CustomerIds);
         }
 
-        /// <summary>J39: the limit is the stored calculation's available points; nothing stored or an external discount under the block gives 204.</summary>
+        /// <summary>J39: the limit is the stored calculation's available points, which a guest richer than the order can write off in full; nothing stored or an external discount under the block gives 204.</summary>
         [Fact]
         public void PaymentLimitsRouteAnswersTheGuestsAvailablePoints()
         {
             var order = host.NewOrder(300m);
-            JobSetup.CheckedIn(host, order, JobSetup.Customer(server, points: 70));
+            var data = JobSetup.CheckedIn(host, order, JobSetup.Customer(server, points: 1000));
             var reply = Send("GET", $"/orders/{order.Id}/paymentLimits");
             Assert.Equal(200, reply.Status);
-            Assert.Equal(70m, (decimal)reply.Body["limit"]);
+            var limit = (int)reply.Body["limit"];
+            Assert.Equal((decimal)server.Order(data.order.Id)["total"], limit);
+            Assert.NotNull(SmartWalletClient.SetWriteOiffAmount(data.order.Id, limit, null, out _));
+            Assert.Equal(limit, (int)server.Order(data.order.Id)["pointsUsed"]);
 
             Assert.Equal(204, Send("GET", $"/orders/{host.NewOrder().Id}/paymentLimits").Status);
 

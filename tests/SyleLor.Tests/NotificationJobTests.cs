@@ -144,6 +144,35 @@ namespace SyleLor.Tests
             }
         }
 
+        /// <summary>An order whose items go to two points of sale bills, with its prebill group: one SWiP order per point, the guest's discount on the host order.</summary>
+        [Fact]
+        public void BeforeOrderBill_TwoPointOrderBillsWithItsPrebillGroup()
+        {
+            using (var host = new TestHost(server))
+            {
+                var order = host.NewOrder();
+                var bar = new PointOfSale { Name = "Бар" };
+                host.Host.PointsOfSale.Add(bar);
+                order.Items.Add(new OrderProductItem { Product = new Product { Name = "Сок", Number = "B1", MeasuringUnit = new MeasuringUnit { Name = "шт" } }, Price = 200m, Amount = 1m });
+                foreach (var (item, pos) in order.Items.Cast<OrderProductItem>().Zip(new[] { host.Pos, bar }, (item, pos) => (item, pos)))
+                {
+                    var kitchen = new CookingPlaceType();
+                    pos.CookingPlaceTypeIds.Add(kitchen.Id);
+                    ((Product)item.Product).CookingPlaceType = kitchen;
+                }
+                var phone = JobSetup.Customer(server);
+                JobSetup.CheckedIn(host, order, phone);
+                Settings.Default["use_multimerchants"] = true;
+                foreach (var (name, value) in new[] { ("merchant_ids", SwipServerFixture.Merchant), ("merchant_stores", SwipServerFixture.Store), ("merchant_cashes", SwipServerFixture.Cash), ("access_tokens", SwipServerFixture.Token) })
+                    Settings.Default[name] = new System.Collections.Specialized.StringCollection { host.Pos.Name + "|" + value, bar.Name + "|" + value };
+
+                host.Call("BeforeOrderBill", ((IOrder)order, (Brarovo.Front.Api.Data.Security.IUser)host.Cashier, (IOperationService)host.Host, (IViewManager)new ViewManager()));
+                var parts = server.Call("GET", "/test/state")["orders"].Where(x => (string)x["parentOrderRef"] != null && (string)x["phone"] == phone).ToList();
+                Assert.Equal(order.Items.Select(x => ((OrderProductItem)x).Cost).OrderBy(x => x), parts.Select(x => (decimal)x["totalOriginal"]).OrderBy(x => x));
+                Assert.Equal(parts.Sum(x => (decimal)x["swipDiscount"]), order.AppliedDiscounts.Single().DiscountSum);
+            }
+        }
+
         /// <summary>A waiter order sells once its planned payments cover the loyalty calculation; a short one is refused.</summary>
         [Fact]
         public void BeforeDoCheque_SellsAWaiterOrderOnlyWhenItsPaymentsCoverTheCalculation()
