@@ -46,6 +46,29 @@ namespace SyleLor.Tests
         private void Pay(TestHost host, Order order, PaymentItem payment) =>
             discount.Pay(payment.Sum, order, payment, Guid.NewGuid(), host.Pos, host.Cashier, host.Host, new ReceiptPrinter(), new ViewManager(), new PaymentDataContext());
 
+        /// <summary>A positional single check-in whose row was lost after the service answered is restored from the create journal.</summary>
+        [Fact]
+        public void CreateRecoveryRestoresTheLostRowOfAPositionalCheckin()
+        {
+            using (var host = new TestHost(server))
+            {
+                var order = host.NewOrder();
+                SmartWalletClient.CreateOrder(order.Id, host.Cashier, out var error, out _, out _, "", false, true, null, true);
+                Assert.True(host.Storage.GetData(order.Id).single_checkin_positional, error);
+                // The attempt as a crash before the local save leaves it: answered, not completed, no row.
+                host.Storage.RemoveData(order.Id);
+                var journal = new Brarovo.Front.Api.SyleLor.Reliability.CreateAttemptJournal(System.IO.Path.Combine(host.DataDir, "create-attempts-v1"));
+                var key = Brarovo.Front.Api.SyleLor.Reliability.CreateAttemptJournal.Key(CreateRecovery.SingleScope(order.Id));
+                var attempt = journal.Read(key);
+                attempt.Completed = false;
+                journal.Save(attempt);
+
+                Assert.True(CreateRecovery.Check(key, System.Threading.CancellationToken.None));
+                Assert.Equal(attempt.ServerId, host.Storage.GetData(order.Id)?.order?.Id);
+                Assert.True(host.Storage.GetData(order.Id).single_checkin_positional);
+            }
+        }
+
         /// <summary>J4/J5 wallet job: POS order created, bound, points recalculated, closed, refunded.</summary>
         [Fact]
         public void WalletJobThroughPluginTransport()
