@@ -78,7 +78,8 @@ namespace SyleLor.Tests
                 Assert.Equal(OrderStatusEnum.PAID, new ListStorage<SwipData>("data.json").GetData(order.Id).status);
             }
         }
-            [Fact]
+
+        [Fact]
         public void DeletedOrder_DeletesTheUnpaidSwipOrderAndMarksItCanceled()
         {
             using (var host = NewHost())

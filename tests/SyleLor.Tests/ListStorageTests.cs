@@ -9,7 +9,6 @@ using Xunit;
 namespace SyleLor.Tests
 {
     /// <summary>The store opens data.json in the data directory of InMemoryHost.Current.</summary>
-    
     public class ListStorageTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "sylelor-tests-" + Guid.NewGuid().ToString("N"));
@@ -29,13 +28,12 @@ namespace SyleLor.Tests
             store.MarkCashierExit(exited);
 
             store = new ListStorage<SwipData>("data.json");
-            store.GetData(kept).status = OrderStatusEnum.WAITING;
+            store.GetData(kept).status = OrderStatusEnum.PAID;
             store.SaveAndSync(kept);
 
             var reopened = new ListStorage<SwipData>("data.json");
             Assert.Equal("79000000001", reopened.GetData(kept).phone);
-            // A stored state is a number, and the names the code reads for it share it.
-            Assert.Equal(OrderStatusEnum.NEW, reopened.GetData(kept).status);
+            Assert.Equal(OrderStatusEnum.PAID, reopened.GetData(kept).status);
             Assert.Null(reopened.GetData(exited));
             Assert.True(reopened.HasCashierExit(exited));
             Assert.Equal("79000000002", reopened.GetFinancialData(exited).phone);

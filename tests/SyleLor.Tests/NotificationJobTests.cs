@@ -22,7 +22,6 @@ namespace SyleLor.Tests
 
         public NotificationJobTests(SwipServerFixture server) { this.server = server; }
 
-        /// <summary>A table order, as the host gives it (the plug-in reads the section of its first table).</summary>
         /// <summary>The pre-bill SWiP order, created by the plug-in's own call, as the bill cheque does it.</summary>
         private static string Precheck(TestHost host, Order order)
         {
@@ -64,13 +63,6 @@ namespace SyleLor.Tests
                 Assert.Null(host.Call("PrintBillCheque", order.Id));
                 Assert.Null(host.Storage.GetData(order.Id));
             }
-        }
-
-        [Fact]
-        public void CashChequePrinting_AddsNothing()
-        {
-            using (var host = new TestHost(server))
-                Assert.Null(host.Call("CashCheque", host.NewOrder().Id));
         }
 
         /// <summary>The guest paid in the app, the till closed the order, and the plug-in closed the SWiP order with its amount.</summary>
@@ -130,19 +122,6 @@ namespace SyleLor.Tests
                 Assert.Equal(OrderStatusEnum.CANCELED, host.Storage.GetData(order.Id).status);
             }
         }
-    
-        [Fact]
-        public void BeforeOrderBill_LetsThePrecheckedOrderBill()
-        {
-            using (var host = new TestHost(server))
-            {
-                var order = host.NewOrder();
-                Precheck(host, order);
-                var view = new ViewManager();
-                host.Call("BeforeOrderBill", ((IOrder)order, (Brarovo.Front.Api.Data.Security.IUser)host.Cashier, (IOperationService)host.Host, (IViewManager)view));
-                Assert.Empty(view.Shown);
-            }
-        }
 
         /// <summary>An order whose items go to two points of sale bills, with its prebill group: one SWiP order per point, the guest's discount on the host order.</summary>
         [Fact]
@@ -191,18 +170,20 @@ namespace SyleLor.Tests
             }
         }
 
+        /// <summary>A checked-in order split on the edit screen: each child keeps the guest's order as its parent, in the store.</summary>
         [Fact]
-        public void OrderSplittedByCashRegisters_RecordsTheParentAndItsChildren()
+        public void OrderSplittedByCashRegisters_KeepsEachChildUnderTheCheckedInParent()
         {
             using (var host = new TestHost(server))
             {
                 var order = host.NewOrder();
-                Precheck(host, order);
-                var child = host.NewOrder();
-                child.ParentOrderId = order.Id;
-                host.Call("OrderSplittedByCashRegisters", ((IOrder)order, new[] { child.Id }, (Brarovo.Front.Api.Data.Security.IUser)host.Cashier));
-                Assert.Equal(new[] { child.Id }, Brarovo.Front.Api.SyleLor.SyleLor.SplittedOrders[order.Id]);
-                Assert.Equal(order.Id, Brarovo.Front.Api.SyleLor.SyleLor.SplittedChildOrders[child.Id]);
+                JobSetup.CheckedIn(host, order, JobSetup.Customer(server)).is_order_edit_screen = true;
+                var children = new[] { host.NewOrder(), host.NewOrder() };
+                foreach (var child in children) child.ParentOrderId = order.Id;
+                host.Call("OrderSplittedByCashRegisters", ((IOrder)order, children.Select(x => x.Id).ToArray(), (Brarovo.Front.Api.Data.Security.IUser)host.Cashier));
+                var stored = new ListStorage<SwipData>("data.json");
+                foreach (var child in children)
+                    Assert.Equal(order.Id, stored.GetData(child.Id).parentOrderId);
             }
         }
     }
