@@ -18,7 +18,7 @@ namespace SmartWallet
         // Created, not paid yet.
         NEW = 0, New = 0, OPEN = 0, Created = 0, created = 0, OrderCreate = 0,
         NotPrinted = 0, PENDING_PAYMENT = 0, TEMPORARY = 0,
-        // The state the pre-bill records for its fresh order; the problem timer waits for it to change.
+        // The state the pre-bill records for its fresh order; the problem timer compares each read with it.
         Rejected = 0,
         // The guest pays in the app, the till has not closed it yet: paid 0 while the fiscal
         // check before payment is awaited, paid = total once paid.
