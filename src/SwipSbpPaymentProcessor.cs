@@ -572,7 +572,7 @@ namespace Brarovo.Front.Api.SyleLor
                 }
 
                 // A failed close aborts the payment, and the Data entry is then kept.
-                if (!FinalOperations.Close(instance, Data.ContainsKey(order.Id) ? Data[order.Id].Id : null, sum))
+                if (!FinalOperations.Close(instance, Data.ContainsKey(order.Id) ? Data[order.Id].Id : SyleLor.Storage.GetData(order.Id)?.order?.Id, sum))
                 {
                     throw new PaymentActionFailedException("Не удалось закрыть заказ", false);
                 }

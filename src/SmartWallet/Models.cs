@@ -24,7 +24,8 @@ namespace SmartWallet
         // check before payment is awaited, paid = total once paid.
         PAID = 1, Paid = 1, WAITING = 1, waitFiscalisation = 1, pending = 1,
         ISSUED = 1, ISSUEDBYCOURIER = 1,
-        // Closed by the till (paid in full, or with nothing paid when it was called off).
+        // Closed by the till (paid in full, or with nothing paid when it was called off), or by the service when
+        // the guest pays an order fiscalised before payment in full.
         CLOSED = 2, Closed = 2, COMPLETED = 2,
         // Cancelled by the service or by the guest.
         CANCELED = 3, Canceled = 3, cancelled = 3, CANCEL = 3,
@@ -32,7 +33,7 @@ namespace SmartWallet
         AUTHORIZE = 4,
         // Called off at the till while the app payment was awaited (the wait sets it on its own copy).
         OPENED = 5,
-        // Paid by SBP.
+        // Read and set only by the SBP processor's guest branch.
         approved = 6,
         // The discount is calculated and the guest pays it at the till (cash, with paid the sum due).
         CACULATED = 7

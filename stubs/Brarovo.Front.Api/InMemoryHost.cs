@@ -288,7 +288,7 @@ namespace Brarovo.Front.Api.StandIn
         }
 
         public IClient TryGetClientById(Guid clientId) => Clients.FirstOrDefault(x => x.Id == clientId);
-        public IClient TryGetClientByPhone(string phone, ICredentials credentials) => Clients.FirstOrDefault(x => x.Phones.Any(p => p.PhoneValue == phone));
+        public IClient TryGetClientByPhone(string phone, ICredentials credentials) => Clients.FirstOrDefault(x => x.Phones.Any(p => p.PhoneValue?.TrimStart('+') == phone?.TrimStart('+')));
         public IClient TryGetClientByCardNumber(string cardNumber, ICredentials credentials) => Clients.FirstOrDefault(x => x.CardNumber != null && x.CardNumber == cardNumber);
 
         public IClient CreateClient(Guid id, string name, List<PhoneDto> phones, string cardNumber, DateTime dateCreated, ICredentials credentials)

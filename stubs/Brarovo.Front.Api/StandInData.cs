@@ -41,7 +41,8 @@ namespace Brarovo.Front.Api.StandIn
         public decimal ResultSum => FullSum - AppliedDiscounts.Sum(x => x.DiscountSum);
 
         IReadOnlyList<IOrderRootItem> IOrder.Items => Items;
-        IReadOnlyList<IPaymentItem> IOrder.Payments => Payments;
+        // Handed out as they are at the call: the host's later changes do not reach a list the plug-in holds.
+        IReadOnlyList<IPaymentItem> IOrder.Payments => Payments.ToList();
         IReadOnlyList<IAppliedDiscountItem> IOrder.AppliedDiscounts => AppliedDiscounts;
         IReadOnlyList<IAppliedDiscountItem> IOrder.PaymentDiscounts => PaymentDiscounts;
         IReadOnlyList<Guid> IOrder.CustomerIds => CustomerIds;

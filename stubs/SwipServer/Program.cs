@@ -148,7 +148,7 @@ app.MapPost("/customer-multi-bindings", (HttpContext c) =>
     var customer = wallet.Customer(body);
     if (customer == null) return Api.Error(404, "Customer not found");
     foreach (var order in children) { order.Customer = customer; order.PointsUsed = 0; order.Calculate(); }
-    return Api.Json(new JsonObject { ["orders"] = new JsonArray(children.Select(x => (JsonNode)x.Calculation()).ToArray()) });
+    return Api.Json(Wallet.Calculations(children));
 });
 app.MapPost("/loyalty-multi-calculations", (HttpContext c) =>
 {
@@ -159,7 +159,7 @@ app.MapPost("/loyalty-multi-calculations", (HttpContext c) =>
     if (points < 0 || points != decimal.Truncate(points)) return Api.Error(400, "points must be a whole non-negative number");
     if (children.Any(x => x.Customer == null || x.Customer != children[0].Customer)) return Api.Error(409, "Customer is not bound to the order group");
     var error = wallet.SpendPoints(children, (int)points);
-    return error != null ? Api.Error(400, error) : Api.Json(new JsonObject { ["orders"] = new JsonArray(children.Select(x => (JsonNode)x.Calculation()).ToArray()) });
+    return error != null ? Api.Error(400, error) : Api.Json(Wallet.Calculations(children));
 });
 
 // Application orders (paid by the guest in the wallet app; POS orders read back here too).
@@ -273,11 +273,14 @@ app.MapPost("/test/orders/{id}/pay", (HttpContext c, string id) =>
     else if (points > 0) return Api.Error(400, "points need a customer (phone or passId)");
     if (!again) { order.SwipDiscount = discount; order.Total -= discount; }
     // Each word is the one the plug-in reads for the event: PAID (paid 0: the fiscal check before payment is
-    // awaited), approved for SBP, CACULATED with cash and the sum due in paid when the guest pays it at the till.
+    // awaited; SBP too), CACULATED with cash and the sum due in paid when the guest pays it at the till, CLOSED
+    // when the guest pays an order fiscalised before payment in full.
     order.CashFlag = method == "cash";
     order.Provider = method switch { "sbp" => "SBP", "card" => "CARD", "cash" => "ALTERNATIVE", _ => "WALLET" };
     order.Paid = Api.Dec(body["amount"]) ?? order.Total;
-    order.Status = order.CashFlag ? "CACULATED" : method == "sbp" && order.Paid > 0 ? "approved" : "PAID";
+    var closes = !order.CashFlag && order.Paid > 0 && order.Paid == order.Total && order.Request["fiscalCheckBeforePayment"] is JsonValue f && f.TryGetValue<bool>(out var fiscal) && fiscal;
+    order.Status = order.CashFlag ? "CACULATED" : closes ? "CLOSED" : "PAID";
+    if (closes) order.CloseAmount = order.Paid;
     return Api.Json(order.ToJson());
 });
 app.MapPost("/test/orders/{id}/cancel", (string id) =>
@@ -388,7 +391,7 @@ sealed class Order
         return null;
     }
 
-    public JsonObject Calculation()
+    public JsonObject Calculation(int? balance = null)
     {
         var result = new JsonObject
         {
@@ -399,7 +402,7 @@ sealed class Order
                 if (x.Quantity == 1) line["priceWithoutDiscount"] = x.Amount - x.Discount;
                 return (JsonNode)line;
             }).ToArray()),
-            ["pointCalcResult"] = new JsonObject { ["total"] = Earned, ["availablePoints"] = Math.Min(Customer?.Points ?? 0, Spendable), ["pointsAsDiscount"] = (double)PointsUsed, ["pointRate"] = 1.0 },
+            ["pointCalcResult"] = new JsonObject { ["total"] = Earned, ["availablePoints"] = Math.Min(balance ?? Customer?.Points ?? 0, Spendable), ["pointsAsDiscount"] = (double)PointsUsed, ["pointRate"] = 1.0 },
             ["loyaltyCalcStats"] = new JsonObject { ["collectedTotal"] = (double)Earned, ["awardsTotal"] = 0.0, ["favoriteDiscount"] = 0.0, ["discount"] = (double)PercentDiscount }
         };
         if (Positional) result["positionalDiscount"] = true;
@@ -449,6 +452,14 @@ sealed class Wallet
         var passId = body["passId"]?.ToString();
         if (!string.IsNullOrEmpty(passId)) return Customers.FirstOrDefault(x => x.PassId?.ToString() == passId);
         return string.IsNullOrEmpty(phone) ? null : Customers.FirstOrDefault(x => x.Phone == phone);
+    }
+
+    // One balance serves a group: each order offers what the orders before it left of the balance, up to its own
+    // spendable points, so together they never offer more than the balance.
+    public static JsonObject Calculations(List<Order> orders)
+    {
+        var left = orders[0].Customer?.Points ?? 0;
+        return new JsonObject { ["orders"] = new JsonArray(orders.Select(x => { var json = x.Calculation(left); left -= Math.Min(left, x.Spendable); return (JsonNode)json; }).ToArray()) };
     }
 
     // Redeems points over the orders in turn (each as far as its total allows); refuses more than the balance.

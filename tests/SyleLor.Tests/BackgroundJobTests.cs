@@ -221,6 +221,65 @@ namespace SyleLor.Tests
             }
         }
 
+        [Fact]
+        public void StateCallback_SettlesAnSbpPaidPrebillOrder()
+        {
+            using (var host = NewHost())
+            {
+                var order = host.NewOrder(status: OrderStatus.Bill);
+                Assert.NotNull(host.Call("PrintBillCheque", order.Id));
+                var data = host.Storage.GetData(order.Id);
+                server.Call("POST", $"/test/orders/{data.order.Id}/pay", new { method = "sbp" });
+
+                host.Call("StateCallback", (object)null);
+
+                Assert.Equal(OrderStatus.Closed, order.Status);
+                Assert.Equal(300m, (decimal)server.Order(data.order.Id)["closeAmount"]);
+                Assert.Equal(OrderStatusEnum.PAID, new ListStorage<SwipData>("data.json").GetData(order.Id).status);
+            }
+        }
+
+        [Fact]
+        public void StateCallback_GuestWhoseLinesWereBookedChoosesTheTill_CashWithoutSwipLines()
+        {
+            using (var host = NewHost())
+            {
+                var order = host.NewOrder();
+                var data = Precheck(host, order);
+                // The guest chose the app: the state timer booked the order's SWiP line (its waiting step).
+                server.Call("POST", $"/test/orders/{data.order.Id}/pay", new { method = "app", amount = 0 });
+                Brarovo.Front.Api.SyleLor.SyleLor.SetType(TestHost.Bonus, order.Id, 300m, 300m, 300m, host.Host);
+                server.Call("POST", $"/test/orders/{data.order.Id}/pay", new { method = "cash" });
+
+                host.Call("StateCallback", (object)null);
+
+                Assert.Equal(OrderStatusEnum.CASH, new ListStorage<SwipData>("data.json").GetData(order.Id).status);
+                Assert.Empty(order.Payments);
+                Assert.Contains(host.Host.Messages, x => x.Message == $"Заказ {order.Number}: гость выбрал оплату пластиковой картой/наличными");
+            }
+        }
+
+        [Fact]
+        public void StateCallback_PaysAnOrderFiscalisedFirstThatTheServiceClosedOnPayment()
+        {
+            using (var host = NewHost())
+            {
+                var order = host.NewOrder();
+                ((RestaurantSection)order.Tables[0].RestaurantSection).FiscalChequeBeforePaymentEnabled = true;
+                var data = Precheck(host, order);
+                // The waiting step booked the SWiP line and printed the fiscal cheque; then the guest paid in full.
+                Brarovo.Front.Api.SyleLor.SyleLor.SetType(TestHost.Bonus, order.Id, 300m, 300m, 300m, host.Host);
+                Brarovo.Front.Api.SyleLor.SyleLor.PrintFiscalChequeBeforePaymentOrder(order, host.Host);
+                server.Call("POST", $"/test/orders/{data.order.Id}/pay", new { method = "app" });
+
+                host.Call("StateCallback", (object)null);
+
+                Assert.Equal(OrderStatus.Closed, order.Status);
+                Assert.Equal(300m, (decimal)server.Order(data.order.Id)["closeAmount"]);
+                Assert.Equal(OrderStatusEnum.PAID, new ListStorage<SwipData>("data.json").GetData(order.Id).status);
+            }
+        }
+
         private sealed class PayScreen : Brarovo.Front.Api.Data.Screens.IOrderPayScreen { }
         private sealed class OtherScreen : Brarovo.Front.Api.Data.Screens.IScreen { }
 

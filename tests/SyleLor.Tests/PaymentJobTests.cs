@@ -154,6 +154,27 @@ namespace SyleLor.Tests
             }
         }
 
+        /// <summary>A split group's children share the guest's balance: the points they offer together are written off in full.</summary>
+        [Fact]
+        public void SplitGroupWritesOffThePointsItsChildrenOfferInFull()
+        {
+            using (var host = new TestHost(server))
+            {
+                var parent = Guid.NewGuid();
+                var phone = JobSetup.Customer(server, points: 50);
+                var children = new[] { host.NewOrder(300m), host.NewOrder(200m) };
+                foreach (var child in children)
+                    SmartWalletClient.CreateOrder(child.Id, host.Cashier, out _, out _, out _, "", false, true, parent);
+
+                var bound = SmartWalletClient.GetCustomerMultiBindings(null, phone, null, parent, out var message);
+                // The check-in offers the sum of the children's available points.
+                var offered = bound.orders.Sum(x => x.pointCalcResult.availablePoints);
+                Assert.Equal(50, offered);
+                Assert.NotNull(SmartWalletClient.LoyaltyMultiCalculations(parent.ToString(), offered, null, out message));
+                Assert.Equal(50m, children.Sum(x => (decimal)server.Order(host.Storage.GetData(x.Id).order.Id)["pointsUsed"]));
+            }
+        }
+
         /// <summary>J6 Pay: the SWiP discount payment is refused once no SWiP (or SBP) payment backs it.</summary>
         [Fact]
         public void DiscountPayRefusedWhenNoWalletPaymentBacksIt()
