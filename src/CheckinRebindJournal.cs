@@ -336,6 +336,8 @@ namespace Brarovo.Front.Api.SyleLor
         private static void MoveQuarantined(string path, ref string target)
         {
             foreach (var file in new[] { path, path + ".bak", path + ".pending" })
+                if (File.Exists(file) && File.Exists(System.IO.Path.Combine(target, System.IO.Path.GetFileName(file)))) target = target + "-" + Guid.NewGuid().ToString("N");
+            foreach (var file in new[] { path, path + ".bak", path + ".pending" })
                 if (File.Exists(file)) { Directory.CreateDirectory(target); File.Move(file, System.IO.Path.Combine(target, System.IO.Path.GetFileName(file))); }
         }
         /// <summary>
