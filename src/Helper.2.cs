@@ -24,7 +24,7 @@ namespace Brarovo.Front.Api.SyleLor
         public static void AddOrReplaceStorageData(Guid orderId, SetWriteoffResponse response, string wallet_id,  string phone, IOperationService operations)
         {
             // Stays Guid.Empty when operations is null or the lookup throws, and that empty id is
-            // then written to storage.
+            // then written only for a new entry.
             var clientId = Guid.Empty;
             
             if (operations != null)
@@ -75,13 +75,13 @@ namespace Brarovo.Front.Api.SyleLor
             }
             
 
-            // Existing entries keep their stored phone and wallet number; only the client id is
-            // overwritten.
+            // Existing entries keep their stored phone and wallet number; only a found client id
+            // is written.
             if (Storage.GetData(orderId) == null)
             {
                 Storage.AddData(new SwipData { phone = phone, wallet_id = wallet_id, client = clientId }, makePersistentChanges: true);
             }
-            else
+            else if (clientId != Guid.Empty)
             {
                 Storage.GetData(orderId).client = clientId;
             }

@@ -18,7 +18,7 @@ namespace Brarovo.Front.Api.SyleLor
         public static void AddOrReplaceStorageData(Guid orderId, SetWriteoffResponse response,
                                                    string wallet_id, string phone, string name, IOperationService operations)
         {
-            // Stays Guid.Empty when no guest is reached, and that empty id is then stored.
+            // Stays Guid.Empty when no guest is reached, and that empty id is then stored for a new record.
             Guid client = Guid.Empty;
 
             if (operations != null)
@@ -70,7 +70,7 @@ namespace Brarovo.Front.Api.SyleLor
                 }
             }
 
-            // An existing record gets only the client id, and its phone and wallet_id stay
+            // An existing record gets only a non-empty client id, and its phone and wallet_id stay
             // unchanged.
             if (Storage.GetData(orderId) == null)
                 Storage.AddData(new SwipData
@@ -82,7 +82,8 @@ namespace Brarovo.Front.Api.SyleLor
                 }, true);
             else
             {
-                Storage.GetData(orderId).client = client;
+                if (client != Guid.Empty)
+                    Storage.GetData(orderId).client = client;
             }
 
             Storage.SaveAndSync(orderId);

@@ -77,6 +77,22 @@ namespace SyleLor.Tests
             Assert.Contains(guest.Id, order.CustomerIds);
         }
 
+        /// <summary>Check-in POST: a card no single guest holds leaves the guest already kept for the order.</summary>
+        [Fact]
+        public void CheckinRouteKeepsTheGuestWhenTheCardFindsNone()
+        {
+            var order = host.NewOrder();
+            Assert.Equal(204, Send("POST", $"/orders/{order.Id}/checkin", "{\"Value\":\"+79001234567\"}").Status);
+            var kept = host.Storage.GetData(order.Id).client;
+            host.Host.Clients.Add(new Client { Name = "Гость", CardNumber = "1234567" });
+            host.Host.Clients.Add(new Client { Name = "Гость", CardNumber = "1234567" });
+
+            Assert.Equal(204, Send("POST", $"/orders/{order.Id}/checkin", "{\"Value\":\"1234567\"}").Status);
+            Assert.Equal("1234567", host.Storage.GetData(order.Id).wallet_id);
+            Assert.Equal(kept, host.Storage.GetData(order.Id).client);
+            Assert.Contains(kept, order.CustomerIds);
+        }
+
         /// <summary>J39: the limit is the stored calculation's available points, which a guest richer than the order can write off in full; nothing stored or an external discount under the block gives 204.</summary>
         [Fact]
         public void PaymentLimitsRouteAnswersTheGuestsAvailablePoints()
