@@ -97,8 +97,8 @@ namespace Brarovo.Front.Api.SyleLor.Host
                     if (!session.Read().Any(x => x.State == Reliability.OperationState.Dispatching || x.State == Reliability.OperationState.ReconcileRequired))
                     { pending.Remove(data); versions.TryRemove(key, out currentVersion); return false; }
             }
-            catch { }
-            // Any failure above also lands here and reports pending rather than resolved.
+            catch { if (key == null) { pending.Remove(data); return true; } }
+            // A failure after the key is set also lands here and reports pending rather than resolved.
             Remember(data, identity, key, version);
             return true;
         }
