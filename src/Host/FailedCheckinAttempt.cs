@@ -470,6 +470,7 @@ namespace Brarovo.Front.Api.SyleLor.Host
                         expected = CancelRecord(value); value.CancelObservedState = expected == null ? "DeferredUnsent" : expected.State.ToString();
                         if (expected != null) { value.CancelOperationKey = expected.Key; value.CancelOrderKey = expected.OrderKey; }
                         Save(value);
+                        if (value.CancelObservedState == "DeferredUnsent") return true;
                         continue;
                     }
                     // Archived but not detached means the crash came between archive and detach,
