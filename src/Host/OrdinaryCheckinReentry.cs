@@ -680,7 +680,9 @@ namespace Brarovo.Front.Api.SyleLor.Host
 			// The epoch is replaced before the write is attempted, so in-flight flows become stale
 			// even if the write fails. False means the receipt was not saved.
 			var epoch = Guid.NewGuid();
-			Session.Epochs[id] = epoch;
+			var state = Session;
+			lock (state.NativeGate)
+				state.Epochs[id] = epoch;
 			try
 			{
 				lock (CheckinPrepaymentDetach.PublicationGate)
