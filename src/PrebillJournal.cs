@@ -558,6 +558,9 @@ namespace Brarovo.Front.Api.SyleLor
             try
             {
                 Directory.CreateDirectory(directory);
+                // A transaction left by an earlier write is settled first, so the one written
+                // below does not replace its removal list.
+                if (Dirty) RecoverIndex(directory);
                 using (new FileStream(PathFor(group.OrderId) + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
                 {
                     PrebillGroup existing = Read(group.OrderId);
