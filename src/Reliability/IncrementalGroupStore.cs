@@ -622,7 +622,7 @@ namespace Brarovo.Front.Api.SyleLor.Reliability
         /// </summary>
         private bool IsOnlyLocalExit((Guid, string) exit, Root next, AtomicJsonFile.PreparedDocument basis)
         {
-            List<SwipData> current = LoadProjection(root, true);
+            List<SwipData> current = LoadProjection(root);
             if (!selectable)
                 return false;
             int index = current.FindIndex(row => row.orderId == exit.Item1);
