@@ -308,7 +308,7 @@ namespace Brarovo.Front.Api.SyleLor.Reliability
                                 }
                                 catch (OrderBusyException) { resolved = Busy(key, control, now, durable != null); }
                                 catch (IOException mirror) when (OperationJournal.IsLockContention(mirror)) { resolved = Busy(key, control, now, durable != null); }
-                                catch { try { Update(key, false); } catch { } resolved = true; }
+                                catch { resolved = Busy(key, control, now, durable != null); }
                             }
                         }
                         catch
