@@ -77,7 +77,7 @@ namespace Brarovo.Front.Api.SyleLor
       // For a manual write-off the server is told the order total minus this payment's sum; for
       // example ResultSum 1000 and sum 150 sends 850. The local status is saved as PAID only after
       // the server reports no error.
-      if (data.manual)
+      if (data?.manual == true)
       {
         selnorenClient.MarkClosed(order.ResultSum - sum, data.order.Id, out var error);
         if (!string.IsNullOrEmpty(error))
@@ -88,10 +88,10 @@ namespace Brarovo.Front.Api.SyleLor
       }
 
       // Anonymous orders are not kept on the server, so there is nothing to check.
-      if (data.anonimous)
+      if (data?.anonimous == true)
         return;
 
-      var order1 = data.order;
+      var order1 = data?.order;
       _logger.SignedInfo("Storage selnoren order: " + (JsonConvert.SerializeObject(order1) ?? "<NULL>"), order, nameof(Pay));
       _logger.SignedInfo($"Payments: " + JsonConvert.SerializeObject(order.Payments), order, nameof(Pay));
 
@@ -167,7 +167,7 @@ namespace Brarovo.Front.Api.SyleLor
       var selnorenClient = SyleLor.GetSelnorenClientByPos(pointOfSale?.Name);
 
       // Same manual write-off closing as in Pay, with the same sum calculation.
-      if (data.manual)
+      if (data?.manual == true)
       {
         selnorenClient.MarkClosed(order.ResultSum - sum, data.order.Id, out var error);
         if (!string.IsNullOrEmpty(error))
