@@ -90,7 +90,7 @@ namespace Brarovo.Front.Api.SyleLor
 
                 var selnorenClient = SyleLor.GetSwipClientByPos(pos?.Name);
 
-                if (data.manual)
+                if (data != null && data.manual)
                 {
                     // The wallet is closed with what remains after this payment, e.g. ResultSum
                     // 1000 and sum 300 close with 700. Status becomes PAID and is saved only when
@@ -104,12 +104,12 @@ namespace Brarovo.Front.Api.SyleLor
                     SyleLor.Storage.Save();
                     return;
                 }
-                else if (data.anonimous)
+                else if (data != null && data.anonimous)
                 {
                     return;
                 }
 
-                var storageOrder = data.order;
+                var storageOrder = data?.order;
                 _logger.SignedInfo("Storage selnoren order: " + (JsonConvert.SerializeObject(storageOrder) ?? "<NULL>"), order);
                 _logger.SignedInfo("Payments: " + JsonConvert.SerializeObject(order.Payments), order);
 

@@ -191,6 +191,19 @@ namespace SyleLor.Tests
             }
         }
 
+        /// <summary>Pay: an order with no stored wallet record gets the same refusal when no SWiP (or SBP) payment backs the discount.</summary>
+        [Fact]
+        public void DiscountPayRefusedForAnOrderWithoutWalletRecord()
+        {
+            using (var host = new TestHost(server))
+            {
+                var order = host.NewOrder(300m);
+                var payment = DiscountPayment(host, order, 30m);
+                Assert.Null(host.Storage.GetData(order.Id));
+                Assert.Contains("будет удалена", Assert.Throws<PaymentActionFailedException>(() => Pay(host, order, payment)).Message);
+            }
+        }
+
         /// <summary>An unknown guest is refused for good (the order stays open for another guest); a 5xx leaves the binding unknown and blocks a new one.</summary>
         [Fact]
         public void BindingRefusedForUnknownCustomerButBlockedAfterServerError()
