@@ -596,6 +596,7 @@ namespace Brarovo.Front.Api.SyleLor
 
                         Application.Current.Dispatcher.Invoke(() =>
                         {
+                            waitWindow = new WaitWindow("Ожидание оплаты");
                             waitWindow.Show();
                             waitWindow.Activate();
                         });
