@@ -125,6 +125,7 @@ namespace Brarovo.Front.Api.SyleLor
 
                     // The service order is closed before the confirm hook runs, so the hook sees
                     // the state after the close.
+                    selnorenOrder = selnorenOrder ?? orderToPay;
                     FinalOperations.Close(selnorenClient, selnorenOrder.Id, decimal.Zero);
                     selnorenOrder.OrderStatus = OrderStatus.CANCELED;
 
