@@ -531,7 +531,7 @@ namespace Brarovo.Front.Api.SyleLor
                         foreach (var childOrderGuid in splitChildOrders)
                         {
                             var childOrder = PluginContext.Operations.TryGetOrderById(childOrderGuid);
-                            if (childOrder.Status == OrderStatus.Bill || childOrder.Status == OrderStatus.New)
+                            if (childOrder != null && (childOrder.Status == OrderStatus.Bill || childOrder.Status == OrderStatus.New))
                             {
                                 var childOrderData = SyleLor.Storage.GetData(childOrderGuid);
                                 Host.CheckinPrepaymentDetach.EnsureActive(childOrderData);
@@ -663,8 +663,12 @@ namespace Brarovo.Front.Api.SyleLor
                 {
                     var childOrderData = (persistence?.Store ?? SyleLor.Storage).GetData(childOrderGuid);
                     Host.CheckinPrepaymentDetach.EnsureActive(childOrderGuid);
-                    // Every child is expected to have a stored record already; the record is not
-                    // null-checked.
+                    // A child closed before its Selnoren order was created has no stored record
+                    // and is skipped.
+                    if (childOrderData == null)
+                    {
+                        continue;
+                    }
                     childOrderData.phone = phone;
                     childOrderData.wallet_id = walletId;
                     childOrderData.manual = true;
