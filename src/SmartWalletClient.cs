@@ -189,6 +189,7 @@ public static class SmartWalletClient {
 
         }
         catch (Exception ex) {
+            _logger.SignedError("Error",ex);
             Thread.Sleep(TimeSpan.FromMinutes(1));
         }
         return null;
