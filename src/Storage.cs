@@ -24,8 +24,8 @@ namespace Brarovo.Front.Api.SyleLor
       var path = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), filename);
       try
       {
-        // A missing file, a file that deserializes to null, or any read or parse error all start
-        // from a fresh T, so construction never fails on bad data.
+        // A missing file or a file that deserializes to null starts from a fresh T. A read or
+        // parse error is logged and thrown, so the file is never written over.
         if (!File.Exists(path))
           data = new T();
         else
@@ -37,7 +37,7 @@ namespace Brarovo.Front.Api.SyleLor
       catch(Exception e)
       {
         _logger.SignedError("Error", e);
-        data = new T();
+        throw;
       }
       // Writes back right away so the file exists and matches the in-memory state from the start.
       Save();
@@ -45,8 +45,7 @@ namespace Brarovo.Front.Api.SyleLor
 
     public void Save()
     {
-      // Retries every 100 ms until the write succeeds, so a file that stays locked or unwritable
-      // blocks the caller indefinitely.
+      // Attempts the write once; a failure is logged and the caller is not blocked.
       while (true)
       {
         try
@@ -58,9 +57,10 @@ namespace Brarovo.Front.Api.SyleLor
           }
           break;
         }
-        catch
+        catch (Exception e)
         {
-          Thread.Sleep(100);
+          _logger.SignedError("Error", e);
+          break;
         }
       }            
     }
