@@ -355,7 +355,7 @@ namespace Brarovo.Front.Api.SyleLor
                                         var childOrder = PluginContext.Operations.TryGetOrderById(childOrderId);
                                         // Only open (New or Bill) child orders are updated. Closed
                                         // or deleted children keep their earlier calculation.
-                                        if (childOrder.Status == Brarovo.Front.Api.Data.Orders.OrderStatus.New || childOrder.Status == Brarovo.Front.Api.Data.Orders.OrderStatus.Bill)
+                                        if (childOrder != null && (childOrder.Status == Brarovo.Front.Api.Data.Orders.OrderStatus.New || childOrder.Status == Brarovo.Front.Api.Data.Orders.OrderStatus.Bill))
                                         {
                                             var childOrderData = SyleLor.Storage.GetData(childOrderId);
                                             if (childOrderData == null)
@@ -395,6 +395,10 @@ namespace Brarovo.Front.Api.SyleLor
                                     // the discount from.
                                     var result = SmartWalletClient.SetWriteOiffAmount(storageData.order.Id,
                                         points, posName, out message);
+                                    if (!string.IsNullOrEmpty(message) || result == null)
+                                    {
+                                        throw new PaymentActionFailedException(message ?? "Ошибка при проверке заказа", false);
+                                    }
                                     storageData.manual_response = result;
                                    
                                 }
@@ -486,8 +490,8 @@ namespace Brarovo.Front.Api.SyleLor
 
 
                 var order2 = WaitForPay(order, waitWindow, context, swipClient, out merchantDiscount, out var timeout);
-                // A discount card was matched. Payment continues in OnPaymentAdded, which shows
-                // this window again, so it is only hidden here.
+                // A discount card was matched. Payment continues in OnPaymentAdded, which opens
+                // a new wait window, so this one is only hidden here.
                 if (merchantDiscount)
                 {
                     _logger.SignedInfo("Switсh to onPaymentadded", braratroOrder, "CollectData");
@@ -608,6 +612,10 @@ namespace Brarovo.Front.Api.SyleLor
                     foreach (var order in orders)
                     {
                         var childOrderData = SyleLor.Storage.GetData(order);
+                        if (childOrderData == null)
+                        {
+                            continue;
+                        }
 
                         childOrderData.phone = phone;
                         childOrderData.wallet_id = walletId;
@@ -773,7 +781,8 @@ namespace Brarovo.Front.Api.SyleLor
                 _logger.SignedInfo($"Timeout: {timeout}", "WaitForPay");
                 if (timeout || cancel)
                 {
-                    swipClient.CloseOrder(order.Id, 0);
+                    swipClient.CloseOrder(orderToPay.Id, 0);
+                    order = order ?? orderToPay;
                     order.OrderStatus = OrderStatus.Canceled;
                 }
             }
@@ -906,6 +915,7 @@ namespace Brarovo.Front.Api.SyleLor
 
                         Application.Current.Dispatcher.Invoke(() =>
                         {
+                            waitWindow = new WaitWindow("Ожидание оплаты");
                             waitWindow.Show();
                             waitWindow.Activate();
                         });
@@ -1314,6 +1324,10 @@ namespace Brarovo.Front.Api.SyleLor
                 // The sum is truncated to whole points for the write-off. For example, 150.75
                 // becomes 150.
                 var resp = SmartWalletClient.SetWriteOiffAmount(data.order.Id, (int)sum, pointOfSale.Name, out var error);
+                if (!string.IsNullOrEmpty(error))
+                {
+                    throw new PaymentActionFailedException(error, false);
+                }
 
                 swipClient.MarkClosed(order.ResultSum - sum, data.order.Id, out error);
                 if (!string.IsNullOrEmpty(error))
