@@ -155,7 +155,7 @@ namespace Brarovo.Front.Api.SyleLor
 				if (flag)
 				{
 					_logger.SignedInfo("Timeout before fiscalization", nameof(WaitForPay));
-					SmartWalletClient.Instance.CloseOrder(orderToPay.Id, decimal.Zero);
+					instance.CloseOrder(orderToPay.Id, decimal.Zero);
 					if (result != null)
 						result.OrderStatus = OrderStatus.ERROR;
 				}

@@ -192,7 +192,7 @@ namespace Brarovo.Front.Api.SyleLor
                     _logger.SignedInfo("Timeout before fiscalization", "WaitForPay");
                     // A timeout closes the wallet order with a zero sum and marks the local copy
                     // cancelled, so callers report it as cancelled.
-                    FinalOperations.Close(SmartWalletClient.Instance, orderToPay.Id, 0m);
+                    FinalOperations.Close(instance, orderToPay.Id, 0m);
                     if (order != null)
                         order.OrderStatus = OrderStatus.cancelled;
                 }
