@@ -179,9 +179,9 @@ namespace Brarovo.Front.Api.SyleLor
                         try
                         {
                             CheckPaymentBeforeProceedOrderPayment(wait_window, swipOrder, swipClient, out paymentSuccessful, out discount);
-                            // In recovery mode, returning without a confirmed payment still
+                            // In either mode, returning without a confirmed payment still
                             // cancels.
-                            if (Host.AppPaymentRecovery.Eligible(swipOrder) && !paymentSuccessful)
+                            if (!paymentSuccessful)
                                 throw new OperationCanceledException("Оплата SWiP не подтверждена.");
                         }
                         catch (ChangeSwipException exc)
