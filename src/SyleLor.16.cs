@@ -472,9 +472,10 @@ namespace Brarovo.Front.Api.SyleLor
                             _logger.SignedInfo("Pay blocking order", order, "HandleBlockingOrders");
                             PluginContext.Operations.PayOrder(order, true, PluginContext.Operations.AuthenticateByUser());
                             // The wallet order is closed with the amount it reports as paid, and
-                            // only afterwards is the status set to PAID.
-                            FinalOperations.Close(swipClient, data.order.Id, swipOrderInner.paid);
-                            data.status = OrderStatusEnum.PAID;
+                            // only then is the status set to PAID; a failed close is retried by
+                            // the next table pass.
+                            if (FinalOperations.Close(swipClient, data.order.Id, swipOrderInner.paid))
+                                data.status = OrderStatusEnum.PAID;
                             Storage.SaveAndSync(data.orderId);
                             PluginContext.Operations.AddNotificationMessage("Заказ " + order.Number + ": оплачен", Settings.Default.merchant_name);
                         }

@@ -408,21 +408,22 @@ namespace Brarovo.Front.Api.SyleLor
                                             // PAID_NOT_CLOSED is saved before PayOrder. If the
                                             // service close fails or the pass stops after payment,
                                             // the next pass takes the close-only branch above.
-                                            selnorenData.status = OrderStatusEnum.PAID_NOT_CLOSED;
-                                            selnorenData.order = order;
-                                            Storage.Save();
-
                                             if (editingOrderId == braratroOrder.Id && screen is IOrderPayScreen) {
                                                 throw new AlreadyInUseCustomException();
                                             }
 
+                                            selnorenData.status = OrderStatusEnum.PAID_NOT_CLOSED;
+                                            selnorenData.order = order;
+                                            Storage.Save();
+
                                             PluginContext.Operations.PayOrder(braratroOrder, true, PluginContext.Operations.AuthenticateByUser());
 
-                                            // The result of the close is not checked here. The
-                                            // status moves to PAID either way.
-                                            FinalOperations.Close(client, selnorenData.order.Id, order.paid);
-
-                                            selnorenData.status = OrderStatusEnum.PAID;
+                                            // If the close fails, the status stays PAID_NOT_CLOSED
+                                            // and the next pass retries the close.
+                                            if (FinalOperations.Close(client, selnorenData.order.Id, order.paid))
+                                            {
+                                                selnorenData.status = OrderStatusEnum.PAID;
+                                            }
 
                                             Storage.SaveAndSync(selnorenData.orderId );
                                             PluginContext.Operations.AddNotificationMessage("Заказ " + braratroOrder.Number.ToString() + ": оплачен", Brarovo.Front.Api.SyleLor.Properties.Settings.Default.merchant_name);
@@ -613,18 +614,27 @@ namespace Brarovo.Front.Api.SyleLor
                         if (order.paid > 0 && !order.cash)
                         {
 
-                            // PAID_NOT_CLOSED is saved before PayOrder, as in the table flow.
-                            selnorenData.status = OrderStatusEnum.PAID_NOT_CLOSED;
-                            selnorenData.order = order;
-                            Storage.Save();
-
                             // Unlike table orders, an order open on the pay screen gets no block
                             // or warning here. The exception is only logged.
                             if (editingOrderId == braratroOrder.Id && screen is IOrderPayScreen) {
                                 throw new AlreadyInUseCustomException();
                             }
 
-                            PluginContext.Operations.PayOrder(PluginContext.Operations.GetOrderById(selnorenData.orderId), true, PluginContext.Operations.AuthenticateByUser());
+                            // PAID_NOT_CLOSED is saved before PayOrder, as in the table flow.
+                            selnorenData.status = OrderStatusEnum.PAID_NOT_CLOSED;
+                            selnorenData.order = order;
+                            Storage.Save();
+
+                            try
+                            {
+                                PluginContext.Operations.PayOrder(PluginContext.Operations.GetOrderById(selnorenData.orderId), true, PluginContext.Operations.AuthenticateByUser());
+                            }
+                            catch
+                            {
+                                selnorenData.status = OrderStatusEnum.WAITING;
+                                Storage.Save();
+                                throw;
+                            }
 
 
                             // Anonymous orders have no service order to close.

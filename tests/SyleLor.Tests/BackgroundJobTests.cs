@@ -320,6 +320,12 @@ namespace SyleLor.Tests
                 // The cashier put the SWiP payment on the order; the guest pays it in the app.
                 order.Payments.Add(new PaymentItem { Sum = 300m, Type = TestHost.Bonus });
                 server.Call("POST", $"/test/orders/{data.order.Id}/pay", new { method = "app" });
+                // Open on the pay screen, the order is left for a later pass.
+                Field("editingOrderId").SetValue(host.Plugin, (Guid?)order.Id);
+                host.Plugin.OnNext(new PayScreen());
+                host.Call("FastfoodTimerCallback", (object)null);
+                Assert.NotEqual(OrderStatus.Closed, order.Status);
+                host.Plugin.OnNext(new OtherScreen());
 
                 host.Call("FastfoodTimerCallback", (object)null);
 
