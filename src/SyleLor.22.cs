@@ -132,15 +132,17 @@ namespace Brarovo.Front.Api.SyleLor
                     {
                         // Business errors go back as 200 with WaiterMessage, not as an HTTP error
                         // status.
-                        if (send_answer)
-                            SendAnswer(response, (int)HttpStatusCode.OK, new { WaiterMessage = UiErrors.ToRussian(error_txt) });
+                        if (!send_answer)
+                            throw new InvalidOperationException(UiErrors.ToRussian(error_txt));
+                        SendAnswer(response, (int)HttpStatusCode.OK, new { WaiterMessage = UiErrors.ToRussian(error_txt) });
                         return;
                     }
                     storageData = SelnorenPaymentProcessor.FillChildOrdersData(orderId, order, null, ref error_txt, card_id, phone);
                     if (storageData == null)
                     {
-                        if (send_answer)
-                            SendAnswer(response, (int)HttpStatusCode.OK, new { WaiterMessage = UiErrors.ToRussian(error_txt) });
+                        if (!send_answer)
+                            throw new InvalidOperationException(UiErrors.ToRussian(error_txt));
+                        SendAnswer(response, (int)HttpStatusCode.OK, new { WaiterMessage = UiErrors.ToRussian(error_txt) });
                         return;
                     }
                 }
