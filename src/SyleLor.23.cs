@@ -72,7 +72,7 @@ namespace Brarovo.Front.Api.SyleLor
             data.status != OrderStatusEnum.CANCELED &&
             !order.AppliedDiscounts.Any(x => x.Discount.DiscountType.Id == DiscountType.Id) &&
             !order.PaymentDiscounts.Any(x => x.Discount.DiscountType.Id == DiscountType.Id) &&
-            !order.Payments.Any(x => x.Type.Id == Bonus.Id);
+            !order.Payments.Any(x => Bonus != null && x.Type.Id == Bonus.Id);
 
         /// <summary>
         /// Any processed bonus payment with a positive whole sum, or any SWiP payment discount with
