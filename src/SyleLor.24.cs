@@ -524,6 +524,10 @@ namespace Brarovo.Front.Api.SyleLor
 		{
 			// A type counts as SWiP when its id is a configured SWiP id or the bonus, discount or
 			// SBP type, or its name is one of the listed names, ignoring case.
+			if (type == null || type.Id == Guid.Empty)
+			{
+				return false;
+			}
 			if (type != null && !(type.Id == Guid.Empty) && !_swipTypeGuids.Contains(type.Id) && _bonus?.Id != type.Id && _discount?.Id != type.Id && _sbp?.Id != type.Id && !string.Equals(type.Name, "Swip", StringComparison.OrdinalIgnoreCase) && !string.Equals(type.Name, "SwipDiscount", StringComparison.OrdinalIgnoreCase) && !string.Equals(type.Name, "SWIP DISCOUNT", StringComparison.OrdinalIgnoreCase) && !string.Equals(type.Name, "SwipSBP", StringComparison.OrdinalIgnoreCase))
 			{
 				return string.Equals(type.Name, "SWIP SBP", StringComparison.OrdinalIgnoreCase);
@@ -653,7 +657,7 @@ namespace Brarovo.Front.Api.SyleLor
 		{
 			// Settled means a positive, non-prepay payment that is neither discount-like nor a
 			// donation.
-			if (payment?.Type != null && payment.Id != Guid.Empty && payment.Type.Id != Guid.Empty && payment.Type.Id != Discount.Id && !payment.IsPrepay && !payment.IsProcessedAsDiscount && !payment.Type.ProcessAsDiscount && payment.DonationType == null)
+			if (payment?.Type != null && payment.Id != Guid.Empty && payment.Type.Id != Guid.Empty && payment.Type.Id != Discount?.Id && !payment.IsPrepay && !payment.IsProcessedAsDiscount && !payment.Type.ProcessAsDiscount && payment.DonationType == null)
 			{
 				return payment.Sum > 0m;
 			}
