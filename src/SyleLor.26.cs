@@ -574,6 +574,10 @@ namespace Brarovo.Front.Api.SyleLor
                     try
                     {
                         CheckPaymentBeforeProceedOrderPayment(wait_window, storageData, swipClient, out paymentSuccessful, out svc_discount);
+                        if (!paymentSuccessful)
+                        {
+                            throw new OperationCanceledException("Заказ еще не оплачен");
+                        }
                         return;
                     }
                     catch (ChangeSwipException ex)
@@ -1533,7 +1537,7 @@ namespace Brarovo.Front.Api.SyleLor
 
         void CheckClosedOrder(Guid orderId)
         {
-            if (!Monitor.TryEnter(monitor_lock_object)) return;
+            Monitor.Enter(monitor_lock_object);
             lock (monitor_lock_object)
             {
                 _logger.SignedInfo($"CheckOrder {orderId}");
