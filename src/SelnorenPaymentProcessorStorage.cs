@@ -520,7 +520,7 @@ namespace Brarovo.Front.Api.SyleLor
                 // When a fiscal check is printed before payment, the order total is used;
                 // otherwise the amount already paid.
                 var paymentItemSum = selnorenOrder == null ? 0 : (fiscalCheckBeforePayment ? selnorenOrder.Total : selnorenOrder.paid);
-                var maxnSum = paymentItemSum;
+                var maxSum = paymentItemSum;
 
                 var existing = PluginContext.Operations.GetOrderById(order.Id)
                     .Payments.Where(a => a.Status == PaymentStatus.Proposed || a.Status == PaymentStatus.Added).ToList();
@@ -647,9 +647,9 @@ namespace Brarovo.Front.Api.SyleLor
                         paymentItemSum = PluginContext.Operations.GetOrderById(order.Id).ResultSum - amount;
                     }
 
-                    if (maxnSum + amount > PluginContext.Operations.GetOrderById(order.Id).ResultSum)
+                    if (maxSum + amount > PluginContext.Operations.GetOrderById(order.Id).ResultSum)
                     {
-                        maxnSum = PluginContext.Operations.GetOrderById(order.Id).ResultSum - amount;
+                        maxSum = PluginContext.Operations.GetOrderById(order.Id).ResultSum - amount;
                     }
                 }
 
@@ -672,9 +672,9 @@ namespace Brarovo.Front.Api.SyleLor
                 else
                 {
                     // The maximum is never below the sum being set.
-                    if (paymentItemSum > maxnSum)
+                    if (paymentItemSum > maxSum)
                     {
-                        maxnSum = paymentItemSum;
+                        maxSum = paymentItemSum;
                     }
 
                     _logger.SignedInfo($"ChangePaymentItemSum to {paymentItemSum}", order, "OnPaymentAdded");
@@ -683,12 +683,12 @@ namespace Brarovo.Front.Api.SyleLor
                     // zero, which deletes it.
                     if (selnorenOrder?.paymentProvider == "SBP" && Settings.Default.use_sbp_payment_type)
                     {
-                        SetType(SyleLor.SBP, order.Id, paymentItemSum, paymentItemSum, maxnSum, operationService);
+                        SetType(SyleLor.SBP, order.Id, paymentItemSum, paymentItemSum, maxSum, operationService);
                         SetType(paymentItem.Type, order.Id, 0, 0, 0, operationService);
                     }
                     else
                     {
-                        SetType(paymentItem.Type, order.Id, paymentItemSum, paymentItemSum, maxnSum, operationService);
+                        SetType(paymentItem.Type, order.Id, paymentItemSum, paymentItemSum, maxSum, operationService);
                         SetType(SyleLor.SBP, order.Id, 0, 0, 0, operationService);
                     }
                 }

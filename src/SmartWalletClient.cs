@@ -931,11 +931,9 @@ public static class SmartWalletClient {
         SafeLog.Info("GetCustomerInfo walletId="+walletId+", phone="+phone);
         message = null;
         if (Settings.Default.use_multimerchants && !string.IsNullOrEmpty(pos)) {
-            var client = InstancePos(pos);
-            return client.GetCustomerInfo(walletId, phone, out message);
+            return InstancePos(pos).GetCustomerInfo(walletId, phone, out message);
         }
 
-        var swclient = Instance;
-        return swclient.GetCustomerInfo(walletId, phone, out message);
+        return Instance.GetCustomerInfo(walletId, phone, out message);
     }
 }}

@@ -195,9 +195,9 @@ namespace Brarovo.Front.Api.SyleLor
 				var orderId = order.Id;
 					using (CheckinExternalNet.BeginButton(orderId))
 					{
-					SwipData settages = null;
+					SwipData checkinData = null;
 					string print_info = null;
-					string error14 = null;
+					string checkinError = null;
 					string shippingMethodName = null;
 					bool isOrganization = false;
 					var cashier = ctx.Item1.Waiter;
@@ -205,8 +205,8 @@ namespace Brarovo.Front.Api.SyleLor
 					int status = 0;
 					string error15 = "";
 					SelnorenPaymentProcessor.CheckinWalletFromButton(
-						orderId, cashier, ctx.Item3, order, ref settages, pointOfSaleName, ref print_info,
-						ref error14, ref shippingMethodName, ref isOrganization,
+						orderId, cashier, ctx.Item3, order, ref checkinData, pointOfSaleName, ref print_info,
+						ref checkinError, ref shippingMethodName, ref isOrganization,
 						ref status, out string checkinResult,
 						attemptPhase: phase =>
 						{
@@ -223,10 +223,10 @@ namespace Brarovo.Front.Api.SyleLor
 					// With no manual response and identity binding still pending, the
 					// recalculation is unconfirmed. Stop here rather than withdraw, so the
 					// write-off is not repeated.
-					if (settages?.manual_response == null &&
-						settages?.identity_binding_pending == true)
+					if (checkinData?.manual_response == null &&
+						checkinData?.identity_binding_pending == true)
 					{
-						CheckinPrepaymentDetach.EnsureActive(settages);
+						CheckinPrepaymentDetach.EnsureActive(checkinData);
 						throw new InvalidOperationException(
 							"SWiP: результат пересчёта лояльности не подтверждён. " +
 							"Не повторяйте списание; обратитесь в поддержку.");
@@ -234,8 +234,8 @@ namespace Brarovo.Front.Api.SyleLor
 
 					int status2 = 0;
 					SelnorenPaymentProcessor.Withdraw(
-						orderId, ctx.Item3, order, ref settages, pointOfSaleName,
-						out error14, settages.wallet_id, settages.phone,
+						orderId, ctx.Item3, order, ref checkinData, pointOfSaleName,
+						out checkinError, checkinData.wallet_id, checkinData.phone,
 						status, ref error15, ref status2, true,
 						attemptPhase: phase =>
 						{

@@ -258,16 +258,16 @@ namespace Brarovo.Front.Api.SyleLor
                 // Otherwise it is Cash.
                 if (Brarovo.Front.Api.SyleLor.Properties.Settings.Default.SendAllPayments)
                 {
-                    var payment_swipper = SmartWalletClient.CreateSwipOrderModel(orderId,
+                    var swipOrderModel = SmartWalletClient.CreateSwipOrderModel(orderId,
                         PluginContext.Operations.GetOrderById(orderId)?.Cashier, false);
                     if (PluginContext.Operations.GetOrderById(orderId).Payments.FirstOrDefault(
                             a => a.Type.Kind == PaymentTypeKind.Card) != null)
                     {
-                        payment_swipper.PaymentMethod = PaymentMethod.Card;
+                        swipOrderModel.PaymentMethod = PaymentMethod.Card;
                     }
                     else
                     {
-                        payment_swipper.PaymentMethod = PaymentMethod.Cash;
+                        swipOrderModel.PaymentMethod = PaymentMethod.Cash;
                     }
                 }
             }

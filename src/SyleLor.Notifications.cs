@@ -143,18 +143,18 @@ namespace Brarovo.Front.Api.SyleLor
                         }
 
                         var client = GetSwipClientByPos(data.pos);
-                        var iking_order = PluginContext.Operations.GetOrderById(orderId);
-                        _logger.SignedInfo($"Order has FiscalChequeNumbers: {iking_order.FiscalChequeNumbers.Any()}", iking_order);
-                        if ((NeedFiscalCheckBeforePayment(iking_order) && iking_order.FiscalChequeNumbers.Any() || !NeedFiscalCheckBeforePayment(iking_order))
+                        var deletedOrder = PluginContext.Operations.GetOrderById(orderId);
+                        _logger.SignedInfo($"Order has FiscalChequeNumbers: {deletedOrder.FiscalChequeNumbers.Any()}", deletedOrder);
+                        if ((NeedFiscalCheckBeforePayment(deletedOrder) && deletedOrder.FiscalChequeNumbers.Any() || !NeedFiscalCheckBeforePayment(deletedOrder))
                             && (data.anonimous || client.DeleteOrder(data.order.Id)))
                         {
-                            _logger.SignedInfo("Delete order with SwipOrderId " + data.order.Id + "." + (data.anonimous ? " ANONYMOUS" : ""), iking_order);
+                            _logger.SignedInfo("Delete order with SwipOrderId " + data.order.Id + "." + (data.anonimous ? " ANONYMOUS" : ""), deletedOrder);
                             data.status = OrderStatusEnum.CANCELED;
                             Storage.Save(data.orderId);
                         }
                         else
                         {
-                            _logger.SignedInfo("Order was not fiscalized", iking_order);
+                            _logger.SignedInfo("Order was not fiscalized", deletedOrder);
                             if (!data.anonimous)
                             {
                                 client.CloseOrder(data.order.Id, 0);

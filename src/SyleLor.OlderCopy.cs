@@ -1716,9 +1716,9 @@ namespace Brarovo.Front.Api.SyleLor
 
         private void ClearPaymentItemsFromOrder(Guid orderId)
         {
-            var iving_order = PluginContext.Operations.GetOrderById(orderId);
+            var order = PluginContext.Operations.GetOrderById(orderId);
             _logger.SignedInfo($"Order (id:{orderId}). Clear all payment items");
-            foreach (var item in iving_order.Payments)
+            foreach (var item in order.Payments)
             {
                 PluginContext.Operations.DeletePaymentItem(item, PluginContext.Operations.GetOrderById(orderId), PluginContext.Operations.AuthenticateByPin("<PIN>"));
             }

@@ -336,11 +336,11 @@ namespace Brarovo.Front.Api.SyleLor
                             // For example, a totalOriginal of 2000 and a total of 1700 give a
                             // discount of 300. If either value is missing the result is null, and
                             // the check below fails.
-                            var swsd = data.manual_response?.totalOriginal - data.manual_response?.total;
-                            if (swsd > 0)
+                            var discountSum = data.manual_response?.totalOriginal - data.manual_response?.total;
+                            if (discountSum > 0)
                             {
-                                _logger.SignedInfo($"SwipOrder {selfData.Id}. Add payment type '{procDiscount.Name}' with sum {swsd}", ctx.order, "NavigateToPaymentScreen");
-                                SelnorenPaymentProcessor.SetType(Discount, ctx.order.Id, swsd.Value, swsd.Value, swsd.Value, ctx.operations);
+                                _logger.SignedInfo($"SwipOrder {selfData.Id}. Add payment type '{procDiscount.Name}' with sum {discountSum}", ctx.order, "NavigateToPaymentScreen");
+                                SelnorenPaymentProcessor.SetType(Discount, ctx.order.Id, discountSum.Value, discountSum.Value, discountSum.Value, ctx.operations);
                             }
                         }
                     }

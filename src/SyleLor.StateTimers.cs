@@ -308,10 +308,10 @@ namespace Brarovo.Front.Api.SyleLor
 
 
 
-                                        var neediorder = PluginContext.Operations.GetOrderById(selnorenData.orderId);
-                                        if (NeedFiscalCheckBeforePayment(neediorder))
+                                        var currentOrder = PluginContext.Operations.GetOrderById(selnorenData.orderId);
+                                        if (NeedFiscalCheckBeforePayment(currentOrder))
                                         {
-                                            PrintFiscalChequeBeforePaymentOrder(neediorder, PluginContext.Operations);
+                                            PrintFiscalChequeBeforePaymentOrder(currentOrder, PluginContext.Operations);
                                         }
                                     }
                                     catch (AlreadyInUseCustomException)

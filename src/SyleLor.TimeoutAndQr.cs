@@ -377,10 +377,10 @@ namespace Brarovo.Front.Api.SyleLor
                 }
 
                 var _order = PluginContext.Operations.TryGetOrderById(_orderId.Key);
-                var guidorder = Storage.GetData(_orderId.Key);
+                var storedData = Storage.GetData(_orderId.Key);
 
                 // With no stored record the order is just dropped from polling.
-                if (guidorder == null)
+                if (storedData == null)
                 {
                     _orderIds.Add(_orderId.Key);
                     continue;
@@ -388,9 +388,9 @@ namespace Brarovo.Front.Api.SyleLor
 
                 _logger.SignedInfo(String.Format("Order is fiscalized: {0}", _orderId.Value.Item3), _order, "ClearOrders");
 
-                if (guidorder.anonimous == false)
+                if (storedData.anonimous == false)
                 {
-                    FinalOperations.Close(GetSwipClientByPos(guidorder.pos), guidorder.order.Id, 0);
+                    FinalOperations.Close(GetSwipClientByPos(storedData.pos), storedData.order.Id, 0);
                 }
 
                 Storage.RemoveData(_orderId.Key);
