@@ -31,7 +31,7 @@ namespace SyleLor.Tests
             foreach (var name in new[] { "timeoutCallbackSync", "monitor_lock_object", "fastfood_lock_object" }) Field(name).SetValue(plugin, new object());
             Field("_handledDeletedOrders").SetValue(plugin, new ConcurrentBag<Guid>());
             Field("_problemThreshold").SetValue(plugin, TimeSpan.FromHours(10));
-            // The cashier the background payments act as (remembered at the session change, J27).
+            // The cashier the background payments act as (remembered at the session change).
             Brarovo.Front.Api.SyleLor.Properties.Settings.Default.user_id = host.Cashier.Id;
             foreach (var name in new[] { "stateTimer", "fastfoodTimer" }) Field(name).SetValue(plugin, new Timer(_ => { }, null, Timeout.Infinite, Timeout.Infinite));
             return host;

@@ -11,7 +11,7 @@ namespace SyleLor.Tests
         private readonly SwipServerFixture server;
         public ButtonJobTests(SwipServerFixture server) { this.server = server; }
 
-        /// <summary>J14 "Удалить расчёт SWiP" on the order edit screen, as CashierFreedom.RegisterButtons wires it.</summary>
+        /// <summary>"Удалить расчёт SWiP" on the order edit screen, as CashierFreedom.RegisterButtons wires it.</summary>
         [Fact]
         public void DetachButtonRemovesTheSwipCalculationFromTheOrder()
         {

@@ -59,7 +59,7 @@ namespace SyleLor.Tests
             }
         }
 
-        /// <summary>J37 POST: the guest's phone or card is kept for the order and the guest attached to it.</summary>
+        /// <summary>POST: the guest's phone or card is kept for the order and the guest attached to it.</summary>
         [Fact]
         public void CheckinRouteKeepsTheGuestForTheOrder()
         {
@@ -93,7 +93,7 @@ namespace SyleLor.Tests
             Assert.Contains(kept, order.CustomerIds);
         }
 
-        /// <summary>J39: the limit is the stored calculation's available points, which a guest richer than the order can write off in full; nothing stored or an external discount under the block gives 204.</summary>
+        /// <summary>Payment limits: the limit is the stored calculation's available points, which a guest richer than the order can write off in full; nothing stored or an external discount under the block gives 204.</summary>
         [Fact]
         public void PaymentLimitsRouteAnswersTheGuestsAvailablePoints()
         {

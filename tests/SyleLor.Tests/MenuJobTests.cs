@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SyleLor.Tests
 {
-    /// <summary>The plug-in's menu buttons and its till QR start-up load (J9, J10, J13, J16).</summary>
+    /// <summary>The plug-in's menu buttons and its till QR start-up load.</summary>
     [Collection("SwipServer")]
     public class MenuJobTests
     {

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace SyleLor.Tests
 {
-    /// <summary>The plug-in's handlers of host notifications (J17, J18, J19, J21, J22, J23).</summary>
+    /// <summary>The plug-in's handlers of host notifications.</summary>
     [Collection("SwipServer")]
     public class NotificationJobTests
     {

@@ -69,7 +69,7 @@ namespace SyleLor.Tests
             }
         }
 
-        /// <summary>J4/J5 wallet job: POS order created, bound, points recalculated, closed, refunded.</summary>
+        /// <summary>The wallet job: POS order created, bound, points recalculated, closed, refunded.</summary>
         [Fact]
         public void WalletJobThroughPluginTransport()
         {
@@ -98,7 +98,7 @@ namespace SyleLor.Tests
             }
         }
 
-        /// <summary>J6: manual adding refused; a waiter's points paid silently are written off and the order closed once.</summary>
+        /// <summary>Discount payment: manual adding refused; a waiter's points paid silently are written off and the order closed once.</summary>
         [Fact]
         public void DiscountPaymentTypeWritesOffPointsAndClosesWaiterOrder()
         {
@@ -131,7 +131,7 @@ namespace SyleLor.Tests
             }
         }
 
-        /// <summary>J6 Pay: a manual order is closed at what remains after the discount payment, never at a changed total.</summary>
+        /// <summary>Pay: a manual order is closed at what remains after the discount payment, never at a changed total.</summary>
         [Fact]
         public void DiscountPayClosesManualOrderOnlyAtTheCalculatedTotal()
         {
@@ -175,7 +175,7 @@ namespace SyleLor.Tests
             }
         }
 
-        /// <summary>J6 Pay: the SWiP discount payment is refused once no SWiP (or SBP) payment backs it.</summary>
+        /// <summary>Pay: the SWiP discount payment is refused once no SWiP (or SBP) payment backs it.</summary>
         [Fact]
         public void DiscountPayRefusedWhenNoWalletPaymentBacksIt()
         {
