@@ -23,8 +23,9 @@ public partial class SyleLor : IFrontPlugin, IDisposable, IObserver<Brarovo.Fron
         }
     }
     /// <summary>
-    /// Returns true only when a pre-bill child was found and completed. A worker running with
-    /// durableWorker set sees failures rethrown after logging.
+    /// Returns true once a pre-bill child was found, even when completing it failed, so the
+    /// caller does not void its wallet order again. A worker running with durableWorker set sees
+    /// failures rethrown after logging.
     /// </summary>
     static bool CleanupDeletedPrebillOrder(Guid id, bool durableWorker = false) {
         var active = false;
