@@ -36,8 +36,8 @@ namespace Brarovo.Front.Api.SyleLor
                     // With no phone, the wallet number is used as a full search text and the first
                     // match taken; otherwise the phone alone decides.
                     var client = phone == null
-                        ? PluginContext.Operations.SearchClients(wallet_id, PluginContext.Operations.AuthenticateByPin("12344321"), SearchType.Full, ClientFields.Id)?.FirstOrDefault()
-                        : PluginContext.Operations.TryGetClientByPhone(phone, PluginContext.Operations.AuthenticateByPin("12344321"));
+                        ? PluginContext.Operations.SearchClients(wallet_id, PluginContext.Operations.GetDefaultCredentials(), SearchType.Full, ClientFields.Id)?.FirstOrDefault()
+                        : PluginContext.Operations.TryGetClientByPhone(phone, PluginContext.Operations.GetDefaultCredentials());
                     
                     if (client == null)
                     {
@@ -57,7 +57,7 @@ namespace Brarovo.Front.Api.SyleLor
                                 }
                             }, 
                             wallet_id, DateTime.Now,
-                            PluginContext.Operations.AuthenticateByPin("12344321"));
+                            PluginContext.Operations.GetDefaultCredentials());
                     }
                     
                     clientId = client.Id;
@@ -66,7 +66,7 @@ namespace Brarovo.Front.Api.SyleLor
                     
                     operations.AddClientToOrder(PluginContext.Operations.GetOrderById(orderId),
                         client,
-                        PluginContext.Operations.AuthenticateByPin("12344321"));
+                        PluginContext.Operations.GetDefaultCredentials());
                 }
                 catch (Exception e)
                 {
