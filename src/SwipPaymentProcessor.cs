@@ -1105,7 +1105,7 @@ namespace Brarovo.Front.Api.SyleLor
 
                 return;
             }
-            string orderId = null;
+            string orderId = data?.order?.Id;
             try
             {
                 _logger.SignedInfo($"Start pay with sum {sum}", order, "Pay");
@@ -1164,7 +1164,7 @@ namespace Brarovo.Front.Api.SyleLor
                 }
 
 
-                // orderId is non-null here only when the branch above ran.
+                // Without the branch above, the stored record's Swip order is closed.
                 var r = swipClient.CloseOrder(orderId, sum);
                 if (!r)
                 {
