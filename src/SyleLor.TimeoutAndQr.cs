@@ -482,6 +482,7 @@ namespace Brarovo.Front.Api.SyleLor
                     {
                         SmartWalletClient.SetQR(qr, pos.Name);
                         SetQrToSettings(qr, pos.Name);
+                        Settings.Default.Save();
                         _logger.SignedInfo("Get qr: " + qr, "CheckQr");
                     }
                     else

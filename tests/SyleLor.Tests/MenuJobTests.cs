@@ -34,6 +34,23 @@ namespace SyleLor.Tests
             }
         }
 
+        /// <summary>With several merchants the point of sale's QR is kept in the qrs setting across a restart.</summary>
+        [Fact]
+        public void CheckQr_MultiMerchantKeepsThePointOfSaleQrAfterARestart()
+        {
+            using (var host = new TestHost(server))
+            {
+                Settings.Default["use_multimerchants"] = true;
+                foreach (var (list, value) in new[] { ("access_tokens", SwipServerFixture.Token), ("merchant_ids", SwipServerFixture.Merchant), ("merchant_stores", SwipServerFixture.Store), ("merchant_cashes", SwipServerFixture.Cash) })
+                    ((System.Collections.Specialized.StringCollection)Settings.Default[list]).Add(host.Pos.Name + "|" + value);
+                var qr = "https://qr.test/" + Guid.NewGuid().ToString("N");
+                SmartWalletClient.InstancePos(host.Pos.Name).UpdateQr(qr);
+                host.Call("CheckQr");
+                Settings.Default.Reload();
+                Assert.Contains(host.Pos.Name + "|" + qr, Settings.Default.qrs.Split(','));
+            }
+        }
+
         [Fact]
         public void CheckQr_WithoutAnyQrWarnsThatTheQrMustBeBoundAgain()
         {
