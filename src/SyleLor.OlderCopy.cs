@@ -534,7 +534,12 @@ namespace Brarovo.Front.Api.SyleLor
                             _logger.SignedInfo("Pay blocking order", braratro_order, "HandleBlockingOrders");
                             PluginContext.Operations.PayOrder(braratro_order, true, PluginContext.Operations.AuthenticateByUser());
                             PluginContext.Operations.AddNotificationMessage("Заказ " + braratro_order.Number.ToString() + ": оплачен", Properties.Settings.Default.merchant_name);
-                            client.CloseOrder(storageData.order.Id, swipOrder.paid);
+                            if (!client.CloseOrder(storageData.order.Id, swipOrder.paid))
+                            {
+                                _logger.SignedInfo("Can't close order, set state PAID_NOT_CLOSED", braratro_order, "HandleBlockingOrders");
+                                storageData.status = OrderStatusEnum.PAID_NOT_CLOSED;
+                                Storage.Save(null);
+                            }
                         }
                     }
                     catch (AlreadyInUseCustomException)
